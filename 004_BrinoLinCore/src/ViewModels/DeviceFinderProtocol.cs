@@ -1,0 +1,14 @@
+namespace BrinoLin.Core.ViewModels;
+
+/// <summary>
+/// Das Protokoll, über das die Gerätesuche läuft.
+/// </summary>
+public enum DeviceFinderProtocol
+{
+    /// <summary>
+    /// Die Zahlenwerte sind ausdrücklich gesetzt; Ant ist der Standardwert.
+    /// </summary>
+    Ant = 0,
+    Ble = 1,
+    Serial = 2
+}

@@ -1,0 +1,17 @@
+using System.Windows;
+using BrinoLin.WPF.Services;
+using MvvmCross.Platforms.Wpf.Presenters.Attributes;
+using MvvmCross.Platforms.Wpf.Views;
+
+namespace BrinoLin.WPF.Windows;
+
+[MvxWindowPresentation(Modal = true)]
+public partial class TestRunningView : MvxWindow
+{
+    public TestRunningView()
+    {
+        InitializeComponent();
+        // Centres the modal window on the owner's screen once the size is known.
+        Loaded += (_, _) => WindowScreenCentering.CenterOnOwnersScreen(this);
+    }
+}
