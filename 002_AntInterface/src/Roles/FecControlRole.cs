@@ -164,7 +164,7 @@ internal class FecControlRole : IAntChannelRole
     {
         DataOutputService.Send(new FecTelemetryMessage(
             Power: lastPower,
-            CadenceRpm: lastCadence,
+            Cadence: lastCadence,
             SpeedKmh: lastSpeedKmh,
             HeartRate: lastHeartRate,
             FitnessEquipmentState: lastFeState,
