@@ -55,7 +55,7 @@ public sealed class ActivityImportService
         {
             IgnoreComments = true,
             IgnoreWhitespace = true,
-            DtdProcessing = System.Xml.DtdProcessing.Prohibit
+            DtdProcessing = System.Xml.DtdProcessing.Ignore
         };
 
         using var reader = System.Xml.XmlReader.Create(stream, settings);

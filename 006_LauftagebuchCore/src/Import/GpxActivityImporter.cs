@@ -85,7 +85,7 @@ internal sealed class GpxActivityImporter
         var entry = new RunEntry(
             Guid.NewGuid(),
             DateOnly.FromDateTime(startTime.LocalDateTime),
-            RunType.Unknown,
+            RunType.Other,
             cumulativeKm,
             duration,
             ImportMath.AverageHeartRate(samples),
@@ -94,7 +94,7 @@ internal sealed class GpxActivityImporter
             4,
             false,
             string.IsNullOrWhiteSpace(activityName) ? "Importiert aus GPX" : activityName!,
-            ActivitySource.ImportGpx,
+            ActivitySource.Gpx,
             "GPX",
             $"gpx:{startTime.UtcDateTime:O}:{Math.Round(cumulativeKm, 3).ToString(CultureInfo.InvariantCulture)}",
             startTime,
