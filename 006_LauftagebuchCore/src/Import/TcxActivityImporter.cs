@@ -101,18 +101,15 @@ internal sealed class TcxActivityImporter
             }
 
             // A zero, negative or unreadable value in the file falls back to values computed from
-            // the samples.
-            var avgHeartRate = ParseInt(activity.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "AverageHeartRateBpm")
-                ?.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "Value")
-                ?.Value) ?? ImportMath.AverageHeartRate(samples);
+            // the samples. Every lap counts: lap averages are weighted by lap time, like the sums above.
+            var lapAverages = LapHeartRates(activity, "AverageHeartRateBpm");
+            var lapSeconds = lapAverages.Sum(x => x.Seconds);
+            var avgHeartRate = lapAverages.Count == 0
+                ? ImportMath.AverageHeartRate(samples)
+                : (int)Math.Round(lapSeconds > 0 ? lapAverages.Sum(x => x.Bpm * x.Seconds) / lapSeconds : lapAverages.Average(x => x.Bpm));
 
-            var maxHeartRate = ParseInt(activity.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "MaximumHeartRateBpm")
-                ?.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "Value")
-                ?.Value) ?? ImportMath.MaximumHeartRate(samples);
+            var maxHeartRate = LapHeartRates(activity, "MaximumHeartRateBpm").Select(x => (int?)x.Bpm).Max()
+                ?? ImportMath.MaximumHeartRate(samples);
 
             // Collects every Cadence element in the activity, lap summaries included, not just the
             // trackpoint values.
@@ -192,6 +189,19 @@ internal sealed class TcxActivityImporter
             Latitude: latitude,
             Longitude: longitude);
     }
+
+    /// <summary>
+    /// The heart rate summary named <paramref name="name"/> of each lap that has one, with the lap's time.
+    /// </summary>
+    private static List<(int Bpm, double Seconds)> LapHeartRates(XElement activity, string name) => activity
+        .Descendants()
+        .Where(x => x.Name.LocalName == "Lap")
+        .Select(lap => (Bpm: ParseInt(lap.Elements().FirstOrDefault(x => x.Name.LocalName == name)
+                ?.Descendants().FirstOrDefault(x => x.Name.LocalName == "Value")?.Value),
+            Seconds: ParseDouble(lap.Elements().FirstOrDefault(x => x.Name.LocalName == "TotalTimeSeconds")?.Value) ?? 0))
+        .Where(x => x.Bpm.HasValue)
+        .Select(x => (x.Bpm!.Value, x.Seconds))
+        .ToList();
 
     /// <summary>
     /// Sums great-circle segments between consecutive samples that have both coordinates; samples
