@@ -1,9 +1,9 @@
-using System.Globalization;
 using System.IO.Compression;
 using System.Xml;
 using System.Xml.Linq;
 using Lauftagebuch.Core.Enums;
 using Lauftagebuch.Core.Models;
+using static Lauftagebuch.Core.Import.TcxActivityImporter;
 
 namespace Lauftagebuch.Core.Import;
 
@@ -13,6 +13,7 @@ namespace Lauftagebuch.Core.Import;
 /// </summary>
 internal sealed class AppleHealthImporter
 {
+    // Dates such as "2024-05-01 07:30:00 +0200" and numbers are read as in the TCX importer.
     private const string HeartRateType = "HKQuantityTypeIdentifierHeartRate";
 
     public ActivityImportResult ImportZip(string path)
@@ -154,19 +155,6 @@ internal sealed class AppleHealthImporter
             "mi" => distance * 1.609344,
             _ => null
         };
-
-    /// <summary>
-    /// Apple writes dates as "2024-05-01 07:30:00 +0200".
-    /// </summary>
-    private static DateTimeOffset? ParseDate(string? text) =>
-        DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value)
-            ? value
-            : null;
-
-    private static double? ParseDouble(string? text) =>
-        double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-            ? value
-            : null;
 
     /// <summary>
     /// Heart rates are decimals in the export; 0 or below counts as missing.

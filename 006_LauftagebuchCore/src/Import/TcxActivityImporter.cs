@@ -232,12 +232,12 @@ internal sealed class TcxActivityImporter
     /// <summary>
     /// A timestamp without an offset is read as UTC.
     /// </summary>
-    private static DateTimeOffset? ParseDate(string? text) =>
+    internal static DateTimeOffset? ParseDate(string? text) =>
         DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value)
             ? value
             : null;
 
-    private static double? ParseDouble(string? text) =>
+    internal static double? ParseDouble(string? text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
             ? value
             : null;
