@@ -101,18 +101,15 @@ internal sealed class TcxActivityImporter
             }
 
             // A zero, negative or unreadable value in the file falls back to values computed from
-            // the samples.
-            var avgHeartRate = ParseInt(activity.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "AverageHeartRateBpm")
-                ?.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "Value")
-                ?.Value) ?? ImportMath.AverageHeartRate(samples);
+            // the samples. Every lap counts: lap averages are weighted by lap time, like the sums above.
+            var lapAverages = LapHeartRates(activity, "AverageHeartRateBpm");
+            var lapSeconds = lapAverages.Sum(x => x.Seconds);
+            var avgHeartRate = lapAverages.Count == 0
+                ? ImportMath.AverageHeartRate(samples)
+                : (int)Math.Round(lapSeconds > 0 ? lapAverages.Sum(x => x.Bpm * x.Seconds) / lapSeconds : lapAverages.Average(x => x.Bpm));
 
-            var maxHeartRate = ParseInt(activity.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "MaximumHeartRateBpm")
-                ?.Descendants()
-                .FirstOrDefault(x => x.Name.LocalName == "Value")
-                ?.Value) ?? ImportMath.MaximumHeartRate(samples);
+            var maxHeartRate = LapHeartRates(activity, "MaximumHeartRateBpm").Select(x => (int?)x.Bpm).Max()
+                ?? ImportMath.MaximumHeartRate(samples);
 
             // Collects every Cadence element in the activity, lap summaries included, not just the
             // trackpoint values.
@@ -130,19 +127,19 @@ internal sealed class TcxActivityImporter
                 Id: Guid.NewGuid(),
                 Date: DateOnly.FromDateTime(start.Value.LocalDateTime),
                 Type: RunType.Easy,
-                Kilometers: kilometers,
+                DistanceKilometers: kilometers,
                 Duration: duration,
-                AverageHeartRateBpm: avgHeartRate,
-                MaxHeartRateBpm: maxHeartRate,
+                AverageHeartRate: avgHeartRate,
+                MaximumHeartRate: maxHeartRate,
                 ElevationGainMeters: ImportMath.ElevationGain(samples),
-                Weight: 4,
-                Commute: false,
+                PerceivedExertion: 4,
+                UseAsPerformanceReference: false,
                 Notes: "Importiert aus TCX",
                 Source: ActivitySource.Tcx,
                 SourceName: "TCX",
                 ExternalId: $"tcx:{(string.IsNullOrWhiteSpace(activityId) ? start.Value.UtcDateTime.ToString("O") : activityId)}",
-                Timestamp: start,
-                AverageCadenceSpm: cadence,
+                StartTime: start,
+                AverageCadence: cadence,
                 Samples: samples,
                 Discipline: ActivityDiscipline.Running));
         }
@@ -185,13 +182,26 @@ internal sealed class TcxActivityImporter
         return new ActivitySample(
             ElapsedSeconds: elapsed,
             DistanceKilometers: distanceMeters > 0 ? distanceMeters / 1000.0 : null,
-            HeartRateBpm: heartRate,
+            HeartRate: heartRate,
             SpeedMetersPerSecond: speed,
-            CadenceSpm: cadence,
-            AltitudeMeters: altitude,
+            Cadence: cadence,
+            ElevationMeters: altitude,
             Latitude: latitude,
             Longitude: longitude);
     }
+
+    /// <summary>
+    /// The heart rate summary named <paramref name="name"/> of each lap that has one, with the lap's time.
+    /// </summary>
+    private static List<(int Bpm, double Seconds)> LapHeartRates(XElement activity, string name) => activity
+        .Descendants()
+        .Where(x => x.Name.LocalName == "Lap")
+        .Select(lap => (Bpm: ParseInt(lap.Elements().FirstOrDefault(x => x.Name.LocalName == name)
+                ?.Descendants().FirstOrDefault(x => x.Name.LocalName == "Value")?.Value),
+            Seconds: ParseDouble(lap.Elements().FirstOrDefault(x => x.Name.LocalName == "TotalTimeSeconds")?.Value) ?? 0))
+        .Where(x => x.Bpm.HasValue)
+        .Select(x => (x.Bpm!.Value, x.Seconds))
+        .ToList();
 
     /// <summary>
     /// Sums great-circle segments between consecutive samples that have both coordinates; samples
@@ -222,12 +232,12 @@ internal sealed class TcxActivityImporter
     /// <summary>
     /// A timestamp without an offset is read as UTC.
     /// </summary>
-    private static DateTimeOffset? ParseDate(string? text) =>
+    internal static DateTimeOffset? ParseDate(string? text) =>
         DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value)
             ? value
             : null;
 
-    private static double? ParseDouble(string? text) =>
+    internal static double? ParseDouble(string? text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
             ? value
             : null;
