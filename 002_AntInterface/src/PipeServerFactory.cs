@@ -15,6 +15,10 @@ internal static class PipeServerFactory
     /// </summary>
     public static NamedPipeServerStream Create(string pipeName)
     {
+        // Pipe ACLs exist only on Windows; elsewhere the plain server (a Unix socket) is created.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1);
+
         var security = new PipeSecurity();
         // Only the current user gets an allow rule; other accounts get no access to the pipe.
         security.AddAccessRule(new PipeAccessRule(
