@@ -96,5 +96,8 @@ internal sealed class AntInterfaceRun : IDisposable
         if (!process.HasExited) process.Kill(entireProcessTree: true);
         process.WaitForExit();
         File.Delete(txLog);
+        // The killed program leaves its pipes' socket files behind.
+        foreach (var name in new[] { pipe, pipe + "Out" })
+            File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name));
     }
 }
