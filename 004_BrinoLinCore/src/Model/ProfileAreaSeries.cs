@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using MvvmCross;
 using MvvmCross.Localization;
-using BrinoLin.Core.Controls;
 using BrinoLin.Core.Services;
 using OxyPlot;
 using OxyPlot.Series;

@@ -136,7 +136,7 @@ namespace BrinoLin.Core.Services
         /// <summary>
         /// Startet die AntInterface-App und verbindet sich auf einem Hintergrund-Thread mit ihr.
         /// </summary>
-        public void Start(Model.Device? ergometerDevice, Model.Device? pulsMesserDevice = null)
+        public void Start(BrinoLin.Model.Device? ergometerDevice, BrinoLin.Model.Device? pulsMesserDevice = null)
         {
             // Power broadcast follows the preference, FE-C is enabled only for an ANT FE-C
             // ergometer, and HR only for an ANT HRM device. A missing device leaves its channel
@@ -154,7 +154,7 @@ namespace BrinoLin.Core.Services
         /// Startet AntInterface nur mit dem FE-C-Kanal des angegebenen Ergometers,
         /// ohne Power-Broadcast und ohne Pulsmesser.
         /// </summary>
-        public void StartFecTest(Model.Device ergometerDevice)
+        public void StartFecTest(BrinoLin.Model.Device ergometerDevice)
         {
             // The passed device is dereferenced with ?. even though the parameter is not nullable.
             // A null device yields device number 0 and no specific device.
@@ -168,7 +168,7 @@ namespace BrinoLin.Core.Services
                   false);
         }
 
-        public void StartHrTest(Model.Device? pulsMesserDevice = null)
+        public void StartHrTest(BrinoLin.Model.Device? pulsMesserDevice = null)
         {
             StartInternal(false,
                   false,

@@ -47,12 +47,12 @@ public sealed class UnitConverter
         ElevationUnit elevation = ElevationUnit.System,
         WeightUnit weight = WeightUnit.System)
     {
-        bool imperial = system == UnitSystem.Imperial;
+        bool imperial = system == UnitSystem.ImperialUs;
         // A distance unit set on its own overrides the system; with DistanceUnit.System, imperial
         // maps to miles and everything else to kilometers.
-        Distance = distance != DistanceUnit.System ? distance : imperial ? DistanceUnit.Mile : DistanceUnit.Kilometer;
+        Distance = distance != DistanceUnit.System ? distance : imperial ? DistanceUnit.Mile : DistanceUnit.Kilometers;
         Elevation = elevation != ElevationUnit.System ? elevation : imperial ? ElevationUnit.Foot : ElevationUnit.Meter;
-        Weight = weight != WeightUnit.System ? weight : imperial ? WeightUnit.Pound : WeightUnit.Kilogram;
+        Weight = weight != WeightUnit.System ? weight : imperial ? WeightUnit.Pounds : WeightUnit.Kilograms;
     }
 
     public DistanceUnit Distance { get; }
@@ -121,8 +121,8 @@ public sealed class UnitConverter
     /// <summary>Symbol der gewählten Gewichtseinheit.</summary>
     public string WeightSymbol => Weight switch
     {
-        WeightUnit.Pound => "lb",
-        WeightUnit.Stone => "st",
+        WeightUnit.Pounds => "lb",
+        WeightUnit.Stones => "st",
         _ => "kg"
     };
 
@@ -132,8 +132,8 @@ public sealed class UnitConverter
     public double WeightFromKilograms(double kilograms) =>
         Weight switch
         {
-            WeightUnit.Pound => kilograms / KilogramsPerPound,
-            WeightUnit.Stone => kilograms / KilogramsPerPound / PoundsPerStone,
+            WeightUnit.Pounds => kilograms / KilogramsPerPound,
+            WeightUnit.Stones => kilograms / KilogramsPerPound / PoundsPerStone,
             _ => kilograms
         };
 
@@ -141,8 +141,8 @@ public sealed class UnitConverter
     public double WeightToKilograms(double value) =>
         Weight switch
         {
-            WeightUnit.Pound => value * KilogramsPerPound,
-            WeightUnit.Stone => value * PoundsPerStone * KilogramsPerPound,
+            WeightUnit.Pounds => value * KilogramsPerPound,
+            WeightUnit.Stones => value * PoundsPerStone * KilogramsPerPound,
             _ => value
         };
 
@@ -167,7 +167,7 @@ public sealed class UnitConverter
     /// </summary>
     public string FormatWeight(double kilograms, System.Globalization.CultureInfo? culture = null)
     {
-        if (Weight == WeightUnit.Stone)
+        if (Weight == WeightUnit.Stones)
         {
             var (stones, pounds) = SplitStones(kilograms);
             return stones.ToString(culture ?? Core.Model.ProfileAreaSeries.CurrentCulture())
@@ -177,7 +177,7 @@ public sealed class UnitConverter
     }
 
     /// <summary>Einheit im Eingabefeld.</summary>
-    public string WeightInputSymbol => Weight == WeightUnit.Stone ? "st lb" : WeightSymbol;
+    public string WeightInputSymbol => Weight == WeightUnit.Stones ? "st lb" : WeightSymbol;
 
     /// <summary>
     /// Returns only the number without a unit for kg and lb, because the field shows
@@ -189,7 +189,7 @@ public sealed class UnitConverter
         {
             return "";
         }
-        if (Weight == WeightUnit.Stone)
+        if (Weight == WeightUnit.Stones)
         {
             var (stones, pounds) = SplitStones((double)value);
             return stones.ToString(culture ?? Core.Model.ProfileAreaSeries.CurrentCulture())
@@ -223,11 +223,11 @@ public sealed class UnitConverter
         double total;
         // Stone input accepts "11" or "11 4": one number means whole stones with zero pounds, and
         // a third number makes the input invalid.
-        if (Weight == WeightUnit.Stone && numbers.Count is 1 or 2)
+        if (Weight == WeightUnit.Stones && numbers.Count is 1 or 2)
         {
             total = StonesToKilograms(numbers[0], numbers.Count == 2 ? numbers[1] : 0);
         }
-        else if (Weight != WeightUnit.Stone && numbers.Count == 1)
+        else if (Weight != WeightUnit.Stones && numbers.Count == 1)
         {
             total = WeightToKilograms(numbers[0]);
         }

@@ -10,5 +10,8 @@ public enum DeviceFinderProtocol
     /// </summary>
     Ant = 0,
     Ble = 1,
+    /// <summary>
+    /// Serielles Gerät. Nur für Ergometer verfügbar.
+    /// </summary>
     Serial = 2
 }

@@ -1104,7 +1104,9 @@ namespace BrinoLin.Core.ViewModels
             }
 
             AntFecErgometer? ergometer = null;
-            var request = new TestRunningRequest
+            // Declared first, because the test reads the request back when it succeeds.
+            TestRunningRequest request = null!;
+            request = new TestRunningRequest
             {
                 Title = TextSource.GetText("AntFecTestTitle"),
                 Heading = TextSource.GetText("AntFecTestHeading"),
@@ -1181,7 +1183,9 @@ namespace BrinoLin.Core.ViewModels
             }
 
             BleDeviceInfo? connectedDevice = null;
-            var request = new TestRunningRequest
+            // Declared first, because the test reads the request back when it succeeds.
+            TestRunningRequest request = null!;
+            request = new TestRunningRequest
             {
                 Title = TextSource.GetText("BleTestTitle"),
                 Heading = TextSource.GetText("BleTestHeading"),
@@ -1245,7 +1249,9 @@ namespace BrinoLin.Core.ViewModels
             await Context.SaveChangesAsync();
 
             int pulse = -1;
-            var request = new TestRunningRequest
+            // Declared first, because the test reads the request back when it succeeds.
+            TestRunningRequest request = null!;
+            request = new TestRunningRequest
             {
                 Title = TextSource.GetText("AntHrmTestTitle"),
                 Heading = TextSource.GetText("AntHrmTestHeading"),
@@ -1323,7 +1329,9 @@ namespace BrinoLin.Core.ViewModels
             }
 
             int pulse = -1;
-            var request = new TestRunningRequest
+            // Declared first, because the test reads the request back when it succeeds.
+            TestRunningRequest request = null!;
+            request = new TestRunningRequest
             {
                 Title = TextSource.GetText("BlePulsmesserTestTitle"),
                 Heading = TextSource.GetText("BlePulsmesserTestHeading"),

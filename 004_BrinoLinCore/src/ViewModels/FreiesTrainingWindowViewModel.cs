@@ -828,7 +828,7 @@ namespace BrinoLin.Core.ViewModels
 				// serves as a seed if none exists yet.
 				if (!ErgoData.PulseLost)
 				{
-					var adjustedPower = pulseProfileControl!.AdjustPower((decimal)ErgoData.PowerActual, ErgoData.Pulse, (int)profilePulse);
+					var adjustedPower = pulseProfileControl!.AdjustPower(ErgoData.PowerActual, ErgoData.Pulse, (int)profilePulse);
 					pulseTargetPower = ErgometerSpeedCalculator.ClampAndRoundPower(adjustedPower, powerMin, powerMax, powerStep);
 				}
 				else if (pulseTargetPower == 0)

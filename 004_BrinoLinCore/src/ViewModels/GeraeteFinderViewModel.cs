@@ -49,14 +49,4 @@ namespace BrinoLin.Core.ViewModels
         /// <summary>Gesetzt, wenn ChosenProtocol == Ble und der FTMS-Scan lief.</summary>
         public BleDeviceInfo SelectedBleDevice { get; set; }
     }
-
-    public enum DeviceFinderProtocol
-    {
-        Ant,
-        Ble,
-        /// <summary>
-        /// Serielles Gerät. Nur für Ergometer verfügbar.
-        /// </summary>
-        Serial,
-    }
 }

@@ -52,7 +52,7 @@ public class ProfileViewModel : MvxViewModel, IShellChildViewModel
         App = app;
         ImageService = imageService;
         PlotControl = new ErgometerDataPlotControl(app.Skin, app.ConnectedUser, 
-                                                   historyPlot: true, profilePlot: true,
+                                                   panEnabled: true, zoomEnabled: true,
                                                    1d, LiveMetrics.All);
         Model = PlotControl.Model;
         RootNode = new ProfileTreeNode(TextSource.GetText("Root"));
@@ -395,8 +395,8 @@ public class ProfileViewModel : MvxViewModel, IShellChildViewModel
     private ProfilePointRow CreateRow(ProfilePoint point) => new(
         point,
         MaxPulseWithFallback,
-        isPower: IsPowerProfileSelected,
-        isPowerRelative: IsPowerRelative,
+        isPowerProfile: IsPowerProfileSelected,
+        isRelative: IsPowerRelative,
         ftp: FtpOrZero,
         onChanged: OnPointChanged);
 
@@ -809,7 +809,7 @@ public class ProfileViewModel : MvxViewModel, IShellChildViewModel
         string fileName = string.Concat(profile.Name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 
         if (!DialogService.CreateFileDialog(out var file, TextSource.GetText(fileFilterKey), @extension,
-                                            initialFileName: fileName + "." + @extension))
+                                            suggestedFileName: fileName + "." + @extension))
             return;
 
         try

@@ -94,9 +94,9 @@ namespace BrinoLin.Core.ViewModels
 
             Languages = new List<LanguageOption>
             {
-                new() { CultureName = "", DisplayName = TextSource.GetText("LanguageDefault") },
-                new() { CultureName = "de", DisplayName = "Deutsch" },
-                new() { CultureName = "en", DisplayName = "English" }
+                new("", TextSource.GetText("LanguageDefault")),
+                new("de", "Deutsch"),
+                new("en", "English")
             };
             // A stored culture that is not in the list falls back to the first entry, the default
             // with an empty culture name.
@@ -105,12 +105,12 @@ namespace BrinoLin.Core.ViewModels
 
             Skins = new List<Skin>
             {
-                new Tron(ImageService),
-                new Classic(ImageService)
+                Skin.Light,
+                Skin.Dark
             };
             // SingleOrDefault needs unique skin names. A stored name that matches none falls back
             // to the first skin.
-            Skin = Skins.SingleOrDefault(x => x.Name == Settings.Skin) ?? Skins.First();
+            Skin = Skins.SingleOrDefault(x => x.ToString() == Settings.Skin, Skins.First());
 
             await OnStartupAsync();
 

@@ -9,6 +9,7 @@ using OxyPlot.Series;
 using System;
 using System.Collections.ObjectModel;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Threading.Tasks;
 
 namespace BrinoLin.Core.ViewModels
@@ -17,7 +18,7 @@ namespace BrinoLin.Core.ViewModels
     {
         private Timer Timer { get; } = new Timer();
         private IMvxAsyncCommand addUser;
-        private ObservableCollection<Model.User> users;
+        private ObservableCollection<BrinoLin.Model.User> users;
         private PlotModel myModel;
         private int x = 11;
 
@@ -83,14 +84,14 @@ namespace BrinoLin.Core.ViewModels
 
         private Task AddUserCommandAsync()
         {
-            Users.Add(new Model.User
+            Users.Add(new BrinoLin.Model.User
             {
                 LastName = "Wurst"
             });
             return Task.CompletedTask;
         }
 
-        public ObservableCollection<Model.User> Users
+        public ObservableCollection<BrinoLin.Model.User> Users
         {
             get => users;
             set => SetProperty(ref users, value);

@@ -181,9 +181,9 @@ namespace BrinoLin.Core.ViewModels
             else
             {
                 LoadText = Math.Round(analysis.Load).ToString("n0");
-                // Focus None counts as "no focus", so the row is hidden through FocusText being
+                // Focus Undefined counts as "no focus", so the row is hidden through FocusText being
                 // null.
-                focus = analysis.Focus != TrainingFocus.None ? analysis.Focus : (TrainingFocus?)null;
+                focus = analysis.Focus != TrainingFocus.Undefined ? analysis.Focus : (TrainingFocus?)null;
             }
             FocusText = focus.HasValue ? TextSource.GetText("Focus" + focus.Value) : null;
 

@@ -85,7 +85,7 @@ namespace BrinoLin.Core.ViewModels
                 UnitConverter.Current.ElevationFromMeters((double)Ascent),
                 total,
                 UnitConverter.Current.DistanceSymbol,
-                UnitConverter.Current.Elevation == ElevationUnit.Feet ? "ft" : "Hm");
+                UnitConverter.Current.Elevation == ElevationUnit.Foot ? "ft" : "Hm");
         }
     }
 }

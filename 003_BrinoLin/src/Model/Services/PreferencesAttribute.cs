@@ -5,7 +5,7 @@ namespace BrinoLin.Model.Services;
 /// </summary>
 /// <param name="key">The key under which the device is saved in the preferences.</param>
 /// <param name="userScoped">True when the device is saved per user.</param>
-[AttributeUsage(AttributeTargets.Class)]
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Property)]
 public class PreferencesAttribute(string key, bool userScoped = false) : Attribute
 {
     /// <summary>

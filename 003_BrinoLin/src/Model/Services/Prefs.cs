@@ -310,7 +310,7 @@ public class Prefs : INotifyPropertyChanged
     [Preferences("Ergometer|Type", true)]
     public ErgometerType ErgoType
     {
-        get => GetValue() ?? ErgometerType.Fahrradergometer;
+        get => (ErgometerType)GetValue() ?? ErgometerType.Fahrradergometer;
         set => SetValue(value);
     }
 
@@ -372,7 +372,7 @@ public class Prefs : INotifyPropertyChanged
     [Preferences("Ergometer|ConnectionType", true)]
     public ErgometerConnectionType ErgometerConnectionType
     {
-        get => GetValue() ?? ErgometerConnectionType.Seriell;
+        get => (ErgometerConnectionType)GetValue() ?? ErgometerConnectionType.Seriell;
         set => SetValue(value);
     }
 

@@ -190,7 +190,7 @@ namespace BrinoLin.Ec2
             Stopwatch elapsed = Stopwatch.StartNew();
             while (true)
             {
-                byte? resultCode = await SendControlCommandAsync([(byte)FtmsOpcode.RequestControl], cancellationToken, awaitResponse: true);
+                byte? resultCode = await SendControlCommandAsync([FtmsControlProtocol.OpRequestControl], cancellationToken, awaitResponse: true);
                 // Checked after each attempt, because SendControlCommandAsync swallows write
                 // exceptions and could otherwise keep retrying after the connection closes.
                 cancellationToken.ThrowIfCancellationRequested();
@@ -201,7 +201,7 @@ namespace BrinoLin.Ec2
                 {
                     case ConnectStep.Connected:
                         gate.ApplyConnectOutcome(outcome);
-                        await SendControlCommandAsync([(byte)FtmsOpcode.StartOrResume], cancellationToken);
+                        await SendControlCommandAsync([FtmsControlProtocol.OpStartOrResume], cancellationToken);
                         return true;
                     case ConnectStep.ConnectedAssumed:
                         gate.ApplyConnectOutcome(outcome);
@@ -215,7 +215,7 @@ namespace BrinoLin.Ec2
                         {
                             logger.LogWarning("BLE-Gerät antwortet auf Request Control mit Result Code {Result:X2} - Steuerung wird angenommen (wie bisher).", resultCode);
                         }
-                        await SendControlCommandAsync([(byte)FtmsOpcode.StartOrResume], cancellationToken);
+                        await SendControlCommandAsync([FtmsControlProtocol.OpStartOrResume], cancellationToken);
                         return true;
                     case ConnectStep.Retry:
                         // abgelehnt, Zeitlimit noch nicht erreicht: nach kurzer Pause erneut anfragen
@@ -346,7 +346,7 @@ namespace BrinoLin.Ec2
                 return;
             }
 
-            if (response.Opcode == (byte)FtmsOpcode.SetTargetPower)
+            if (response.Opcode == FtmsControlProtocol.OpSetTargetPower)
             {
                 switch (gate.OnTargetPowerResult(response.Result))
                 {
@@ -365,7 +365,7 @@ namespace BrinoLin.Ec2
                 }
                 return;
             }
-            if (response.Result != (byte)FtmsResult.Success)
+            if (response.Result != FtmsControlProtocol.ResultSuccess)
             {
                 logger.LogWarning("BLE-Ergometer lehnte Control-Point-Kommando {Opcode:X2} ab (Result Code {Result:X2}).", response.Opcode, response.Result);
             }
@@ -536,7 +536,7 @@ namespace BrinoLin.Ec2
             if (gate.ShouldWrite())
             {
                 byte[] payload = [
-                    (byte)FtmsOpcode.SetTargetPower,
+                    FtmsControlProtocol.OpSetTargetPower,
                     (byte)(target & 0xff),
                     (byte)((target >> 8) & 0xff)
                 ];
@@ -573,13 +573,13 @@ namespace BrinoLin.Ec2
             RequestControlOutcome outcome = RequestControlOutcome.Refused;
             try
             {
-                byte? resultCode = await SendControlCommandAsync([(byte)FtmsOpcode.RequestControl], cancellationToken, awaitResponse: true);
+                byte? resultCode = await SendControlCommandAsync([FtmsControlProtocol.OpRequestControl], cancellationToken, awaitResponse: true);
                 outcome = FtmsControlProtocol.ClassifyRequestControl(resultCode);
                 if (outcome == RequestControlOutcome.Granted)
                 {
                     // The last target is resent only after Start/Resume. Without Start/Resume, the
                     // machine may ignore Set Target Power.
-                    await SendControlCommandAsync([(byte)FtmsOpcode.StartOrResume], cancellationToken);
+                    await SendControlCommandAsync([FtmsControlProtocol.OpStartOrResume], cancellationToken);
                     // zuletzt gesetzten Soll-Wert erneut senden
                     int target = lastTargetPower;
                     // NoTargetPower (int.MinValue) means no target has been set since connecting,
@@ -587,7 +587,7 @@ namespace BrinoLin.Ec2
                     if (target != NoTargetPower)
                     {
                         byte[] payload = [
-                            (byte)FtmsOpcode.SetTargetPower,
+                            FtmsControlProtocol.OpSetTargetPower,
                             (byte)(target & 0xff),
                             (byte)((target >> 8) & 0xff)
                         ];
@@ -639,7 +639,7 @@ namespace BrinoLin.Ec2
             if (controlPointCharacteristic != null)
             {
                 // best effort: Stop/Pause (Parameter 0x01 = Stop), ohne auf das Ergebnis zu warten
-                SendControlCommandAsync([(byte)FtmsOpcode.StopOrPause, 0x01]).GetAwaiter();
+                SendControlCommandAsync([FtmsControlProtocol.OpStopOrPause, 0x01]).GetAwaiter();
                 controlPointCharacteristic.ValueChanged -= OnControlPointResponse;
             }
             device?.Dispose();

@@ -119,7 +119,7 @@ namespace BrinoLin.Core.Services.Ble
             {
                 RequestControlOutcome.Granted => ConnectStep.Connected,
                 RequestControlOutcome.Assume => ConnectStep.ConnectedAssumed,
-                _ => elapsed < timeout ? ConnectStep.Stage2: ConnectStep.Failed,
+                _ => elapsed < timeout ? ConnectStep.Retry: ConnectStep.Fail,
             };
     }
 

@@ -160,8 +160,8 @@ namespace BrinoLin.Core.Services.Ble
                 }
 
                 case PageCommandStatus:
-                    // Command Status (Seite 71): letzter Befehl, Ergebnis, Reihenfolge.
-                    return new TacxCommandStatus(data[1], data[2], data[3]);
+                    // Command Status (Seite 71): letzter Befehl, Reihenfolge, Ergebnis.
+                    return new TacxCommandStatus(data[1], data[3], data[2]);
 
                 // Pages other than 16, 25 and 71 yield null, as do invalid frames.
                 default:
@@ -240,8 +240,8 @@ namespace BrinoLin.Core.Services.Ble
         : TacxFecPage;
 
     /// <summary>
-    /// Command Status (Seite 71, FE-C Sekt. 9.9.2): Byte 1 die Seite, die der Befehl ausführte, Byte 2 das
-    /// Ergebnis (<c>TacxFecProtocol.StatusPass</c> bis <c>StatusPending</c>), Byte 3 die Reihenfolge.
+    /// Command Status (Seite 71, FE-C Sekt. 9.9.2): Byte 1 die Seite, die der Befehl ausführte, Byte 2 die
+    /// Reihenfolge, Byte 3 das Ergebnis (<c>TacxFecProtocol.StatusPass</c> bis <c>StatusPending</c>).
     /// </summary>
     internal sealed record TacxCommandStatus(byte LastCommand, byte Result, byte Sequence) : TacxFecPage;
 }

@@ -17,12 +17,6 @@ public static class TacxFecUuids
     public static readonly Guid Write = new("6e40fec3-b5a3-f393-e0a9-e50e24dcca9e");
 }
 
-/// <summary>Leistung und Trittfrequenz aus der Tacx-FE-C-Seite 0x19 (Trainer-Daten).</summary>
-internal sealed record TacxTrainerData(int? Power, int? Cadence, int TrainerStatus, int Flags) : TacxFecPage;
-
-/// <summary>Quittung des Trainers für einen Befehl.</summary>
-internal sealed record TacxCommandStatus(byte LastCommand, byte Sequence, byte Status) : TacxFecPage;
-
 /// <summary>Verbindung zum Tacx-Trainer über das herstellerspezifische FE-C-over-BLE-
 /// Profil: Daten kommen über die FEC2-Characteristic, gesteuert wird per FE-C-Frame an die
 /// FEC3-Characteristic.</summary>
@@ -151,8 +145,8 @@ internal sealed class TacxFecSession : IDisposable
                     case TacxTrainerData trainer:
                         // A missing value becomes 0, so Latest never carries null; the counting
                         // below still sees the original null.
-                        power = trainer.Power ?? 0;
-                        cadence = trainer.Cadence ?? 0;
+                        power = trainer.PowerWatts ?? 0;
+                        cadence = trainer.CadenceRpm ?? 0;
                         CountCadence(trainer);
                         break;
 
@@ -182,11 +176,11 @@ internal sealed class TacxFecSession : IDisposable
     private void CountCadence(TacxTrainerData trainer)
     {
         trainerPages++;
-        if (trainer.Cadence is null)
+        if (trainer.CadenceRpm is null)
         {
             cadenceInvalidPages++;
         }
-        else if (trainer.Cadence == 0)
+        else if (trainer.CadenceRpm == 0)
         {
             cadenceZeroPages++;
         }
@@ -226,16 +220,16 @@ internal sealed class TacxFecSession : IDisposable
     {
         // Statuses 0 and 4 are not logged; every other pair of command and status is warned about
         // once per session.
-        if (status.Status is 0 or 4)
+        if (status.Result is 0 or 4)
         {
             return;
         }
 
-        var key = (status.LastCommand, status.Status);
+        var key = (status.LastCommand, status.Result);
         if (statusLogged.Add(key))
         {
             lg.LogWarning("Tacx-Trainer meldet für Befehl 0x{Command:X2} den Status {Status} (0 = Pass).",
-                status.LastCommand, status.Status);
+                status.LastCommand, status.Result);
         }
     }
 
