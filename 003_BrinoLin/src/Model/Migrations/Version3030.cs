@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BrinoLin.Model.Migrations
 {
     [DbContext(typeof(BrinoLin.Model.Services.EcContext))]
-    [Migration("20260916143051_Version3030")]
+    [Migration("20260916143051_Version_3_0_3_0")]
     public class Version3030 : Migration
     {
 

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BrinoLin.Model.Migrations
 {
     [DbContext(typeof(EcContext))]
-    [Migration("20260923081855_Version3110")]
+    [Migration("20260923081855_Version_3_1_1_0")]
     partial class Version3110
     {
         /// <inheritdoc />

@@ -81,8 +81,8 @@ public static class SecretProtector
         }
 
         // CurrentUser scope means only the same Windows user can decrypt it; the result is Base64
-        // so it fits in a text setting.
-        var bytes = System.Security.Cryptography.ProtectedData.Protect(
+        // so it fits in a text setting. Other systems have no DPAPI and keep the text as it is.
+        var bytes = !OperatingSystem.IsWindows() ? System.Text.Encoding.UTF8.GetBytes(plainText) : System.Security.Cryptography.ProtectedData.Protect(
             System.Text.Encoding.UTF8.GetBytes(plainText),
             null,
             System.Security.Cryptography.DataProtectionScope.CurrentUser);
@@ -104,7 +104,7 @@ public static class SecretProtector
 
         try
         {
-            var decryptedBytes = System.Security.Cryptography.ProtectedData.Unprotect(
+            var decryptedBytes = !OperatingSystem.IsWindows() ? Convert.FromBase64String(protectedValue) : System.Security.Cryptography.ProtectedData.Unprotect(
                 Convert.FromBase64String(protectedValue),
                 null,
                 System.Security.Cryptography.DataProtectionScope.CurrentUser);
