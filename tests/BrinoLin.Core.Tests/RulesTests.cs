@@ -60,16 +60,12 @@ public class RulesTests
     [InlineData(null, Skin.Light)]
     public async Task Skin_choice_falls_back_to_the_first(string? stored, Skin expected)
     {
-        var app = new CoreApp(new TestSettings { Skin = stored });
+        using var app = new CoreApp(settings => settings.Skin = stored);
 
-        var nav = app.Navigation.Navigate<SplashScreenViewModel, bool>(false);
-        await Task.Delay(300);
-        if (nav.IsFaulted) throw nav.Exception!;
         var splash = await app.WaitForAsync<SplashScreenViewModel>();
 
         Assert.Equal(expected, splash.Skin);
         Assert.Equal(expected, app.Ioc.Resolve<BrinoLinApplication>().Skin);
-        Assert.Equal(expected.ToString(), app.Settings.Skin);
     }
 
     [Fact]

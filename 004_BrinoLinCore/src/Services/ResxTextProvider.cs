@@ -19,13 +19,13 @@ namespace BrinoLin.Core.Services
         private static CultureInfo SystemCulture { get; set; }
 
         /// <summary>
-        /// Only "de-DE" and "en" are recognised; any other value, including null, uses the system
-        /// culture.
+        /// Only "de" (also as "de-DE") and "en" are recognised; any other value, including null,
+        /// uses the system culture.
         /// </summary>
         private static CultureInfo ResolveCurrentLanguage(string storedLanguage) =>
             storedLanguage switch
             {
-                "de-DE" => CultureInfo.GetCultureInfo("de-DE"),
+                "de" or "de-DE" => CultureInfo.GetCultureInfo("de-DE"),
                 "en" => CultureInfo.GetCultureInfo("en"),
                 _ => SystemCulture // Sonstiger Wert => Standard, nach dem System
             };

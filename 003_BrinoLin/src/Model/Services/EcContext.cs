@@ -3,6 +3,7 @@ using System.Data;
 using BrinoLin.Core.Services;
 using BrinoLin.Selections;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Serilog;
 
 namespace BrinoLin.Model.Services
@@ -81,6 +82,15 @@ namespace BrinoLin.Model.Services
                 message => efLogger.Information(message),
                 new[] {DbLoggerCategory.Migrations.Name},
                 Microsoft.Extensions.Logging.LogLevel.Information);
+        }
+
+        /// <summary>
+        /// The schema keeps text columns optional, as the migrations create them,
+        /// whatever nullable annotations the entity classes carry.
+        /// </summary>
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            configurationBuilder.Conventions.Remove<NonNullableReferencePropertyConvention>();
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
