@@ -66,6 +66,7 @@ public class RulesTests
 
         Assert.Equal(expected, splash.Skin);
         Assert.Equal(expected, app.Ioc.Resolve<BrinoLinApplication>().Skin);
+        Assert.Equal(expected.ToString(), app.Settings.Skin);
     }
 
     [Fact]

@@ -586,11 +586,12 @@ namespace BrinoLin.Core.ViewModels
 
         public Skin Skin
         {
-            get => skin;
+            get => skin.GetValueOrDefault();
             set => SetProperty(ref skin, value);
         }
 
-        private Skin skin;
+        // Null until the first assignment, so that one is a change and reaches Settings.
+        private Skin? skin;
 
         public List<LanguageOption> Languages
         {
