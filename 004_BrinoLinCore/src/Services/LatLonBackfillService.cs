@@ -45,22 +45,19 @@ public class LatLonBackfillService
             .ToList();
 
         int count = 0;
-        using (var tx = _context.Database.BeginTransaction())
+        foreach (var training in trainings)
         {
-            foreach (var training in trainings)
+            foreach (var point in training.TrainingPoints.Where(p => p.Latitude == null || p.Longitude == null))
             {
-                foreach (var point in training.TrainingPoints.Where(p => p.Latitude == null || p.Longitude == null))
-                {
-                    var (lat, lon) = training.Profile.GetLatLonFromPosition(
-                        (training.StartOffsetMeters ?? decimal.Zero) + (point.Distance ?? decimal.Zero));
-                    point.Latitude = Math.Round(lat, 6);
-                    point.Longitude = Math.Round(lon, 6);
-                    count++;
-                }
+                var (lat, lon) = training.Profile.GetLatLonFromPosition(
+                    (training.StartOffsetMeters ?? decimal.Zero) + (point.Distance ?? decimal.Zero));
+                point.Latitude = Math.Round(lat, 6);
+                point.Longitude = Math.Round(lon, 6);
+                count++;
             }
-            _context.SaveChanges();
-            tx.Commit();
         }
+        // One SaveChanges writes all points in a single transaction.
+        _context.SaveChanges();
         _logger.LogInformation("Koordinaten-Backfill: {Count} Trainingspunkt(e) in {Trainings} Training(s) ergänzt.", count, trainings.Count);
         return count;
     }
