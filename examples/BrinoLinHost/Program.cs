@@ -5,9 +5,10 @@ using BrinoLin.Host;
 using MvvmCross.ViewModels;
 
 // Starts the core as 005's WPF host would, then stands in for its windows on the console: it
-// shows which view model is open with its status text and commands. Input: a command's name
-// runs it, "Path=Value" sets a property (Path=List[N] takes an entry of a list), an empty line
-// shows the state again, "exit" ends.
+// shows which view model is open with its texts, lists and commands, and those of the page it
+// holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
+// (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
+// entry of a list), an empty line shows the state again, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
 
@@ -28,7 +29,7 @@ while (true)
     {
         if (input.Split('=', 2) is [var path, var value])
             SetPath(shown, path.Trim(), value.Trim());
-        else if (input.Length > 0 && shown.GetType().GetProperty(input)?.GetValue(shown) is ICommand command)
+        else if (input.Length > 0 && GetPath(shown, input) is ICommand command)
         {
             if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
@@ -40,18 +41,31 @@ while (true)
     }
 }
 
-static void Show(IMvxViewModel viewModel)
+static void Show(object viewModel, string prefix = "")
 {
     var type = viewModel.GetType();
-    Console.WriteLine($"== {type.Name}");
-    foreach (var name in new[] { "DisplayStatusText", "StatusText", "DatabasePath", "CurrentUser", "CurrentPageViewModel" })
-        if (type.GetProperty(name)?.GetValue(viewModel) is { } value)
-            Console.WriteLine($"   {name}: {value}");
-    if (type.GetProperty("Users")?.GetValue(viewModel) is IList users)
-        for (int i = 0; i < users.Count; i++)
-            Console.WriteLine($"   Users[{i}]: {users[i]}");
-    var commands = type.GetProperties().Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => p.Name);
+    Console.WriteLine($"== {prefix}{type.Name}");
+    var properties = type.GetProperties().Where(p => p.GetIndexParameters().Length == 0 && p.DeclaringType != typeof(MvxViewModel)
+        && !p.DeclaringType!.IsGenericType).ToList();
+    foreach (var property in properties.Where(p => p.PropertyType == typeof(string) || p.PropertyType.IsEnum
+        || (Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType).IsPrimitive || p.Name == "CurrentUser"))
+        if (property.GetValue(viewModel) is { } value)
+            Console.WriteLine($"   {prefix}{property.Name}: {value}");
+    foreach (var property in properties.Where(p => typeof(IList).IsAssignableFrom(p.PropertyType)))
+        if (property.GetValue(viewModel) is IList entries)
+            for (int i = 0; i < entries.Count; i++)
+                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+    var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
+    if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
+        Show(page, prefix + "CurrentPageViewModel.");
+}
+
+static object? GetPath(object? target, string path)
+{
+    foreach (var name in path.Split('.'))
+        target = target?.GetType().GetProperty(name)?.GetValue(target);
+    return target;
 }
 
 static void SetPath(object target, string path, string text)
