@@ -346,7 +346,7 @@ public class Prefs : INotifyPropertyChanged
     /// </summary>
     public bool AntInterfaceBundled => File.Exists(BundledAntInterfacePath);
 
-    public static string BundledAntInterfacePath => Path.Combine(AppContext.BaseDirectory, "AntInterface", "AntInterface.exe");
+    public static string BundledAntInterfacePath => Path.Combine(AppContext.BaseDirectory, "AntInterface", OperatingSystem.IsWindows() ? "AntInterface.exe" : "AntInterface");
 
     public string AntInterfaceExePath => AntInterfaceBundled ? BundledAntInterfacePath : AntInterfaceExePathOverride;
 
