@@ -22,6 +22,11 @@ namespace BrinoLin.Model.Migrations
                 nullable: true);
             #endregion
 
+            // Leistungsbereich je Gerät; bestehende Geräte erhalten die Standardwerte.
+            migrationBuilder.AddColumn<int>(name: "PowerMin", table: "Device", type: "INTEGER", nullable: false, defaultValue: Device.DefaultPowerMin);
+            migrationBuilder.AddColumn<int>(name: "PowerMax", table: "Device", type: "INTEGER", nullable: false, defaultValue: Device.DefaultPowerMax);
+            migrationBuilder.AddColumn<int>(name: "PowerStep", table: "Device", type: "INTEGER", nullable: false, defaultValue: Device.DefaultPowerStep);
+
             #region Training
             // Nullable, so existing rows stay valid until the statements below fill in the values;
             // trainings whose user has no value stay NULL.
@@ -178,6 +183,8 @@ namespace BrinoLin.Model.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            foreach (var column in new[] { "PowerMin", "PowerMax", "PowerStep" })
+                migrationBuilder.DropColumn(name: column, table: "Device");
             #region RuleTraining
             #region Training
             // Recreated first, since the link rows and the foreign key below both need this table.
