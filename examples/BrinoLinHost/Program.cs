@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Reflection;
 using System.Windows.Input;
+using BrinoLin.Core.ViewModels;
 using BrinoLin.Host;
 using MvvmCross.ViewModels;
 
@@ -8,7 +9,8 @@ using MvvmCross.ViewModels;
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), an empty line shows the state again, "exit" ends.
+// entry of a list), "Method(Value)" calls a method (HandleHotkey(GearUp)), "close" closes the open
+// window as its close button would, an empty line shows the state again, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
 
@@ -27,7 +29,11 @@ while (true)
     if (input is null or "exit") return;
     try
     {
-        if (input.Split('=', 2) is [var path, var value])
+        if (input == "close")
+            await navigation.Close(shown);
+        else if (input.EndsWith(')') && input.Split('(', 2) is [var method, var argument])
+            Call(shown, method.Trim(), argument.TrimEnd(')').Trim());
+        else if (input.Split('=', 2) is [var path, var value])
             SetPath(shown, path.Trim(), value.Trim());
         else if (input.Length > 0 && GetPath(shown, input) is ICommand command)
         {
@@ -55,10 +61,21 @@ static void Show(object viewModel, string prefix = "")
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
                 Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+    if (viewModel is FreiesTrainingWindowViewModel { ErgoData: { } live })
+        Console.WriteLine($"   {prefix}Live: Zeit {live.Time:hh\\:mm\\:ss}, Leistung {live.PowerActual} W, Trittfrequenz {live.Cadence}/min, "
+            + $"Puls {live.Pulse}/min, {live.Speed:0.0} km/h, {live.Distance:0.000} km, {live.Calories} kcal, Ø {live.AveragePower:0} W");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
     if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
         Show(page, prefix + "CurrentPageViewModel.");
+}
+
+// Calls a method of the open view model with one argument, e.g. HandleHotkey(GearUp).
+static void Call(object target, string name, string text)
+{
+    var method = target.GetType().GetMethods().Single(m => m.Name == name && m.GetParameters().Length == 1);
+    var type = method.GetParameters()[0].ParameterType;
+    method.Invoke(target, [type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type)]);
 }
 
 static object? GetPath(object? target, string path)

@@ -154,9 +154,9 @@ namespace BrinoLin.Core.ViewModels
 
         private async Task NewFreePracticeAsync()
         {
-            // Passes null as request, so the free session starts without profile, continued
-            // training or start distance.
-            await NavigationService.Navigate<FreiesTrainingWindowViewModel>(null, CancellationToken.None);
+            // An empty request: the free session starts without profile, continued training or
+            // start distance.
+            await NavigationService.Navigate<FreiesTrainingWindowViewModel, FreiesTrainingRequest>(new FreiesTrainingRequest(), null, CancellationToken.None);
         }
 
         public virtual IMvxCommand AboutCommand =>
