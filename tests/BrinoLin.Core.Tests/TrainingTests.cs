@@ -1,0 +1,152 @@
+using BrinoLin.Core.Model;
+using BrinoLin.Core.Services;
+using BrinoLin.Core.ViewModels;
+using BrinoLin.Model;
+using BrinoLin.Model.Services;
+using BrinoLin.Selections;
+using Microsoft.EntityFrameworkCore;
+
+namespace BrinoLin.Core.Tests;
+
+/// <summary>Free and profile training on the ergometer simulator, through the App's own registrations.</summary>
+public class TrainingTests
+{
+    [Fact]
+    public async Task Free_training_on_the_simulator_records_follows_hotkeys_and_saves()
+    {
+        using var app = new CoreApp();
+        var shell = await LoginAsync(app);
+        var saved = 0;
+        app.Ioc.Resolve<BrinoLinApplication>().TrainingSaved += (_, _) => saved++;
+
+        var window = await RideAsync(app, () => shell.NewFreePracticeCommand.Execute(null), 3, window =>
+        {
+            window.HandleHotkey(TrainingHotkey.ZoomIn);
+            window.HandleHotkey(TrainingHotkey.ValueBarScaleUp);
+            window.HandleHotkey(TrainingHotkey.ToggleHelp);
+        });
+
+        Assert.Equal(10, app.Settings.LiveTimeWindowFreeMinutes);
+        Assert.Equal(105, window.ValueBarScalePercent);
+        Assert.True(window.IsHelpOpen);
+        Assert.Equal(1, saved);
+        var training = await LoadTrainingAsync(app);
+        Assert.Equal("Freies Training", training.Description);
+        var points = training.TrainingPoints.OrderBy(p => p.Time).ToList();
+        Assert.True(points.Count >= 3, $"{points.Count} points");
+        Assert.All(points, p => Assert.Equal((90, 120), (p.Cadence, p.ActualPulse)));
+        Assert.Equal(points[^1].Distance, training.DistanceDriven);
+        Assert.True(points.Zip(points.Skip(1)).All(pair => pair.Second.Distance > pair.First.Distance));
+        Assert.Equal((int)points[^1].Time, training.Duration);
+        Assert.Equal((120m, 200m), (training.AveragePulse, training.AveragePower));
+        // Work over the recorded span through the efficiency, in kcal.
+        Assert.Equal((int)Math.Round((points[^1].Time - points[0].Time) * 200 / (training.EfficiencyFactor / 100) / 4184), training.Calories);
+    }
+
+    [Fact]
+    public async Task Power_profile_drives_the_simulator_power()
+    {
+        using var app = new CoreApp();
+        var shell = await LoginAsync(app);
+        var profileId = await AddProfileAsync(app, ProfileType.PowbrinoLinled, (0, 150), (0.04m, 220), (1, 220));
+        var profiles = await ShowProfileAsync(app, shell, profileId);
+
+        await RideAsync(app, () => profiles.StartTrainingCommand.Execute(null), 4);
+
+        var training = await LoadTrainingAsync(app);
+        Assert.Equal("Leistungsprofil (Profil)", training.Description);
+        Assert.Equal(profileId, training.Profile_id);
+        var powers = training.TrainingPoints.OrderBy(p => p.Time).Select(p => p.ActualPower).ToList();
+        Assert.Equal(150, powers[0]);
+        Assert.Equal(220, powers[^1]);
+    }
+
+    [Fact]
+    public async Task Route_profile_starts_at_the_chosen_distance_and_its_gradient_drives_the_gear_power()
+    {
+        using var app = new CoreApp();
+        var shell = await LoginAsync(app);
+        var profileId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (500, 100), (1500, 150), (2000, 150));
+        var profiles = await ShowProfileAsync(app, shell, profileId);
+
+        profiles.StartTrainingCommand.Execute(null);
+        var start = await app.WaitForAsync<ProfileStartViewModel>(s => s.SelectedProfile != null);
+        start.StartDistanceValue = 0.6m;
+        var window = await RideAsync(app, () => start.StartCommand.Execute(null), 3, w => w.HandleHotkey(TrainingHotkey.ToggleGearshifter));
+
+        Assert.IsType<FreiesTraining3DWindowViewModel>(window);
+        Assert.Equal(5m, window.ErgoData!.Steigung);
+        var training = await LoadTrainingAsync(app);
+        Assert.Equal(600m, training.StartOffsetMeters);
+        var last = training.TrainingPoints.OrderBy(p => p.Time).Last();
+        Assert.Equal(100 + (600 + last.Distance!.Value - 500) * 0.05m, last.Elevation, 1);
+        var prefs = app.Ioc.Resolve<Prefs>();
+        var climb = ErgometerSpeedCalculator.CalculateBikeGearPowerRaw(1, prefs.GearBasePowerWatt, prefs.GearStepWatt, prefs.GearRealityFactorPercent, 75, (decimal)prefs.Cr, (decimal)prefs.CwA, 5);
+        Assert.True(climb > prefs.GearBasePowerWatt);
+        Assert.Equal(ErgometerSpeedCalculator.ClampAndRoundPower(climb, 25, 400, 5), last.ActualPower);
+    }
+
+    /// <summary>Creates a database and a user through the splash screen and logs the user in.</summary>
+    internal static async Task<ShellViewModel> LoginAsync(CoreApp app)
+    {
+        var splash = await app.WaitForAsync<SplashScreenViewModel>();
+        app.Dialogs.Files.Enqueue(app.PathOf("training.db"));
+        splash.CreateNewDatabase.Execute(null);
+        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
+        setup.NewUser!.UserID = "erik";
+        setup.CreateUserCommand.Execute(null);
+        await app.WaitForAsync<SplashScreenViewModel>(s => s.Users?.Count == 1 && !s.IsMigrating);
+        splash.CurrentUser = splash.Users[0];
+        splash.ConnectUser.Execute(null);
+        return await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
+    }
+
+    /// <summary>
+    /// Starts a training, continues with the simulator at 200 W, 90/min and pulse 120 without
+    /// jitter, rides the given seconds and closes the window, which saves the training.
+    /// </summary>
+    internal static async Task<FreiesTrainingWindowViewModel> RideAsync(CoreApp app, Action start, int seconds, Action<FreiesTrainingWindowViewModel>? during = null)
+    {
+        start();
+        (await app.WaitForAsync<ConnectToErgometerViewModel>()).ContinueWithSimulatorCommand.Execute(null);
+        var window = await app.WaitForAsync<FreiesTrainingWindowViewModel>(w => w.ShowSimulator);
+        var simulator = window.SimulatorViewModel;
+        (simulator.CadenceVariance, simulator.PulseVariance, simulator.Cadence, simulator.Pulse) = (1, 1, 90, 120);
+        if (simulator.PowerSliderEnabled) simulator.Power = 200;
+        during?.Invoke(window);
+        await app.WaitForAsync<FreiesTrainingWindowViewModel>(w => w.ErgoData?.Time.TotalSeconds >= seconds);
+        await app.Navigation.Close(window);
+        return window;
+    }
+
+    internal static async Task<Training> LoadTrainingAsync(CoreApp app)
+    {
+        await using var context = new EcContext(app.Settings.LoginDatabase!);
+        return await context.Training.Include(t => t.TrainingPoints).SingleAsync();
+    }
+
+    internal static async Task<int> AddProfileAsync(CoreApp app, ProfileType type, params (decimal Position, decimal Height)[] points)
+    {
+        await using var context = new EcContext(app.Settings.LoginDatabase!);
+        var profile = new Profile
+        {
+            Name = "Profil",
+            ProfileType = type,
+            ProfilePoints = points.Select(p => new ProfilePoint { Position = p.Position, Height = p.Height, ShowHeight = true }).ToList()
+        };
+        context.Profile.Add(profile);
+        await context.SaveChangesAsync();
+        return profile.Id;
+    }
+
+    private static async Task<ProfileViewModel> ShowProfileAsync(CoreApp app, ShellViewModel shell, int profileId)
+    {
+        shell.ShowProfilesCommand.Execute(null);
+        await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is ProfileViewModel);
+        var profiles = (ProfileViewModel)shell.CurrentPageViewModel;
+        profiles.SelectedNode = Flatten(profiles.RootNode).Single(n => n.Profile?.Id == profileId);
+        return profiles;
+    }
+
+    private static IEnumerable<ProfileTreeNode> Flatten(ProfileTreeNode node) => node.Children.SelectMany(Flatten).Prepend(node);
+}
