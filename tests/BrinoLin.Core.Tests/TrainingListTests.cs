@@ -140,7 +140,7 @@ public class TrainingListTests
     }
 
     /// <summary>Stores a training of two points, 0 s and 2 s, 10 m apart, with its figures recalculated.</summary>
-    internal static async Task<int> AddTrainingAsync(CoreApp app, System.DateTime start, ProfileType? type)
+    internal static async Task<int> AddTrainingAsync(CoreApp app, System.DateTime start, ProfileType? type, int? profileId = null, decimal? startOffset = null)
     {
         await using var context = new EcContext(app.Settings.LoginDatabase!);
         var training = new Training
@@ -149,6 +149,8 @@ public class TrainingListTests
             Description = "Training",
             User_id = (await context.User.SingleAsync()).Id,
             ProfileType = type == null ? null : (string)type,
+            Profile_id = profileId,
+            StartOffsetMeters = startOffset,
             EfficiencyFactor = 25,
             DistanceDriven = 10,
             TrainingPoints =

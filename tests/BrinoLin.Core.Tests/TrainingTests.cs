@@ -86,6 +86,89 @@ public class TrainingTests
         Assert.Equal(ErgometerSpeedCalculator.ClampAndRoundPower(climb, 25, 400, 5), last.ActualPower);
     }
 
+    [Fact]
+    public async Task Continue_a_training_from_the_list_and_a_route_from_the_detail()
+    {
+        using var app = new CoreApp();
+        var shell = await LoginAsync(app);
+        var free = await TrainingListTests.AddTrainingAsync(app, DateTime.Now.AddHours(-1), null);
+        var routeId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (2000, 100));
+        var route = await TrainingListTests.AddTrainingAsync(app, DateTime.Now.AddHours(-2), ProfileType.Topographic, routeId, 600);
+        shell.ShowTrainingSessionsCommand.Execute(null);
+        var list = (TrainingSessionsViewModel)(await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is TrainingSessionsViewModel)).CurrentPageViewModel;
+        list.UpdateSelection([list.Trainings.Single(t => t.Id == free)]);
+
+        await RideAsync(app, () => list.ContinueTrainingCommand.Execute(null), 4);
+        list.UpdateSelection([list.Trainings.Single(t => t.Id == route)]);
+        list.ShowDetailCommand.Execute(null);
+        var detail = (TrainingDetailViewModel)(await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is TrainingDetailViewModel { Training: not null })).CurrentPageViewModel;
+        detail.ContinueOnProfileCommand.Execute(null);
+        var start = await app.WaitForAsync<ProfileStartViewModel>(s => s.SelectedProfile != null);
+        Assert.Equal(610m, start.StartDistanceMeters);
+        await RideAsync(app, () => start.StartCommand.Execute(null), 2);
+
+        await using var context = new EcContext(app.Settings.LoginDatabase!);
+        var continued = await context.Training.Include(t => t.TrainingPoints).SingleAsync(t => t.Id == free);
+        var added = continued.TrainingPoints.Where(p => p.Time > 2).ToList();
+        Assert.NotEmpty(added);
+        Assert.True(added.All(p => p.Distance > 10), "the distance goes on from the stored end");
+        Assert.Equal((int)added.Max(p => p.Time), continued.Duration);
+        var again = await context.Training.SingleAsync(t => t.Id != free && t.Id != route);
+        Assert.Equal((routeId, 610m), (again.Profile_id, again.StartOffsetMeters));
+    }
+
+    [Fact]
+    public async Task Recovery_pulse_window_opens_when_pedalling_stops_and_closes_when_it_resumes()
+    {
+        using var app = new CoreApp();
+        var shell = await LoginAsync(app);
+        var prefs = app.Ioc.Resolve<Prefs>();
+        prefs.RecoveryPulseMeasurement = true;
+        prefs.SaveChanges();
+
+        var window = await RideAsync(app, () => shell.NewFreePracticeCommand.Execute(null), 2, async window =>
+        {
+            await app.WaitForAsync<FreiesTrainingWindowViewModel>(w => w.ErgoData != null);
+            window.SimulatorViewModel.Cadence = 0;
+            var recovery = await app.WaitForAsync<RecoveryPulseWindowViewModel>(r => r.CurrentPulse > 0);
+            Assert.True(window.RecoveryMeasurementInProgress);
+            Assert.Equal((120, "1:00"), (recovery.StartingPulse, recovery.TimeRemainingText[..4]));
+            window.SimulatorViewModel.Cadence = 90;
+            await app.WaitForAsync<FreiesTrainingWindowViewModel>(w => !w.RecoveryMeasurementInProgress);
+        });
+
+        Assert.False(window.RecoveryMeasurementInProgress);
+    }
+
+    [Fact]
+    public async Task Back_fills_add_the_training_load_and_the_route_coordinates_at_login()
+    {
+        using var app = new CoreApp();
+        await LoginAsync(app);
+        var routeId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (2000, 100));
+        await using (var context = new EcContext(app.Settings.LoginDatabase!))
+        {
+            var points = await context.ProfilePoint.Where(p => p.Profile_id == routeId).OrderBy(p => p.Position).ToListAsync();
+            (points[0].Latitude, points[0].Longitude, points[1].Latitude, points[1].Longitude) = (50m, 8m, 50.02m, 8.04m);
+            await context.SaveChangesAsync();
+        }
+        var route = await TrainingListTests.AddTrainingAsync(app, DateTime.Now, ProfileType.Topographic, routeId, 990);
+        var prefs = app.Ioc.Resolve<Prefs>();
+        (prefs.LatLonBackfillDone, prefs.TrainingLoadBackfillDone) = (false, false);
+        prefs.SaveChanges();
+        await using (var context = new EcContext(app.Settings.LoginDatabase!))
+            await context.Training.ExecuteUpdateAsync(t => t.SetProperty(x => x.MaxPulseAtRecording, 150));
+
+        (await app.WaitForAsync<ShellViewModel>()).ReconnectCommand.Execute(null);
+        await app.WaitForAsync<SplashScreenViewModel>(s => s.IsReconnect && !s.IsMigrating);
+
+        await using var check = new EcContext(app.Settings.LoginDatabase!);
+        var training = await check.Training.Include(t => t.TrainingPoints).SingleAsync(t => t.Id == route);
+        // 2 s at pulse 110 of 150 (zone 3) give 2/60 × 3 = 0.1.
+        Assert.Equal(0.1m, training.TrainingLoad);
+        Assert.Equal([(50.0099m, 8.0198m), (50.01m, 8.02m)], training.TrainingPoints.OrderBy(p => p.Time).Select(p => (p.Latitude!.Value, p.Longitude!.Value)));
+    }
+
     /// <summary>Creates a database and a user through the splash screen and logs the user in.</summary>
     internal static async Task<ShellViewModel> LoginAsync(CoreApp app)
     {
@@ -105,7 +188,10 @@ public class TrainingTests
     /// Starts a training, continues with the simulator at 200 W, 90/min and pulse 120 without
     /// jitter, rides the given seconds and closes the window, which saves the training.
     /// </summary>
-    internal static async Task<FreiesTrainingWindowViewModel> RideAsync(CoreApp app, Action start, int seconds, Action<FreiesTrainingWindowViewModel>? during = null)
+    internal static Task<FreiesTrainingWindowViewModel> RideAsync(CoreApp app, Action start, int seconds, Action<FreiesTrainingWindowViewModel> during) =>
+        RideAsync(app, start, seconds, window => { during(window); return Task.CompletedTask; });
+
+    internal static async Task<FreiesTrainingWindowViewModel> RideAsync(CoreApp app, Action start, int seconds, Func<FreiesTrainingWindowViewModel, Task>? during = null)
     {
         start();
         (await app.WaitForAsync<ConnectToErgometerViewModel>()).ContinueWithSimulatorCommand.Execute(null);
@@ -113,7 +199,7 @@ public class TrainingTests
         var simulator = window.SimulatorViewModel;
         (simulator.CadenceVariance, simulator.PulseVariance, simulator.Cadence, simulator.Pulse) = (1, 1, 90, 120);
         if (simulator.PowerSliderEnabled) simulator.Power = 200;
-        during?.Invoke(window);
+        if (during != null) await during(window);
         await app.WaitForAsync<FreiesTrainingWindowViewModel>(w => w.ErgoData?.Time.TotalSeconds >= seconds);
         await app.Navigation.Close(window);
         return window;
