@@ -61,6 +61,8 @@ public class TrainingListTests
         var shell = await TrainingTests.LoginAsync(app);
         var older = await AddTrainingAsync(app, System.DateTime.Now.AddDays(-1), null);
         var newer = await AddTrainingAsync(app, System.DateTime.Now, null);
+        await using (var setup = new EcContext(app.Settings.LoginDatabase!))
+            await setup.Training.ExecuteUpdateAsync(t => t.SetProperty(x => x.MaxPulseAtRecording, 150));
         var list = await ShowListAsync(app, shell);
         list.UpdateSelection([list.Trainings.Single(t => t.Id == newer)]);
 
@@ -70,6 +72,9 @@ public class TrainingListTests
         Assert.False(detail.PreviousCommand.CanExecute(null));
         Assert.True(detail.HasPowerData);
         Assert.NotEmpty(detail.Model.Series);
+        Assert.Contains(detail.Tiles, tile => tile.ColorKey == "Power" && tile.Value == "250");
+        // Pulse 110 of 150 lies in zone 3 for the whole time.
+        Assert.Equal(["0.0 %", "0.0 %", "100.0 %", "0.0 %", "0.0 %"], detail.ZoneLegend.Select(z => z.Percent));
         detail.ScaleByTime = true;
         detail.Notiz = "locker";
         detail.NextCommand.Execute(null);
