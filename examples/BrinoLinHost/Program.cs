@@ -60,7 +60,7 @@ static void Show(object viewModel, string prefix = "")
     foreach (var property in properties.Where(p => typeof(IList).IsAssignableFrom(p.PropertyType)))
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
-                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
     if (viewModel is FreiesTrainingWindowViewModel { ErgoData: { } live })
         Console.WriteLine($"   {prefix}Live: Zeit {live.Time:hh\\:mm\\:ss}, Leistung {live.PowerActual} W, Trittfrequenz {live.Cadence}/min, "
             + $"Puls {live.Pulse}/min, {live.Speed:0.0} km/h, {live.Distance:0.000} km, {live.Calories} kcal, Ø {live.AveragePower:0} W");
@@ -70,13 +70,38 @@ static void Show(object viewModel, string prefix = "")
         Show(page, prefix + "CurrentPageViewModel.");
 }
 
-// Calls a method of the open view model with one argument, e.g. HandleHotkey(GearUp).
-static void Call(object target, string name, string text)
+// Calls a method with one argument, e.g. HandleHotkey(GearUp); a list entry given for a list
+// parameter is handed on as a list of that entry (CurrentPageViewModel.UpdateSelection(Trainings[0])).
+static void Call(object target, string path, string text)
 {
-    var method = target.GetType().GetMethods().Single(m => m.Name == name && m.GetParameters().Length == 1);
+    var names = path.Split('.');
+    target = GetPath(target, string.Join('.', names[..^1])) ?? target;
+    var method = target.GetType().GetMethods().Single(m => m.Name == names[^1] && m.GetParameters().Length == 1);
     var type = method.GetParameters()[0].ParameterType;
-    method.Invoke(target, [type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type)]);
+    var value = Value(target, text, type);
+    if (value is not null && !type.IsInstanceOfType(value) && type.IsGenericType)
+    {
+        var list = Array.CreateInstance(type.GetGenericArguments()[0], 1);
+        list.SetValue(value, 0);
+        value = list;
+    }
+    method.Invoke(target, [value]);
 }
+
+// A list entry (List[N], also by dotted path), an enum name or a value converted to the type.
+static object? Value(object target, string text, Type type)
+{
+    if (text.EndsWith(']') && text.Split('[') is [var list, var index] && GetPath(target, list) is IList entries)
+        return entries[int.Parse(index.TrimEnd(']'))];
+    type = Nullable.GetUnderlyingType(type) ?? type;
+    return type == typeof(string) || type.IsInstanceOfType(text) ? text : type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
+}
+
+// Trainings print their figures, other entries as they are.
+static object? Describe(object? entry) => entry is BrinoLin.Model.Training t
+    ? $"#{t.Id} {t.Start:g} {t.Description}, {t.DurationAsTimeSpan}, {t.DistanceDriven:0} m, Ø {t.AveragePower:0} W, Ø Puls {t.AveragePulse:0}, "
+        + $"Ø Tritt {t.AverageFrequency:0}, {t.Calories} kcal, {t.TrainingPoints.Count} Punkte, Notiz: {t.Notiz}"
+    : entry;
 
 static object? GetPath(object? target, string path)
 {
@@ -91,11 +116,5 @@ static void SetPath(object target, string path, string text)
     foreach (var name in names[..^1])
         target = target.GetType().GetProperty(name)!.GetValue(target)!;
     var property = target.GetType().GetProperty(names[^1]) ?? throw new ArgumentException("Unbekannt: " + path);
-    object? value = text;
-    if (text.EndsWith(']') && text.Split('[') is [var list, var index]
-        && target.GetType().GetProperty(list)?.GetValue(target) is IList entries)
-        value = entries[int.Parse(index.TrimEnd(']'))];
-    else if (property.PropertyType != typeof(string))
-        value = Convert.ChangeType(text, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
-    property.SetValue(target, value);
+    property.SetValue(target, Value(target, text, property.PropertyType));
 }
