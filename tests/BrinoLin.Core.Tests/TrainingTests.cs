@@ -44,21 +44,29 @@ public class TrainingTests
     }
 
     [Fact]
-    public async Task Power_profile_drives_the_simulator_power()
+    public async Task Power_profile_drives_the_simulator_power_and_a_pulse_profile_records_its_target_pulse()
     {
         using var app = new CoreApp();
         var shell = await LoginAsync(app);
-        var profileId = await AddProfileAsync(app, ProfileType.PowbrinoLinled, (0, 150), (0.04m, 220), (1, 220));
-        var profiles = await ShowProfileAsync(app, shell, profileId);
+        var powerId = await AddProfileAsync(app, ProfileType.PowbrinoLinled, (0, 150), (0.04m, 220), (1, 220));
+        var pulseId = await AddProfileAsync(app, ProfileType.PulseControlled, (0, 75), (1, 75));
+        var user = app.Ioc.Resolve<BrinoLinApplication>().ConnectedUser!;
+        (user.MaxPulse, user.StartingPower) = (200, 120);
+        var profiles = await ShowProfileAsync(app, shell, powerId);
 
         await RideAsync(app, () => profiles.StartTrainingCommand.Execute(null), 4);
+        profiles = await ShowProfileAsync(app, shell, pulseId);
+        var pulseWindow = await RideAsync(app, () => profiles.StartTrainingCommand.Execute(null), 2);
 
-        var training = await LoadTrainingAsync(app);
-        Assert.Equal("Leistungsprofil (Profil)", training.Description);
-        Assert.Equal(profileId, training.Profile_id);
-        var powers = training.TrainingPoints.OrderBy(p => p.Time).Select(p => p.ActualPower).ToList();
+        await using var check = new EcContext(app.Settings.LoginDatabase!);
+        var power = await check.Training.Include(t => t.TrainingPoints).SingleAsync(t => t.Profile_id == powerId);
+        Assert.Equal("Leistungsprofil (Profil)", power.Description);
+        var powers = power.TrainingPoints.OrderBy(p => p.Time).Select(p => p.ActualPower).ToList();
         Assert.Equal(150, powers[0]);
         Assert.Equal(220, powers[^1]);
+        var pulse = await check.Training.Include(t => t.TrainingPoints).SingleAsync(t => t.Profile_id == pulseId);
+        Assert.All(pulse.TrainingPoints, p => Assert.Equal((150, 120), (p.TargetPulse, p.ActualPower)));
+        Assert.Equal(150, pulseWindow.ErgoData!.TargetPulse);
     }
 
     [Fact]
@@ -228,7 +236,7 @@ public class TrainingTests
     private static async Task<ProfileViewModel> ShowProfileAsync(CoreApp app, ShellViewModel shell, int profileId)
     {
         shell.ShowProfilesCommand.Execute(null);
-        await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is ProfileViewModel);
+        await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is ProfileViewModel p && Flatten(p.RootNode).Any(n => n.Profile?.Id == profileId));
         var profiles = (ProfileViewModel)shell.CurrentPageViewModel;
         profiles.SelectedNode = Flatten(profiles.RootNode).Single(n => n.Profile?.Id == profileId);
         return profiles;
