@@ -74,7 +74,7 @@ public class TrainingListTests
         Assert.NotEmpty(detail.Model.Series);
         Assert.Contains(detail.Tiles, tile => tile.ColorKey == "Power" && tile.Value == "250");
         // Pulse 110 of 150 lies in zone 3 for the whole time.
-        Assert.Equal(["0.0 %", "0.0 %", "100.0 %", "0.0 %", "0.0 %"], detail.ZoneLegend.Select(z => z.Percent));
+        Assert.Equal([$"{0.0:P1}", $"{0.0:P1}", $"{1.0:P1}", $"{0.0:P1}", $"{0.0:P1}"], detail.ZoneLegend.Select(z => z.Percent));
         detail.ScaleByTime = true;
         detail.Notiz = "locker";
         detail.NextCommand.Execute(null);

@@ -19,7 +19,9 @@ public class TrainingTests
         var saved = 0;
         app.Ioc.Resolve<BrinoLinApplication>().TrainingSaved += (_, _) => saved++;
 
-        var window = await RideAsync(app, () => shell.NewFreePracticeCommand.Execute(null), 3, window =>
+        var home = (HomeViewModel)shell.CurrentPageViewModel;
+
+        var window = await RideAsync(app, () => home.NewFreePracticeCommand.Execute(null), 3, window =>
         {
             window.HandleHotkey(TrainingHotkey.ZoomIn);
             window.HandleHotkey(TrainingHotkey.ValueBarScaleUp);
