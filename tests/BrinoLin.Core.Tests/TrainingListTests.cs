@@ -31,6 +31,7 @@ public class TrainingListTests
 
         Assert.Equal(ProfileType.PowbrinoLinled, Assert.Single(list.Trainings).ProfileType);
         Assert.True(list.IsFilterActive);
+        Assert.Matches(@"^1 \D+ 3 \D+ · .+ km · 0:00 h", list.Summary);
         Assert.Equal(("Last30Days", "FREE", "Type"), (app.Settings.TrainingFilterPeriod, app.Settings.HiddenTrainingTypes, app.Settings.TrainingGroupMode));
         Assert.Contains("AvgPulse", app.Settings.HiddenTrainingColumns!.Split(','));
         Assert.Equal(["AvgPower", "AvgPulse"], list.SavedColumnOrder);
