@@ -164,7 +164,7 @@ namespace BrinoLin.Core.ViewModels
                             Thread.Sleep(1000); // wait until another device registers its port
                             continue;
                         }
-                        if (!SerialPort.GetPortNames().Contains(port))
+                        if (!KettlerErgometer.PortNames().Contains(port))
                         {
                             StatusText = TextSource.GetText("PortNotFound", port);
                             Thread.Sleep(1000); // wait until the USB device reappears

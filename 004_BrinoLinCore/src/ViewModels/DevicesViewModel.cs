@@ -143,7 +143,7 @@ namespace BrinoLin.Core.ViewModels
         {
             // The port snapshot is taken before LoadDevicesAsync. That method merges it with the
             // ports already stored on devices.
-            availablePorts = SerialPort.GetPortNames().ToList();
+            availablePorts = KettlerErgometer.PortNames().ToList();
             Ports = new ObservableCollection<string>(availablePorts);
 
             await base.Initialize();
@@ -169,7 +169,7 @@ namespace BrinoLin.Core.ViewModels
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     // der Abruf der Portliste kann den UI-Thread blockieren (z.B. bei Bluetooth-SPP) – daher im Hintergrund
-                    var current = await Task.Run(() => SerialPort.GetPortNames().ToList(), cancellationToken);
+                    var current = await Task.Run(() => KettlerErgometer.PortNames().ToList(), cancellationToken);
                     // Collection changes must happen on the UI thread. Awaiting the dispatch also
                     // keeps two refreshes from overlapping.
                     await MainThreadDispatcher.ExecuteOnMainThreadAsync(() => RefreshPorts(current), true);
@@ -1044,7 +1044,7 @@ namespace BrinoLin.Core.ViewModels
 
             // The port list is read fresh instead of from availablePorts, because the last
             // snapshot may be up to 2 s old.
-            if (!SerialPort.GetPortNames().Contains(port))
+            if (!KettlerErgometer.PortNames().Contains(port))
             {
                 DialogService.Info(TextSource.GetText("PortNotFound", port));
                 return;

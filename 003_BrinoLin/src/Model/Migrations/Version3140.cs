@@ -87,6 +87,10 @@ namespace BrinoLin.Model.Migrations
                 type: "INTEGER",
                 nullable: true);
 
+            // The 3.1.1.0 model holds the device's power range, which Version3110 does not add.
+            foreach (var (column, value) in new[] { ("PowerMin", Device.DefaultPowerMin), ("PowerMax", Device.DefaultPowerMax), ("PowerStep", Device.DefaultPowerStep) })
+                migrationBuilder.AddColumn<int>(name: column, table: "Device", type: "INTEGER", nullable: false, defaultValue: value);
+
             migrationBuilder.AddForeignKey(
                 name: "FK_Training_Profile_Profile_id",
                 table: "Training",
@@ -134,6 +138,9 @@ namespace BrinoLin.Model.Migrations
             migrationBuilder.DropColumn(
                 name: "SerialBaudRate",
                 table: "Device");
+
+            foreach (var column in new[] { "PowerMin", "PowerMax", "PowerStep" })
+                migrationBuilder.DropColumn(name: column, table: "Device");
 
             migrationBuilder.AlterColumn<int>(
                 name: "Weight",

@@ -83,6 +83,14 @@ namespace BrinoLin.Ec2
         public int? SerialBaudRate => SerialPort?.BaudRate;
 
         /// <summary>
+        /// SerialPort.GetPortNames. Off Windows it lists no pseudo-terminal, so the existing ports
+        /// named in BRINOLIN_SERIAL_PORTS (separated by ':') are added, e.g. a stand-in ergometer.
+        /// </summary>
+        public static string[] PortNames() => OperatingSystem.IsWindows() ? SerialPort.GetPortNames()
+            : [.. SerialPort.GetPortNames(), .. (Environment.GetEnvironmentVariable("BRINOLIN_SERIAL_PORTS") ?? "")
+                .Split(':', StringSplitOptions.RemoveEmptyEntries).Where(File.Exists)];
+
+        /// <summary>
         /// Schreibt eine Diagnose-Zeile ins Datenfolgen-Log, falls dieses aktiviert ist.
         /// </summary>
         private void LogSerialDebug(string message)
@@ -217,7 +225,8 @@ namespace BrinoLin.Ec2
             catch (Exception e)
             {
                 // Every failure closes the port, including the exception thrown just above when no
-                // ACK or RUN came back.
+                // ACK or RUN came back, and leaves the ergometer unconnected.
+                ConnectionEstablished = false;
                 Close();
                 throw new Exception("Exception occured when establishing connection", e);
             }
