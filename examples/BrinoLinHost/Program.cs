@@ -78,7 +78,7 @@ static void SetPath(object target, string path, string text)
     if (text.EndsWith(']') && text.Split('[') is [var list, var index]
         && target.GetType().GetProperty(list)?.GetValue(target) is IList entries)
         value = entries[int.Parse(index.TrimEnd(']'))];
-    else if (property.PropertyType != typeof(string))
-        value = Convert.ChangeType(text, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+    else if ((Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type && type != typeof(string))
+        value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
     property.SetValue(target, value);
 }

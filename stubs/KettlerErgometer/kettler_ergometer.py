@@ -4,7 +4,8 @@ on a pseudo-terminal. CM gives ACK, DB and ST a status line, "PW nnn" sets the t
 gives a status line, anything else ERROR. A status line holds eight tab-separated fields: pulse,
 cadence, speed (km/h * 10), distance (100 m), target power, energy (kJ), time (mm:ss) and actual
 power; actual power and pulse follow the target power. Lines end with CR LF. Commands sent at
-another baud rate than --baud go unheard, as on a real line.
+another baud rate than --baud go unheard, as on a real line. SIGUSR1 switches the ergometer off
+(the port stays, nothing answers) and on again.
 
   python3 stubs/KettlerErgometer/kettler_ergometer.py [--link PATH] [--baud 9600] [--cadence 80]
 
@@ -33,6 +34,13 @@ def stop(*_):
     sys.exit(0)
 
 
+def switch(*_):
+    global off
+    off = not off
+
+
+off = False
+signal.signal(signal.SIGUSR1, switch)
 signal.signal(signal.SIGTERM, stop)
 signal.signal(signal.SIGINT, stop)
 print(port, flush=True)
@@ -87,5 +95,5 @@ while True:
     heard = termios.tcgetattr(slave)[4] == getattr(termios, "B%d" % options.baud)
     while b"\n" in buffer:
         line, buffer = buffer.split(b"\n", 1)
-        if heard:
+        if heard and not off:
             os.write(master, (answer(line.decode("ascii", "replace").strip()) + "\r\n").encode())

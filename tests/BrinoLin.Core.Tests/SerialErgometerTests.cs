@@ -65,6 +65,23 @@ public class SerialErgometerTests
     }
 
     [Fact]
+    public async Task Training_reconnects_after_the_ergometer_was_off()
+    {
+        using var kettler = new StandInErgometer();
+        using var app = new CoreApp();
+        var devices = await SerialDeviceAsync(app, kettler.Port);
+        devices.Shell.NewFreePracticeCommand.Execute(null);
+        var training = await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => t.ErgoData != null);
+
+        kettler.Switch();
+        await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => t.ErgometerConnectionLost);
+        kettler.Switch();
+
+        await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => !t.ErgometerConnectionLost);
+        await app.Navigation.Close(training);
+    }
+
+    [Fact]
     public async Task Serial_port_logging_writes_the_traffic_to_the_log()
     {
         using var kettler = new StandInErgometer();
@@ -91,20 +108,20 @@ public class SerialErgometerTests
     }
 
     [Fact]
-    public async Task Reconnects_after_the_port_drops()
+    public async Task Reconnector_waits_until_the_ergometer_answers_again()
     {
-        var kettler = new StandInErgometer();
+        using var kettler = new StandInErgometer();
         using var app = new CoreApp();
         var ergometer = app.Ioc.Resolve<KettlerErgometer>();
         ergometer.EstablishConnection(kettler.Port, 9600);
 
-        kettler.Dispose();
+        kettler.Switch();
         Assert.Throws<ReceiveDataException>(() => ergometer.Receive());
         var reconnect = ErgometerReconnector.ReconnectAsync(ergometer, kettler.Port, null, app.Ioc.Resolve<IBleFtmsScanner>(),
             NullLogger.Instance, CancellationToken.None);
-        await Task.Delay(1500);
+        await Task.Delay(2500);
         Assert.False(reconnect.IsCompleted);
-        using var again = new StandInErgometer();
+        kettler.Switch();
 
         await reconnect.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal(80, ergometer.Receive().Frequency);
@@ -128,7 +145,7 @@ public class SerialErgometerTests
 
     private static async Task<DevicesViewModel> DevicesPageAsync(CoreApp app)
     {
-        Environment.SetEnvironmentVariable("BRINOLIN_SERIAL_PORTS", "/dev/null/none:" + StandInErgometer.Folder + "/ttyKettler");
+        Environment.SetEnvironmentVariable("BRINOLIN_SERIAL_PORTS", StandInErgometer.Folder + "/ttyKettler");
         var splash = await app.WaitForAsync<SplashScreenViewModel>();
         app.Dialogs.Files.Enqueue(app.PathOf("serial.db"));
         splash.CreateNewDatabase.Execute(null);
@@ -176,6 +193,9 @@ internal sealed class StandInErgometer : IDisposable
     }
 
     public string Port { get; }
+
+    /// <summary>Switches the ergometer off (nothing answers, the port stays) or on again.</summary>
+    public void Switch() => Process.Start("kill", ["-USR1", process.Id.ToString()])!.WaitForExit();
 
     public void Dispose()
     {

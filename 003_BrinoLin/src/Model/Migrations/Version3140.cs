@@ -87,9 +87,26 @@ namespace BrinoLin.Model.Migrations
                 type: "INTEGER",
                 nullable: true);
 
-            // The 3.1.1.0 model holds the device's power range, which Version3110 does not add.
-            foreach (var (column, value) in new[] { ("PowerMin", Device.DefaultPowerMin), ("PowerMax", Device.DefaultPowerMax), ("PowerStep", Device.DefaultPowerStep) })
-                migrationBuilder.AddColumn<int>(name: column, table: "Device", type: "INTEGER", nullable: false, defaultValue: value);
+            migrationBuilder.AddColumn<int>(
+                name: "PowerMin",
+                table: "Device",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 25);
+
+            migrationBuilder.AddColumn<int>(
+                name: "PowerMax",
+                table: "Device",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 400);
+
+            migrationBuilder.AddColumn<int>(
+                name: "PowerStep",
+                table: "Device",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 5);
 
             migrationBuilder.AddForeignKey(
                 name: "FK_Training_Profile_Profile_id",
@@ -139,8 +156,17 @@ namespace BrinoLin.Model.Migrations
                 name: "SerialBaudRate",
                 table: "Device");
 
-            foreach (var column in new[] { "PowerMin", "PowerMax", "PowerStep" })
-                migrationBuilder.DropColumn(name: column, table: "Device");
+            migrationBuilder.DropColumn(
+                name: "PowerMin",
+                table: "Device");
+
+            migrationBuilder.DropColumn(
+                name: "PowerMax",
+                table: "Device");
+
+            migrationBuilder.DropColumn(
+                name: "PowerStep",
+                table: "Device");
 
             migrationBuilder.AlterColumn<int>(
                 name: "Weight",
