@@ -11,11 +11,6 @@ namespace MvvmCross.Logging
     }
 }
 
-namespace MvvmCross.Views
-{
-    internal static class NamespaceMarker;
-}
-
 namespace MvvmCross.Binding.ExtensionMethods
 {
     internal static class NamespaceMarker;

@@ -1,6 +1,8 @@
 // Stands in for MvvmCross: navigation between view models, as the WPF modal windows do it.
 using MvvmCross.IoC;
+using MvvmCross.Presenters.Hints;
 using MvvmCross.ViewModels;
+using MvvmCross.Views;
 
 namespace MvvmCross.Navigation;
 
@@ -63,6 +65,10 @@ public class MvxNavigationService(IMvxIoCProvider iocProvider) : IMvxNavigationS
             viewModel.ViewDisappearing();
         }
         navigation.Closed.TrySetResult(true);
+        if (navigation.Shown && iocProvider.TryResolve<IMvxViewDispatcher>(out var views))
+        {
+            _ = views.ChangePresentation(new MvxClosePresentationHint(viewModel));
+        }
         return Task.FromResult(true);
     }
 
@@ -94,6 +100,11 @@ public class MvxNavigationService(IMvxIoCProvider iocProvider) : IMvxNavigationS
         if (navigation.Shown)
         {
             viewModel.ViewAppeared();
+            // A platform with views (005's WPF presenter) shows the view model's view.
+            if (iocProvider.TryResolve<IMvxViewDispatcher>(out var views))
+            {
+                await views.ShowViewModel(new MvxViewModelRequest(viewModel));
+            }
         }
         return await navigation.Closed.Task.WaitAsync(cancellationToken);
     }

@@ -106,7 +106,7 @@ public class MvxAppStart<TViewModel> : IMvxAppStart where TViewModel : class, IM
     public void ResetStart() => IsStarted = false;
 }
 
-public abstract class MvxApplication
+public abstract class MvxApplication : IMvxApplication
 {
     public virtual void Initialize()
     {
