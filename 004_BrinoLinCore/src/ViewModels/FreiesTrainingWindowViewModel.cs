@@ -110,6 +110,9 @@ namespace BrinoLin.Core.ViewModels
 			}
 		}
 		public void ToggleHelp() => IsHelpOpen = !IsHelpOpen;
+		// The displays of the window that the display keys (ToggleCountDown to TogglePower) have hidden.
+		private readonly HashSet<TrainingHotkey> hiddenDisplays = new();
+		public IReadOnlyCollection<TrainingHotkey> HiddenDisplays => hiddenDisplays;
 		private IReadOnlyList<HotkeyHelpEntry> hotkeyHelpEntries = Array.Empty<HotkeyHelpEntry>();
 		public IReadOnlyList<HotkeyHelpEntry> HotkeyHelpEntries
 		{
@@ -1027,6 +1030,14 @@ namespace BrinoLin.Core.ViewModels
 					break;
 				case TrainingHotkey.ToggleHelp:
 					ToggleHelp();
+					break;
+				case TrainingHotkey.ZoomReset:
+					if (IsTopographicProfile) TopographicZoomReset();
+					break;
+				case >= TrainingHotkey.ToggleCountDown:
+					// Each display key shows or hides its display.
+					if (!hiddenDisplays.Remove(hotkey)) hiddenDisplays.Add(hotkey);
+					RaisePropertyChanged(nameof(HiddenDisplays));
 					break;
 				case TrainingHotkey.ZoomIn:
 					if (!IsTopographicProfile) ZoomLiveTimeWindow(true);

@@ -274,6 +274,8 @@ public class ProfileViewModel : MvxViewModel, IShellChildViewModel
     public string ImportGpxProfile => TextSource.GetText("ImportGpxProfile");
     public string ImportWorkoutProfile => TextSource.GetText("ImportWorkoutProfile");
     public string Export => TextSource.GetText("Export");
+    public string PlayProfile => TextSource.GetText("PlayProfile");
+    public string StopProfile => TextSource.GetText("StopProfile");
     public string ExportToolTip => TextSource.GetText("ExportToolTip");
     public string ExportFit => TextSource.GetText("ExportFit");
     public string ExportGpx => TextSource.GetText("ExportGpx");

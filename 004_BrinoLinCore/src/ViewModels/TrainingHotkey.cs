@@ -20,5 +20,20 @@ public enum TrainingHotkey
     ValueBarScaleDown,
     Stop,
     ToggleSettingsPanel,
-    ToggleHelp
+    ToggleHelp,
+    ZoomReset,
+    ToggleCountDown,
+    ToggleCountUp,
+    ToggleTargetCadence,
+    ToggleActualCadence,
+    ToggleSlope,
+    TogglePulsBar,
+    ToggleUphill,
+    ToggleTimer,
+    ToggleSpeed,
+    ToggleDistance,
+    ToggleWindShield,
+    ToggleTotalTimer,
+    ToggleDate,
+    TogglePower
 }
