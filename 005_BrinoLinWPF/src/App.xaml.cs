@@ -146,8 +146,8 @@ namespace BrinoLin.WPF
 
         private void ApplyTheme()
         {
-            // Only Soft maps to the light WPF UI theme; every other skin uses the dark theme.
-            var appTheme = Skin == Skin.Soft
+            // Only Light maps to the light WPF UI theme; every other skin uses the dark theme.
+            var appTheme = Skin == Skin.Light
                 ? Wpf.Ui.Appearance.ApplicationTheme.Light
                 : Wpf.Ui.Appearance.ApplicationTheme.Dark;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using BrinoLin.Core.Services;
 using BrinoLin.WPF.Services;
 using BrinoLin.WPF.Skins;

@@ -8,6 +8,7 @@ using BrinoLin.Model;
 using BrinoLin.WPF.Controls;
 using BrinoLin.WPF.Windows;
 using MvvmCross.Platforms.Wpf.Views;
+using ErgometerDataPlotControl = BrinoLin.WPF.Controls.ErgometerDataPlotControl;
 using Decorator = System.Windows.Controls.Decorator;
 using FrameworkElement = System.Windows.FrameworkElement;
 using RoutedEventArgs = System.Windows.RoutedEventArgs;

@@ -87,11 +87,11 @@ public partial class TrainingSessionsView : MvxWpfView
             view.GroupDescriptions.Clear();
             switch (groupingViewModel.GroupMode)
             {
-                case TrainingGroupMode.ByMonth:
-                    view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(TrainingRowViewModel.StartMonth)));
+                case TrainingGroupMode.Month:
+                    view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(Training.StartMonth)));
                     break;
-                case TrainingGroupMode.ByActivity:
-                    view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(TrainingRowViewModel.ProfileType)));
+                case TrainingGroupMode.Type:
+                    view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(Training.ProfileType)));
                     break;
             }
             // Sorting must be re-applied because the group column has to be the primary sort key
@@ -112,8 +112,8 @@ public partial class TrainingSessionsView : MvxWpfView
         // and grouping disagree.
         var groupPath = groupingViewModel?.GroupMode switch
         {
-            TrainingGroupMode.ByMonth => nameof(TrainingRowViewModel.StartMonth),
-            TrainingGroupMode.ByActivity => nameof(TrainingRowViewModel.ProfileType),
+            TrainingGroupMode.Month => nameof(Training.StartMonth),
+            TrainingGroupMode.Type => nameof(Training.ProfileType),
             _ => null,
         };
 
@@ -126,7 +126,7 @@ public partial class TrainingSessionsView : MvxWpfView
                 // ascending; a user sort on the same column overrides this.
                 view.SortDescriptions.Add(new SortDescription(groupPath,
                     groupPath == userSortPath ? userSortDirection
-                    : groupPath == nameof(TrainingRowViewModel.StartMonth) ? ListSortDirection.Descending
+                    : groupPath == nameof(Training.StartMonth) ? ListSortDirection.Descending
                     : ListSortDirection.Ascending));
             }
             // A user sort on a different column becomes the secondary key inside each group; with
@@ -134,7 +134,7 @@ public partial class TrainingSessionsView : MvxWpfView
             if (userSortPath != null && userSortPath != groupPath)
                 view.SortDescriptions.Add(new SortDescription(userSortPath, userSortDirection));
             else if (userSortPath == null && groupPath != null)
-                view.SortDescriptions.Add(new SortDescription(nameof(TrainingRowViewModel.Start), ListSortDirection.Descending));
+                view.SortDescriptions.Add(new SortDescription(nameof(Training.Start), ListSortDirection.Descending));
         }
     }
 

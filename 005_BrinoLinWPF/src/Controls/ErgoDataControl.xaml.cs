@@ -9,7 +9,7 @@ namespace BrinoLin.WPF.Controls;
 /// <summary>
 /// Interaction logic for ErgoDataControl.xaml
 /// </summary>
-public partial class ErgoDataControl : UsbrinoLin {
+public partial class ErgoDataControl : UserControl {
     /// <summary>
     /// Each dependency property below registers no metadata, so it starts at the type's default:
     /// zero for the font sizes and null for the brushes.

@@ -20,7 +20,7 @@ using Microsoft.Extensions.Logging;
 /// <summary>
 /// Interaction logic for ErgometerDataPlotControl.xaml
 /// </summary>
-public partial class ErgometerDataPlotControl : UsbrinoLin
+public partial class ErgometerDataPlotControl : UserControl
 {
     /// <summary>
     /// Defaults to off. Switching it off removes any aim line and tooltip that are showing.

@@ -6,7 +6,7 @@ using System.Windows;
 /// <summary>
 /// Interaction logic for ExportFormatIcon.xaml
 /// </summary>
-public partial class ExportFormatIcon : UsbrinoLin
+public partial class ExportFormatIcon : UserControl
 {
     /// <summary>
     /// Defaults to an empty string rather than null.

@@ -5,6 +5,7 @@ using BrinoLin.Selections;
 
 using MvvmCross;
 using MvvmCross.Localization;
+using Loc = BrinoLin.Core.ViewModels;
 
 namespace BrinoLin.WPF.Converters;
 

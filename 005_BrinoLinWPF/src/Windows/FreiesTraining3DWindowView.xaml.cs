@@ -19,6 +19,8 @@ namespace BrinoLin.WPF.Windows
             Loaded += FreiesTraining3DWindowView_Loaded;
         }
 
+        private void FreiesTraining3DWindowView_Loaded(object sender, RoutedEventArgs e) => RestoreLayout();
+
         /// <summary>Spalten und Zeilen des Layouts, deren Größe gemerkt wird.</summary>
         private System.Collections.Generic.IEnumerable<DefinitionBase> LayoutDefinitions()
         {

@@ -62,7 +62,7 @@ public partial class ProfileStartView : MvxWindow
         // of 0 gives 0.
         if (posInM > profile.Length) posInM = profile.Length;
         if (posInM < 0) posInM = 0;
-        decimal hoehe = profile.HeightAt(posInM, summer: true);
+        decimal hoehe = profile.HeightAt(posInM, interpolate: true);
         decimal steigung = profile.Steigung(posInM);
         // The tooltip shows km unclamped, while height and gradient come from the clamped
         // position.
