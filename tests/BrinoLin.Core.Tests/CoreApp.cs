@@ -60,7 +60,7 @@ internal sealed class TestDialogs : IDialogService
     public bool CreateFileDialog(out string file, string? filter = null, string? defaultExt = null,
         string? initialDirectory = null, string? suggestedFileName = null) => Next(out file);
     public bool CreateFolderDialog(out string folder, string? title = null, string? initialDirectory = null) => Next(out folder);
-    public IProgressScope BeginProgress(string title, string progressFormat, int total) => throw new NotSupportedException();
+    public IProgressScope BeginProgress(string title, string progressFormat, int total) => new ConsoleDialogs().BeginProgress(title, progressFormat, total);
     public bool YesNoDialog(string title, string message) => true;
     public bool? YesNoCancelDialog(string title, string message, string yesLabel, string noLabel, string cancelLabel) => true;
     public void About() { }

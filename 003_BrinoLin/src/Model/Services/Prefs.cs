@@ -480,6 +480,14 @@ public class Prefs : INotifyPropertyChanged
         set => SetValue(value);
     }
 
+    /// <summary>Address of Strava's web site and API; a stand-in server on this machine can take its place.</summary>
+    [Preferences("Strava|BaseUrl")]
+    public string StravaBaseUrl
+    {
+        get => GetValue("https://www.strava.com");
+        set => SetValue(value);
+    }
+
     [Preferences("Strava|AutoUpload", true)]
     public bool StravaAutoUpload
     {

@@ -16,4 +16,6 @@ public interface IStravaSettings
     /// Null bedeutet, dass noch kein Konto verbunden ist.
     /// </summary>
     string? StravaTokens { get; set; }
+    /// <summary>Address of Strava's web site and API.</summary>
+    string StravaBaseUrl { get; }
 }

@@ -62,6 +62,8 @@ public class PrefsStravaSettings : IStravaSettings
         get => SecretProtector.Unprotect(CreatePrefs().StravaTokens);
         set => Save(prefs => prefs.StravaTokens = SecretProtector.Protect(value));
     }
+
+    public string StravaBaseUrl => CreatePrefs().StravaBaseUrl;
 }
 
 /// <summary>
