@@ -5,6 +5,7 @@ using BrinoLin.Core.ViewModels;
 using BrinoLin.Model;
 using BrinoLin.Model.Services;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
 using MvvmCross.Localization;
 using StravaServer;
 
@@ -95,6 +96,27 @@ public class StravaTests
 
         detail.OpenStravaActivityCommand.Execute(null);
         await Until(() => requests.Contains($"/activities/{detail.Training.StravaActivityId}"));
+    }
+
+    [Fact]
+    public async Task Auto_upload_after_a_saved_training()
+    {
+        var (server, _) = await StartServerAsync();
+        await using var __ = server;
+        using var app = new CoreApp();
+        var shell = await ConnectedAsync(app, server.Urls.First());
+        app.Ioc.Resolve<IStravaSettings>().StravaAutoUpload = true;
+        shell.NewFreePracticeCommand.Execute(null);
+        (await app.WaitForAsync<ConnectToErgometerViewModel>()).ContinueWithSimulatorCommand.Execute(null);
+        var ride = await app.WaitForAsync<FreiesTrainingWindowViewModel>(r => r.ShowSimulator);
+        await Task.Delay(3500);
+
+        // Closing the window saves the ride, which goes up on its own.
+        ride.ViewDisappearing();
+
+        using var context = new EcContext(app.Settings.LoginDatabase!);
+        await Until(() => context.Training.AsNoTracking().SingleOrDefault()?.StravaActivityId != null);
+        Assert.Empty(app.Dialogs.Shown);
     }
 
     [Fact]
