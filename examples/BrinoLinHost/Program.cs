@@ -8,9 +8,12 @@ using MvvmCross.ViewModels;
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), an empty line shows the state again, "exit" ends.
+// entry of a list), runs a command with the value or calls a method with it, an empty line shows
+// the state again, "close" closes the open view model as its window would, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
+// The splash screen is built on its own task; with a remembered database that takes a while.
+for (int wait = 0; wait < 40 && navigation.OpenViewModels.Count == 0; wait++) await Task.Delay(250);
 
 while (true)
 {
@@ -25,6 +28,12 @@ while (true)
     Console.Write("> ");
     string? input = Console.ReadLine()?.Trim();
     if (input is null or "exit") return;
+    if (input == "close")
+    {
+        // As a window's close button: the open view model is closed.
+        await navigation.Close(shown);
+        continue;
+    }
     try
     {
         if (input.Split('=', 2) is [var path, var value])
@@ -73,12 +82,25 @@ static void SetPath(object target, string path, string text)
     var names = path.Split('.');
     foreach (var name in names[..^1])
         target = target.GetType().GetProperty(name)!.GetValue(target)!;
-    var property = target.GetType().GetProperty(names[^1]) ?? throw new ArgumentException("Unbekannt: " + path);
+    var property = target.GetType().GetProperty(names[^1]);
+    var method = property is null ? target.GetType().GetMethod(names[^1]) : null;
+    if (property is null && method is null) throw new ArgumentException("Unbekannt: " + path);
     object? value = text;
     if (text.EndsWith(']') && text.Split('[') is [var list, var index]
         && target.GetType().GetProperty(list)?.GetValue(target) is IList entries)
         value = entries[int.Parse(index.TrimEnd(']'))];
-    else if (property.PropertyType != typeof(string))
+    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType))
         value = Convert.ChangeType(text, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
-    property.SetValue(target, value);
+    // A command runs with the value as its parameter; a method that a view calls (a list's
+    // UpdateSelection) takes it, or a list of that one entry.
+    if (property?.GetValue(target) is ICommand command)
+        command.Execute(value);
+    else if (method != null)
+    {
+        var single = Array.CreateInstance(value.GetType(), 1);
+        single.SetValue(value, 0);
+        method.Invoke(target, [method.GetParameters()[0].ParameterType.IsInstanceOfType(value) ? value : single]);
+    }
+    else
+        property!.SetValue(target, value);
 }
