@@ -112,7 +112,7 @@ public class StravaTests
         await Task.Delay(3500);
 
         // Closing the window saves the ride, which goes up on its own.
-        ride.ViewDisappearing();
+        await app.Navigation.Close(ride);
 
         using var context = new EcContext(app.Settings.LoginDatabase!);
         await Until(() => context.Training.AsNoTracking().SingleOrDefault()?.StravaActivityId != null);
