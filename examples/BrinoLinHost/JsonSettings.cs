@@ -35,6 +35,7 @@ public class JsonSettings(string path) : ISettings
     public DateTime TestDateTimeValue { get => Get(default(DateTime)); set => Set(value); }
     public string? Language { get => Get<string?>(null); set => Set(value); }
     public string? Skin { get => Get<string?>(null); set => Set(value); }
+    public string? UpdateCheckUrl { get => Get<string?>(null); set => Set(value); }
     public string? HiddenTrainingColumns { get => Get<string?>(null); set => Set(value); }
     public string? TrainingColumnOrder { get => Get<string?>(null); set => Set(value); }
     public string? TrainingFilterPeriod { get => Get<string?>(null); set => Set(value); }

@@ -63,7 +63,7 @@ internal sealed class TestDialogs : IDialogService
     public IProgressScope BeginProgress(string title, string progressFormat, int total) => throw new NotSupportedException();
     public bool YesNoDialog(string title, string message) => true;
     public bool? YesNoCancelDialog(string title, string message, string yesLabel, string noLabel, string cancelLabel) => true;
-    public void About() { }
+    public void About() => Shown.Add("About");
 
     private bool Next(out string file) => Files.TryDequeue(out file!);
 }

@@ -14,6 +14,8 @@ public interface ISettings : INotifyPropertyChanged
     DateTime TestDateTimeValue { get; set; }
     string? Language { get; set; }
     string? Skin { get; set; }
+    /// <summary>Address of the version document the update check reads; empty: UpdateCheckService.VersionUrl.</summary>
+    string? UpdateCheckUrl { get; set; }
     string? HiddenTrainingColumns { get; set; }
     string? TrainingColumnOrder { get; set; }
     string? TrainingFilterPeriod { get; set; }

@@ -19,9 +19,18 @@ public class UpdateCheckService
 
     private Task<Version?>? check;
 
-    public UpdateCheckService(ILogger<UpdateCheckService> logger) => Logger = logger;
+    public UpdateCheckService(ILogger<UpdateCheckService> logger, ISettings settings)
+    {
+        Logger = logger;
+        Settings = settings;
+    }
 
     private ILogger Logger { get; }
+
+    private ISettings Settings { get; }
+
+    /// <summary>The address set in the settings, else the fixed one.</summary>
+    private string Url => string.IsNullOrWhiteSpace(Settings.UpdateCheckUrl) ? VersionUrl : Settings.UpdateCheckUrl;
 
     /// <summary>
     /// Neuere Version oder null. Das Ergebnis wird pro Instanz gecacht,
@@ -33,10 +42,10 @@ public class UpdateCheckService
     {
         try
         {
-            var json = await Http.GetStringAsync(VersionUrl);
+            var json = await Http.GetStringAsync(Url);
             if (!TryParseLatestVersion(json, out var latest))
             {
-                Logger.LogWarning("Versionsprüfung: {Url} enthält keine gültige Version", VersionUrl);
+                Logger.LogWarning("Versionsprüfung: {Url} enthält keine gültige Version", Url);
                 return null;
             }
             // Versions are compared as major.minor.build only, so a revision part never makes a

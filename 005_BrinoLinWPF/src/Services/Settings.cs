@@ -62,6 +62,7 @@ public class Settings : ISettings
 
     public string? Language { get => GetProperty<string>(); set => SetProperty(value); }
     public string? Skin { get => GetProperty<string>(); set => SetProperty(value); }
+    public string? UpdateCheckUrl { get => GetProperty<string>(); set => SetProperty(value); }
     public string? HiddenTrainingColumns { get => GetProperty<string>(); set => SetProperty(value); }
     public string? TrainingColumnOrder { get => GetProperty<string>(); set => SetProperty(value); }
     public string? TrainingFilterPeriod { get => GetProperty<string>(); set => SetProperty(value); }
