@@ -7,15 +7,22 @@ using MvvmCross.ViewModels;
 // Starts the core as 005's WPF host would, then stands in for its windows on the console: it
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
-// (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), an empty line shows the state again, "exit" ends.
+// (CurrentPageViewModel.NewUserCommand; a word after it is the command's parameter), "Path=Value"
+// sets a property (Path=List[N] takes an entry of a list, also by a dotted path from the top view
+// model; enums by name), another path prints its value or list, an empty line shows the state
+// again, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
 
+int idle = 0;
 while (true)
 {
     await Task.Delay(500);
     var shown = navigation.OpenViewModels.LastOrDefault();
+    // A view model is listed once it has initialized, which may take a few seconds.
+    if (shown is null && ++idle < 20)
+        continue;
+    idle = 0;
     if (shown is null)
     {
         Console.WriteLine("Kein View-Model offen.");
@@ -29,11 +36,14 @@ while (true)
     {
         if (input.Split('=', 2) is [var path, var value])
             SetPath(shown, path.Trim(), value.Trim());
-        else if (input.Length > 0 && GetPath(shown, input) is ICommand command)
+        else if (input.Split(' ', 2) is [var name, .. var parameter] && input.Length > 0 && GetPath(shown, name) is ICommand command)
         {
-            if (command.CanExecute(null)) command.Execute(null);
+            if (command.CanExecute(parameter.FirstOrDefault())) command.Execute(parameter.FirstOrDefault());
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
+        else if (input.Length > 0 && GetPath(shown, input) is { } shownValue)
+            foreach (var entry in shownValue as IList ?? new[] { shownValue })
+                Console.WriteLine("   " + Describe(entry));
     }
     catch (Exception ex)
     {
@@ -54,31 +64,38 @@ static void Show(object viewModel, string prefix = "")
     foreach (var property in properties.Where(p => typeof(IList).IsAssignableFrom(p.PropertyType)))
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
-                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
     if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
         Show(page, prefix + "CurrentPageViewModel.");
 }
 
+// An entry without its own text shows its plain values (a profile point row, a tree node).
+static string? Describe(object? entry) => entry?.GetType().GetMethod("ToString", Type.EmptyTypes)!.DeclaringType != typeof(object) ? entry?.ToString()
+    : string.Join(", ", entry.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) || p.PropertyType.IsPrimitive || p.PropertyType == typeof(decimal))
+        .Select(p => $"{p.Name}={p.GetValue(entry)}"));
+
 static object? GetPath(object? target, string path)
 {
     foreach (var name in path.Split('.'))
-        target = target?.GetType().GetProperty(name)?.GetValue(target);
+        target = name.Split('[') is [var list, var index]
+            ? (target?.GetType().GetProperty(list)?.GetValue(target) as IList)?[int.Parse(index.TrimEnd(']'))]
+            : target?.GetType().GetProperty(name)?.GetValue(target);
     return target;
 }
 
 static void SetPath(object target, string path, string text)
 {
+    var root = target;
     var names = path.Split('.');
-    foreach (var name in names[..^1])
-        target = target.GetType().GetProperty(name)!.GetValue(target)!;
+    if (names.Length > 1)
+        target = GetPath(target, string.Join('.', names[..^1])) ?? throw new ArgumentException("Unbekannt: " + path);
     var property = target.GetType().GetProperty(names[^1]) ?? throw new ArgumentException("Unbekannt: " + path);
     object? value = text;
-    if (text.EndsWith(']') && text.Split('[') is [var list, var index]
-        && target.GetType().GetProperty(list)?.GetValue(target) is IList entries)
-        value = entries[int.Parse(index.TrimEnd(']'))];
-    else if (property.PropertyType != typeof(string))
-        value = Convert.ChangeType(text, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+    if (text.EndsWith(']') && (GetPath(target, text) ?? GetPath(root, text)) is { } entry)
+        value = entry;
+    else if (property.PropertyType != typeof(string) && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
+        value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
     property.SetValue(target, value);
 }
