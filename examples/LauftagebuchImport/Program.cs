@@ -11,7 +11,17 @@ if (args.Length != 1)
 }
 
 CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-var result = new ActivityImportService().ImportFile(args[0]);
+Lauftagebuch.Core.Models.ActivityImportResult result;
+try
+{
+    result = new ActivityImportService().ImportFile(args[0]);
+}
+catch (Exception ex) when (ex is NotSupportedException or InvalidDataException or IOException or ArgumentException or UnauthorizedAccessException or System.Xml.XmlException)
+{
+    // The library refused the file (unknown format, missing or unreadable): its message, no trace.
+    Console.Error.WriteLine("Fehler: " + ex.Message);
+    return 1;
+}
 foreach (var entry in result.Entries)
 {
     Console.WriteLine(
