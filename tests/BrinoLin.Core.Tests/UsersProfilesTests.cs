@@ -64,6 +64,26 @@ public class UsersProfilesTests
     }
 
     [Fact]
+    public async Task A_user_with_trainings_is_not_deleted()
+    {
+        using var app = new CoreApp();
+        var shell = await Shell.ConnectAsync(app);
+        await using (var context = new EcContext(app.Settings.LoginDatabase!))
+        {
+            context.Training.Add(new Training { User = new User { UserID = "bernd" }, Start = DateTime.Now, ProfileType = "", Description = "", Notiz = "" });
+            await context.SaveChangesAsync();
+        }
+        var users = await Shell.ShowAsync<UsersViewModel>(shell, shell.ShowUsersCommand);
+        users.SelectedUser = users.Users.Single(u => u.UserID == "bernd");
+
+        users.DeleteCommand.Execute(null);
+
+        Assert.Equal(users.TextSource.GetText("UserHasTrainingsMessage", users.SelectedUser), app.Dialogs.Shown.Single());
+        await using var check = new EcContext(app.Settings.LoginDatabase!);
+        Assert.Equal(2, check.User.Count());
+    }
+
+    [Fact]
     public async Task Test_user_list_adds_an_unsaved_user()
     {
         using var app = new CoreApp();
