@@ -7,22 +7,19 @@ using MvvmCross.ViewModels;
 // Starts the core as 005's WPF host would, then stands in for its windows on the console: it
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
-// (CurrentPageViewModel.NewUserCommand; a word after it is the command's parameter), "Path=Value"
-// sets a property (Path=List[N] takes an entry of a list, also by a dotted path from the top view
-// model; enums by name), another path prints its value or list, an empty line shows the state
-// again, "exit" ends.
+// (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
+// entry of a list, also by a dotted path from the top view model; enums by name), runs a command
+// with the value or calls a method with it, another path prints its value or list, an empty line
+// shows the state again, "close" closes the open view model as its window would, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
+// The splash screen is built on its own task; with a remembered database that takes a while.
+for (int wait = 0; wait < 40 && navigation.OpenViewModels.Count == 0; wait++) await Task.Delay(250);
 
-int idle = 0;
 while (true)
 {
     await Task.Delay(500);
     var shown = navigation.OpenViewModels.LastOrDefault();
-    // A view model is listed once it has initialized, which may take a few seconds.
-    if (shown is null && ++idle < 20)
-        continue;
-    idle = 0;
     if (shown is null)
     {
         Console.WriteLine("Kein View-Model offen.");
@@ -32,13 +29,19 @@ while (true)
     Console.Write("> ");
     string? input = Console.ReadLine()?.Trim();
     if (input is null or "exit") return;
+    if (input == "close")
+    {
+        // As a window's close button: the open view model is closed.
+        await navigation.Close(shown);
+        continue;
+    }
     try
     {
         if (input.Split('=', 2) is [var path, var value])
             SetPath(shown, path.Trim(), value.Trim());
-        else if (input.Split(' ', 2) is [var name, .. var parameter] && input.Length > 0 && GetPath(shown, name) is ICommand command)
+        else if (input.Length > 0 && GetPath(shown, input) is ICommand command)
         {
-            if (command.CanExecute(parameter.FirstOrDefault())) command.Execute(parameter.FirstOrDefault());
+            if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
         else if (input.Length > 0 && GetPath(shown, input) is { } shownValue)
@@ -91,11 +94,25 @@ static void SetPath(object target, string path, string text)
     var names = path.Split('.');
     if (names.Length > 1)
         target = GetPath(target, string.Join('.', names[..^1])) ?? throw new ArgumentException("Unbekannt: " + path);
-    var property = target.GetType().GetProperty(names[^1]) ?? throw new ArgumentException("Unbekannt: " + path);
+    var property = target.GetType().GetProperty(names[^1]);
+    var method = property is null ? target.GetType().GetMethod(names[^1]) : null;
+    if (property is null && method is null) throw new ArgumentException("Unbekannt: " + path);
     object? value = text;
     if (text.EndsWith(']') && (GetPath(target, text) ?? GetPath(root, text)) is { } entry)
         value = entry;
-    else if (property.PropertyType != typeof(string) && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
+    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType)
+        && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
         value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
-    property.SetValue(target, value);
+    // A command runs with the value as its parameter; a method that a view calls (a list's
+    // UpdateSelection) takes it, or a list of that one entry.
+    if (property?.GetValue(target) is ICommand command)
+        command.Execute(value);
+    else if (method != null)
+    {
+        var single = Array.CreateInstance(value.GetType(), 1);
+        single.SetValue(value, 0);
+        method.Invoke(target, [method.GetParameters()[0].ParameterType.IsInstanceOfType(value) ? value : single]);
+    }
+    else
+        property!.SetValue(target, value);
 }

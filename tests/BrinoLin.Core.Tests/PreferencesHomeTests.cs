@@ -163,8 +163,8 @@ internal sealed class VersionServer : IDisposable
 }
 
 /// <summary>
-/// An xdg-open first on the PATH, which notes what the app hands to the desktop (a folder, a web or
-/// mail address) instead of opening it.
+/// An xdg-open put first on the PATH, which notes what the app hands to the desktop (a folder, a web
+/// or mail address) and passes it on to the next xdg-open on the PATH, if any (the Strava tests' browser).
 /// </summary>
 internal static class Opener
 {
@@ -175,10 +175,10 @@ internal static class Opener
     public static void Install()
     {
         var script = Path.Combine(Folder, "xdg-open");
-        if (File.Exists(script)) return;
-        File.WriteAllText(script, $"#!/bin/sh\necho \"$1\" >> '{Log}'\n");
+        File.WriteAllText(script, $"#!/bin/sh\necho \"$1\" >> '{Log}'\nPATH=$(echo \"$PATH\" | sed 's#{Folder}:##g')\n"
+            + "command -v xdg-open > /dev/null && exec xdg-open \"$1\"\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("PATH", Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Folder + ":" + Environment.GetEnvironmentVariable("PATH")!.Replace(Folder + ":", ""));
     }
 
     /// <summary>The next address handed over.</summary>
