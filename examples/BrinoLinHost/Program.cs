@@ -8,8 +8,9 @@ using MvvmCross.ViewModels;
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), runs a command with the value or calls a method with it, an empty line shows
-// the state again, "close" closes the open view model as its window would, "exit" ends.
+// entry of a list, also by a dotted path from the top view model; enums by name), runs a command
+// with the value or calls a method with it, another path prints its value or list, an empty line
+// shows the state again, "close" closes the open view model as its window would, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
 // The splash screen is built on its own task; with a remembered database that takes a while.
@@ -43,6 +44,9 @@ while (true)
             if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
+        else if (input.Length > 0 && GetPath(shown, input) is { } shownValue)
+            foreach (var entry in shownValue as IList ?? new[] { shownValue })
+                Console.WriteLine("   " + Describe(entry));
     }
     catch (Exception ex)
     {
@@ -63,35 +67,42 @@ static void Show(object viewModel, string prefix = "")
     foreach (var property in properties.Where(p => typeof(IList).IsAssignableFrom(p.PropertyType)))
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
-                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
     if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
         Show(page, prefix + "CurrentPageViewModel.");
 }
 
+// An entry without its own text shows its plain values (a profile point row, a tree node).
+static string? Describe(object? entry) => entry?.GetType().GetMethod("ToString", Type.EmptyTypes)!.DeclaringType != typeof(object) ? entry?.ToString()
+    : string.Join(", ", entry.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) || p.PropertyType.IsPrimitive || p.PropertyType == typeof(decimal))
+        .Select(p => $"{p.Name}={p.GetValue(entry)}"));
+
 static object? GetPath(object? target, string path)
 {
     foreach (var name in path.Split('.'))
-        target = target?.GetType().GetProperty(name)?.GetValue(target);
+        target = name.Split('[') is [var list, var index]
+            ? (target?.GetType().GetProperty(list)?.GetValue(target) as IList)?[int.Parse(index.TrimEnd(']'))]
+            : target?.GetType().GetProperty(name)?.GetValue(target);
     return target;
 }
 
 static void SetPath(object target, string path, string text)
 {
+    var root = target;
     var names = path.Split('.');
-    foreach (var name in names[..^1])
-        target = target.GetType().GetProperty(name)!.GetValue(target)!;
+    if (names.Length > 1)
+        target = GetPath(target, string.Join('.', names[..^1])) ?? throw new ArgumentException("Unbekannt: " + path);
     var property = target.GetType().GetProperty(names[^1]);
     var method = property is null ? target.GetType().GetMethod(names[^1]) : null;
     if (property is null && method is null) throw new ArgumentException("Unbekannt: " + path);
     object? value = text;
-    if (text.EndsWith(']') && text.Split('[') is [var list, var index]
-        && target.GetType().GetProperty(list)?.GetValue(target) is IList entries)
-        value = entries[int.Parse(index.TrimEnd(']'))];
-    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType))
-        value = (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type && type.IsEnum
-            ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
+    if (text.EndsWith(']') && (GetPath(target, text) ?? GetPath(root, text)) is { } entry)
+        value = entry;
+    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType)
+        && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
+        value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
     // A command runs with the value as its parameter; a method that a view calls (a list's
     // UpdateSelection) takes it, or a list of that one entry.
     if (property?.GetValue(target) is ICommand command)
