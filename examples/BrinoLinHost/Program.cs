@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Reflection;
 using System.Windows.Input;
-using BrinoLin.Core.ViewModels;
 using BrinoLin.Host;
 using MvvmCross.ViewModels;
 
@@ -9,10 +8,14 @@ using MvvmCross.ViewModels;
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), "Method(Value)" calls a method (HandleHotkey(GearUp)), "close" closes the open
-// window as its close button would, an empty line shows the state again, "exit" ends.
+// entry of a list, also by a dotted path from the top view model; enums by name), runs a command
+// with the value or calls a method with it (HandleHotkey=ZoomIn), another path prints its value or
+// list, an empty line shows the state again, "close" closes the open view model as its window
+// would, "exit" ends. An open training window shows its live figures.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
+// The splash screen is built on its own task; with a remembered database that takes a while.
+for (int wait = 0; wait < 40 && navigation.OpenViewModels.Count == 0; wait++) await Task.Delay(250);
 
 while (true)
 {
@@ -27,19 +30,24 @@ while (true)
     Console.Write("> ");
     string? input = Console.ReadLine()?.Trim();
     if (input is null or "exit") return;
+    if (input == "close")
+    {
+        // As a window's close button: the open view model is closed.
+        await navigation.Close(shown);
+        continue;
+    }
     try
     {
-        if (input == "close")
-            await navigation.Close(shown);
-        else if (input.EndsWith(')') && input.Split('(', 2) is [var method, var argument])
-            Call(shown, method.Trim(), argument.TrimEnd(')').Trim());
-        else if (input.Split('=', 2) is [var path, var value])
+        if (input.Split('=', 2) is [var path, var value])
             SetPath(shown, path.Trim(), value.Trim());
         else if (input.Length > 0 && GetPath(shown, input) is ICommand command)
         {
             if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
+        else if (input.Length > 0 && GetPath(shown, input) is { } shownValue)
+            foreach (var entry in shownValue as IList ?? new[] { shownValue })
+                Console.WriteLine("   " + Describe(entry));
     }
     catch (Exception ex)
     {
@@ -61,7 +69,7 @@ static void Show(object viewModel, string prefix = "")
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
                 Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
-    if (viewModel is FreiesTrainingWindowViewModel { ErgoData: { } live })
+    if (viewModel is BrinoLin.Core.ViewModels.FreiesTrainingWindowViewModel { ErgoData: { } live })
         Console.WriteLine($"   {prefix}Live: Zeit {live.Time:hh\\:mm\\:ss}, Leistung {live.PowerActual} W, Trittfrequenz {live.Cadence}/min, "
             + $"Puls {live.Pulse}/min, {live.Speed:0.0} km/h, {live.Distance:0.000} km, {live.Calories} kcal, Ø {live.AveragePower:0} W");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
@@ -70,51 +78,47 @@ static void Show(object viewModel, string prefix = "")
         Show(page, prefix + "CurrentPageViewModel.");
 }
 
-// Calls a method with one argument, e.g. HandleHotkey(GearUp); a list entry given for a list
-// parameter is handed on as a list of that entry (CurrentPageViewModel.UpdateSelection(Trainings[0])).
-static void Call(object target, string path, string text)
-{
-    var names = path.Split('.');
-    target = GetPath(target, string.Join('.', names[..^1])) ?? target;
-    var method = target.GetType().GetMethods().Single(m => m.Name == names[^1] && m.GetParameters().Length == 1);
-    var type = method.GetParameters()[0].ParameterType;
-    var value = Value(target, text, type);
-    if (value is not null && !type.IsInstanceOfType(value) && type.IsGenericType)
-    {
-        var list = Array.CreateInstance(type.GetGenericArguments()[0], 1);
-        list.SetValue(value, 0);
-        value = list;
-    }
-    method.Invoke(target, [value]);
-}
-
-// A list entry (List[N], also by dotted path), an enum name or a value converted to the type.
-static object? Value(object target, string text, Type type)
-{
-    if (text.EndsWith(']') && text.Split('[') is [var list, var index] && GetPath(target, list) is IList entries)
-        return entries[int.Parse(index.TrimEnd(']'))];
-    type = Nullable.GetUnderlyingType(type) ?? type;
-    return type == typeof(string) || type.IsInstanceOfType(text) ? text : type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
-}
-
-// Trainings print their figures, other entries as they are.
-static object? Describe(object? entry) => entry is BrinoLin.Model.Training t
-    ? $"#{t.Id} {t.Start:g} {t.Description}, {t.DurationAsTimeSpan}, {t.DistanceDriven:0} m, Ø {t.AveragePower:0} W, Ø Puls {t.AveragePulse:0}, "
-        + $"Ø Tritt {t.AverageFrequency:0}, {t.Calories} kcal, {t.TrainingPoints.Count} Punkte, Notiz: {t.Notiz}"
-    : entry;
+// An entry without its own text shows its plain values (a profile point row, a tree node).
+static string? Describe(object? entry) => entry?.GetType().GetMethod("ToString", Type.EmptyTypes)!.DeclaringType != typeof(object) ? entry?.ToString()
+    : string.Join(", ", entry.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) || p.PropertyType.IsPrimitive || p.PropertyType == typeof(decimal))
+        .Select(p => $"{p.Name}={p.GetValue(entry)}"));
 
 static object? GetPath(object? target, string path)
 {
     foreach (var name in path.Split('.'))
-        target = target?.GetType().GetProperty(name)?.GetValue(target);
+        target = name.Split('[') is [var list, var index]
+            ? (target?.GetType().GetProperty(list)?.GetValue(target) as IList)?[int.Parse(index.TrimEnd(']'))]
+            : target?.GetType().GetProperty(name)?.GetValue(target);
     return target;
 }
 
 static void SetPath(object target, string path, string text)
 {
+    var root = target;
     var names = path.Split('.');
-    foreach (var name in names[..^1])
-        target = target.GetType().GetProperty(name)!.GetValue(target)!;
-    var property = target.GetType().GetProperty(names[^1]) ?? throw new ArgumentException("Unbekannt: " + path);
-    property.SetValue(target, Value(target, text, property.PropertyType));
+    if (names.Length > 1)
+        target = GetPath(target, string.Join('.', names[..^1])) ?? throw new ArgumentException("Unbekannt: " + path);
+    var property = target.GetType().GetProperty(names[^1]);
+    var method = property is null ? target.GetType().GetMethod(names[^1]) : null;
+    if (property is null && method is null) throw new ArgumentException("Unbekannt: " + path);
+    object? value = text;
+    if (text.EndsWith(']') && (GetPath(target, text) ?? GetPath(root, text)) is { } entry)
+        value = entry;
+    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType)
+        && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
+        value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
+    // A command runs with the value as its parameter; a method that a view calls (a list's
+    // UpdateSelection) takes it, or a list of that one entry.
+    if (property?.GetValue(target) is ICommand command)
+        command.Execute(value);
+    else if (method?.GetParameters()[0].ParameterType is { IsEnum: true } enumType)
+        method.Invoke(target, [Enum.Parse(enumType, text)]);
+    else if (method != null)
+    {
+        var single = Array.CreateInstance(value.GetType(), 1);
+        single.SetValue(value, 0);
+        method.Invoke(target, [method.GetParameters()[0].ParameterType.IsInstanceOfType(value) ? value : single]);
+    }
+    else
+        property!.SetValue(target, value);
 }
