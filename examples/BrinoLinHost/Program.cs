@@ -8,9 +8,14 @@ using MvvmCross.ViewModels;
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), an empty line shows the state again, "exit" ends.
+// entry of a list, also by a dotted path from the top view model; enums by name), runs a command
+// with the value or calls a method with it (HandleHotkey=ZoomIn), another path prints its value or
+// list, an empty line shows the state again, "close" closes the open view model as its window
+// would, "exit" ends. An open training window shows its live figures.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
+// The splash screen is built on its own task; with a remembered database that takes a while.
+for (int wait = 0; wait < 40 && navigation.OpenViewModels.Count == 0; wait++) await Task.Delay(250);
 
 while (true)
 {
@@ -25,6 +30,12 @@ while (true)
     Console.Write("> ");
     string? input = Console.ReadLine()?.Trim();
     if (input is null or "exit") return;
+    if (input == "close")
+    {
+        // As a window's close button: the open view model is closed.
+        await navigation.Close(shown);
+        continue;
+    }
     try
     {
         if (input.Split('=', 2) is [var path, var value])
@@ -34,6 +45,9 @@ while (true)
             if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
+        else if (input.Length > 0 && GetPath(shown, input) is { } shownValue)
+            foreach (var entry in shownValue as IList ?? new[] { shownValue })
+                Console.WriteLine("   " + Describe(entry));
     }
     catch (Exception ex)
     {
@@ -54,31 +68,57 @@ static void Show(object viewModel, string prefix = "")
     foreach (var property in properties.Where(p => typeof(IList).IsAssignableFrom(p.PropertyType)))
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
-                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
+    if (viewModel is BrinoLin.Core.ViewModels.FreiesTrainingWindowViewModel { ErgoData: { } live })
+        Console.WriteLine($"   {prefix}Live: Zeit {live.Time:hh\\:mm\\:ss}, Leistung {live.PowerActual} W, Trittfrequenz {live.Cadence}/min, "
+            + $"Puls {live.Pulse}/min, {live.Speed:0.0} km/h, {live.Distance:0.000} km, {live.Calories} kcal, Ø {live.AveragePower:0} W");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
     if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
         Show(page, prefix + "CurrentPageViewModel.");
 }
 
+// An entry without its own text shows its plain values (a profile point row, a tree node).
+static string? Describe(object? entry) => entry?.GetType().GetMethod("ToString", Type.EmptyTypes)!.DeclaringType != typeof(object) ? entry?.ToString()
+    : string.Join(", ", entry.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) || p.PropertyType.IsPrimitive || p.PropertyType == typeof(decimal))
+        .Select(p => $"{p.Name}={p.GetValue(entry)}"));
+
 static object? GetPath(object? target, string path)
 {
     foreach (var name in path.Split('.'))
-        target = target?.GetType().GetProperty(name)?.GetValue(target);
+        target = name.Split('[') is [var list, var index]
+            ? (target?.GetType().GetProperty(list)?.GetValue(target) as IList)?[int.Parse(index.TrimEnd(']'))]
+            : target?.GetType().GetProperty(name)?.GetValue(target);
     return target;
 }
 
 static void SetPath(object target, string path, string text)
 {
+    var root = target;
     var names = path.Split('.');
-    foreach (var name in names[..^1])
-        target = target.GetType().GetProperty(name)!.GetValue(target)!;
-    var property = target.GetType().GetProperty(names[^1]) ?? throw new ArgumentException("Unbekannt: " + path);
+    if (names.Length > 1)
+        target = GetPath(target, string.Join('.', names[..^1])) ?? throw new ArgumentException("Unbekannt: " + path);
+    var property = target.GetType().GetProperty(names[^1]);
+    var method = property is null ? target.GetType().GetMethod(names[^1]) : null;
+    if (property is null && method is null) throw new ArgumentException("Unbekannt: " + path);
     object? value = text;
-    if (text.EndsWith(']') && text.Split('[') is [var list, var index]
-        && target.GetType().GetProperty(list)?.GetValue(target) is IList entries)
-        value = entries[int.Parse(index.TrimEnd(']'))];
-    else if (property.PropertyType != typeof(string))
-        value = Convert.ChangeType(text, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
-    property.SetValue(target, value);
+    if (text.EndsWith(']') && (GetPath(target, text) ?? GetPath(root, text)) is { } entry)
+        value = entry;
+    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType)
+        && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
+        value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
+    // A command runs with the value as its parameter; a method that a view calls (a list's
+    // UpdateSelection) takes it, or a list of that one entry.
+    if (property?.GetValue(target) is ICommand command)
+        command.Execute(value);
+    else if (method?.GetParameters()[0].ParameterType is { IsEnum: true } enumType)
+        method.Invoke(target, [Enum.Parse(enumType, text)]);
+    else if (method != null)
+    {
+        var single = Array.CreateInstance(value.GetType(), 1);
+        single.SetValue(value, 0);
+        method.Invoke(target, [method.GetParameters()[0].ParameterType.IsInstanceOfType(value) ? value : single]);
+    }
+    else
+        property!.SetValue(target, value);
 }
