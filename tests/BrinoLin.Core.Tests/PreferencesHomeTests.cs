@@ -19,6 +19,8 @@ public class PreferencesHomeTests
         var shell = await Shell.ConnectAsync(app);
         var page = await Shell.ShowAsync<PreferencesViewModel>(shell, shell.PreferencesCommand);
         Opener.Install();
+        // The path set here counts only without the AntInterface that the build places beside the program.
+        File.Move(Prefs.BundledAntInterfacePath, Prefs.BundledAntInterfacePath + ".away");
         try
         {
             page.Prefs.UnitSystem = UnitSystem.ImperialUs;
@@ -52,6 +54,7 @@ public class PreferencesHomeTests
         }
         finally
         {
+            File.Move(Prefs.BundledAntInterfacePath + ".away", Prefs.BundledAntInterfacePath);
             LoggingConfig.ApplyLogLevel(LogLevel.Information);
             Reg.EnableSerialPortLogging = false;
             page.Prefs.UnitSystem = UnitSystem.Metric;
