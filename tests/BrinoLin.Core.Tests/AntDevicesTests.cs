@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows.Input;
 using BrinoLin.AntProtocol;
 using BrinoLin.Core.Services;
+using BrinoLin.Core.Services.Ant;
 using BrinoLin.Core.ViewModels;
 using BrinoLin.Model.Services;
 using BrinoLin.Selections;
@@ -31,15 +32,12 @@ public sealed class AntDevicesTests : IDisposable
         Assert.Equal((DeviceConnectionType.AntFec, 2345, true), (first.Device.ConnectionType, first.Device.AntFecDeviceNumber, first.Device.AntFecUseSpecificDevice));
         Assert.Equal(first.Device.Id, app.Ioc.Resolve<Prefs>().ActiveErgometerDeviceId);
 
-        // The saved trainer is listed again as already added; a repeated scan result stays one entry.
+        // The saved trainer is listed again, as already added.
         devices.NewErgometerDeviceCommand.Execute(null);
         var finder = await app.WaitForAsync<DeviceFinderViewModel>();
         finder.AntOptionSelected = true;
-        await Until(() => finder.Devices.Count == 2);
-        var launcher = Field<AntInterfaceLauncher>(finder, "launcher");
-        Field<Action<FecDeviceFoundMessage>>(launcher, "FecDeviceFound")(new FecDeviceFoundMessage(2346, 5));
-        await Task.Delay(200);
-        Assert.Equal(2, finder.Devices.Count);
+        // The finder opens on Bluetooth; a device it heard before the switch may still be listed.
+        await Until(() => finder.Devices.Count(d => d.Device is AntFecDeviceInfo) == 2);
         Assert.False(finder.Devices.Single(d => d.Text.Contains("2345")).IsSelectable);
         finder.SelectedDevice = finder.Devices.Single(d => d.Text.Contains("2346"));
         finder.SelectCommand.Execute(null);
@@ -53,6 +51,16 @@ public sealed class AntDevicesTests : IDisposable
         await Until(() => devices.ErgometerDevices!.Count == 1);
         using var context = new EcContext(app.PathOf("ant.db"));
         Assert.Equal(2346, Assert.Single(context.Device).AntFecDeviceNumber);
+
+        // A strap that the scan reports again stays one entry (the strap scan ends after four).
+        devices.NewPulsmesserDeviceCommand.Execute(null);
+        finder = await app.WaitForAsync<DeviceFinderViewModel>();
+        finder.AntOptionSelected = true;
+        await Until(() => finder.StatusText == Text("DeviceFinderViewModel", "ScanFinished", 4));
+        var launcher = Field<AntInterfaceLauncher>(finder, "launcher");
+        Field<Action<HrmDeviceFoundMessage>>(launcher, "HrmDeviceFound")(new HrmDeviceFoundMessage(1002, 1));
+        Assert.Equal(4, finder.Devices.Count(d => d.Device is AntHrmDeviceInfo));
+        finder.AbortCommand.Execute(null);
     }
 
     [Fact]
