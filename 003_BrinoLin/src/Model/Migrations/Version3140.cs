@@ -87,6 +87,27 @@ namespace BrinoLin.Model.Migrations
                 type: "INTEGER",
                 nullable: true);
 
+            migrationBuilder.AddColumn<int>(
+                name: "PowerMin",
+                table: "Device",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 25);
+
+            migrationBuilder.AddColumn<int>(
+                name: "PowerMax",
+                table: "Device",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 400);
+
+            migrationBuilder.AddColumn<int>(
+                name: "PowerStep",
+                table: "Device",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 5);
+
             migrationBuilder.AddForeignKey(
                 name: "FK_Training_Profile_Profile_id",
                 table: "Training",
@@ -133,6 +154,18 @@ namespace BrinoLin.Model.Migrations
 
             migrationBuilder.DropColumn(
                 name: "SerialBaudRate",
+                table: "Device");
+
+            migrationBuilder.DropColumn(
+                name: "PowerMin",
+                table: "Device");
+
+            migrationBuilder.DropColumn(
+                name: "PowerMax",
+                table: "Device");
+
+            migrationBuilder.DropColumn(
+                name: "PowerStep",
                 table: "Device");
 
             migrationBuilder.AlterColumn<int>(
