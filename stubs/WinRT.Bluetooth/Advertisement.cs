@@ -1,5 +1,5 @@
 // Stand-in for the Windows Runtime's Windows.Devices.Bluetooth.Advertisement: a watcher that, while
-// started, hears every peripheral of SimulatedRadio advertise ten times a second.
+// started, hears every peripheral of SimulatedRadio in range advertise ten times a second.
 using Windows.Foundation;
 
 namespace Windows.Devices.Bluetooth.Advertisement;
@@ -72,7 +72,7 @@ public sealed class BluetoothLEAdvertisementWatcher
     /// </summary>
     private void Hear()
     {
-        foreach (var peripheral in SimulatedRadio.Peripherals)
+        foreach (var peripheral in SimulatedRadio.Peripherals.Where(p => !p.DroppedOutOfRange()))
         {
             lock (sync)
             {

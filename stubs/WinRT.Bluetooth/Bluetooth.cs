@@ -43,13 +43,15 @@ namespace Windows.Devices.Bluetooth
 
     /// <summary>
     /// A handle on one peripheral. The link comes up with the first service query and goes down
-    /// when the handle is disposed; the peripheral forgets its client once no handle is connected.
+    /// when the handle is disposed or the peripheral goes out of range; the peripheral forgets its
+    /// client once no handle is connected. A handle whose link dropped stays disconnected.
     /// </summary>
     public sealed class BluetoothLEDevice : IDisposable
     {
         private readonly List<GattDeviceService> services = [];
         private bool linked;
         private bool disposed;
+        private int linkGeneration;
 
         private BluetoothLEDevice(SimulatedPeripheral peripheral) => Peripheral = peripheral;
 
@@ -57,7 +59,7 @@ namespace Windows.Devices.Bluetooth
 
         public string Name => Peripheral.Name;
 
-        public BluetoothConnectionStatus ConnectionStatus => linked && !disposed
+        public BluetoothConnectionStatus ConnectionStatus => linked && !disposed && Reachable
             ? BluetoothConnectionStatus.Connected
             : BluetoothConnectionStatus.Disconnected;
 
@@ -75,9 +77,15 @@ namespace Windows.Devices.Bluetooth
         public IAsyncOperation<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid serviceUuid, BluetoothCacheMode cacheMode)
         {
             ThrowIfDisposed();
+            if (!linked ? Peripheral.DroppedOutOfRange() : !Reachable)
+            {
+                return AsyncOperation<GattDeviceServicesResult>.Completed(new GattDeviceServicesResult(GattCommunicationStatus.Unreachable, []));
+            }
+
             if (!linked)
             {
                 linked = true;
+                linkGeneration = Peripheral.LinkGeneration;
                 Peripheral.Connect();
             }
 
@@ -92,6 +100,9 @@ namespace Windows.Devices.Bluetooth
 
         internal void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(disposed, this);
 
+        /// <summary>False once the peripheral is out of range or the link this handle had has dropped.</summary>
+        internal bool Reachable => !Peripheral.DroppedOutOfRange() && (!linked || linkGeneration == Peripheral.LinkGeneration);
+
         public void Dispose()
         {
             if (disposed)
@@ -105,7 +116,7 @@ namespace Windows.Devices.Bluetooth
                 Peripheral.Unsubscribe(characteristic);
             }
 
-            if (linked)
+            if (linked && linkGeneration == Peripheral.LinkGeneration)
             {
                 Peripheral.Disconnect();
             }

@@ -120,9 +120,10 @@ public sealed class GattCharacteristic
     public IAsyncOperation<GattReadResult> ReadValueAsync(BluetoothCacheMode cacheMode)
     {
         device.ThrowIfDisposed();
-        var value = Properties.HasFlag(GattProperty.Read) ? device.Peripheral.Read(Uuid) : null;
+        var reachable = device.Reachable;
+        var value = reachable && Properties.HasFlag(GattProperty.Read) ? device.Peripheral.Read(Uuid) : null;
         return AsyncOperation<GattReadResult>.Completed(value is null
-            ? new GattReadResult(GattCommunicationStatus.ProtocolError, new ByteBuffer([]))
+            ? new GattReadResult(reachable ? GattCommunicationStatus.ProtocolError : GattCommunicationStatus.Unreachable, new ByteBuffer([]))
             : new GattReadResult(GattCommunicationStatus.Success, new ByteBuffer(value)));
     }
 
@@ -131,8 +132,8 @@ public sealed class GattCharacteristic
         device.ThrowIfDisposed();
         var bytes = new byte[value.Length];
         DataReader.FromBuffer(value).ReadBytes(bytes);
-        return AsyncOperation<GattCommunicationStatus>.Completed(Properties.HasFlag(GattProperty.Write)
-            ? device.Peripheral.Write(Uuid, bytes)
+        return AsyncOperation<GattCommunicationStatus>.Completed(!device.Reachable ? GattCommunicationStatus.Unreachable
+            : Properties.HasFlag(GattProperty.Write) ? device.Peripheral.Write(Uuid, bytes)
             : GattCommunicationStatus.ProtocolError);
     }
 
@@ -147,6 +148,11 @@ public sealed class GattCharacteristic
             GattClientCharacteristicConfigurationDescriptorValue.Indicate => GattProperty.Indicate,
             _ => (GattProperty)0,
         };
+        if (!device.Reachable)
+        {
+            return AsyncOperation<GattCommunicationStatus>.Completed(GattCommunicationStatus.Unreachable);
+        }
+
         if (!Properties.HasFlag(needed))
         {
             return AsyncOperation<GattCommunicationStatus>.Completed(GattCommunicationStatus.ProtocolError);

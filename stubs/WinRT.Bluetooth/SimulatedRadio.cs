@@ -1,7 +1,9 @@
 // The simulated radio behind this Windows Runtime Bluetooth stand-in: the peripherals in range, and
 // what every peripheral shares: its GATT table, its subscribed clients, and one report timer while
 // anyone listens. Notifications and indications reach the clients in order on one pool thread at a
-// time, as over one radio link.
+// time, as over one radio link. A peripheral whose name is a line of the file that the environment
+// variable BLE_STUB_OUT_OF_RANGE names is out of range: it neither advertises nor answers, and its
+// links drop, as when a trainer is switched off or carried away.
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 namespace Windows.Devices.Bluetooth;
@@ -33,6 +35,12 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
     private Task delivery = Task.CompletedTask;
     private Timer? reporting;
     private int links;
+
+    /// <summary>Counts the dropped links; a handle linked before the last drop stays disconnected.</summary>
+    public int LinkGeneration { get; private set; }
+
+    public bool InRange => Environment.GetEnvironmentVariable("BLE_STUB_OUT_OF_RANGE") is not { Length: > 0 } file
+        || !File.Exists(file) || !File.ReadLines(file).Contains(name);
 
     public ulong Address => address;
 
@@ -83,8 +91,32 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
                 subscribers.Add(characteristic);
             }
 
-            reporting ??= new Timer(_ => Report(), null, TimeSpan.Zero, reportInterval);
+            reporting ??= new Timer(_ => { if (!DroppedOutOfRange()) Report(); }, null, TimeSpan.Zero, reportInterval);
         }
+    }
+
+    /// <summary>Out of range, every link drops: no more notifications, and what the clients set is forgotten.</summary>
+    public bool DroppedOutOfRange()
+    {
+        if (InRange)
+        {
+            return false;
+        }
+
+        lock (StateLock)
+        {
+            if (links > 0 || subscribers.Count > 0)
+            {
+                subscribers.Clear();
+                reporting?.Dispose();
+                reporting = null;
+                links = 0;
+                LinkGeneration++;
+                Reset();
+            }
+        }
+
+        return true;
     }
 
     public void Unsubscribe(GattCharacteristic characteristic)
