@@ -250,7 +250,7 @@ namespace BrinoLin.Ec2
 
         /// <summary>Interpretiert ein Indoor Bike Data-Notification (Flags-abhaengige Feldfolge, alle
         /// Felder optional - daher wird jedes Flag-Bit in der Reihenfolge der Felder behandelt).</summary>
-        private ErgometerData? ParseIndoorBikeData(IBuffer buffer)
+        internal ErgometerData? ParseIndoorBikeData(IBuffer buffer)
         {
             try
             {

@@ -222,7 +222,7 @@ public class BlePulsmesser
     }
 
     /// <summary>Dekodiert ein Heart Rate Measurement Packet nach Bluetooth SIG (Flags Bit0: UInt8/UInt16, Bit2..1: Kontaktbit).</summary>
-    private static int? ParseHeartRate(IBuffer buffer, out bool? contact)
+    internal static int? ParseHeartRate(IBuffer buffer, out bool? contact)
     {
         contact = null;
         try
