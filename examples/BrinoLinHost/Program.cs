@@ -8,9 +8,10 @@ using MvvmCross.ViewModels;
 // shows which view model is open with its texts, lists and commands, and those of the page it
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
-// entry of a list), an empty line shows the state again, "exit" ends.
+// entry of a list), another path prints its value, an empty line shows the state again, "exit" ends.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
+object? page = null;
 
 while (true)
 {
@@ -20,6 +21,14 @@ while (true)
     {
         Console.WriteLine("Kein View-Model offen.");
         return;
+    }
+    // As the WPF page's Loaded and Unloaded do, the Shell's page hears that it is shown or left
+    // (DevicesViewModel starts and stops its Bluetooth presence and port watch).
+    if (shown.GetType().GetProperty("CurrentPageViewModel") is { } pageProperty && pageProperty.GetValue(shown) is var current && current != page)
+    {
+        page?.GetType().GetMethod("OnViewDeactivated")?.Invoke(page, null);
+        current?.GetType().GetMethod("OnViewActivated")?.Invoke(current, null);
+        page = current;
     }
     Show(shown);
     Console.Write("> ");
@@ -34,6 +43,8 @@ while (true)
             if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
+        else if (input.Length > 0)
+            Console.WriteLine($"{input}: {Describe(GetPath(shown, input))}");
     }
     catch (Exception ex)
     {
@@ -54,12 +65,17 @@ static void Show(object viewModel, string prefix = "")
     foreach (var property in properties.Where(p => typeof(IList).IsAssignableFrom(p.PropertyType)))
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
-                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {entries[i]}");
+                Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
     if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
         Show(page, prefix + "CurrentPageViewModel.");
 }
+
+// An object without its own ToString shows its texts and numbers.
+static string Describe(object? entry) => entry is null || $"{entry}" != entry.GetType().ToString() ? $"{entry}"
+    : string.Join(", ", entry.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0
+        && (p.PropertyType == typeof(string) || p.PropertyType.IsPrimitive)).Select(p => $"{p.Name}={p.GetValue(entry)}"));
 
 static object? GetPath(object? target, string path)
 {

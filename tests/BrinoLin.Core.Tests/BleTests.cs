@@ -57,25 +57,23 @@ public class BleTests
         var finder = await app.WaitForAsync<DeviceFinderViewModel>(f => f.Devices.Count == 2);
         finder.SelectedDevice = finder.Devices.Single(d => ((BleDeviceInfo)d.Device).Profile == BleProfile.Ftms);
         finder.SelectCommand.Execute(null);
-        var bike = await WaitAsync(() => devices.SelectedErgometerDevice);
+        var bike = await WaitAsync(() => devices.ErgometerDevices!.FirstOrDefault(r => r.IsActive));
         Assert.Equal((DeviceConnectionType.Ble, "00124BA93310", "SIM FTMS Bike"), (bike.Device.ConnectionType, bike.Device.BleDeviceAddress, bike.Device.BleDeviceName));
         Assert.Equal(bike.Device.Id, app.Ioc.Resolve<Prefs>().ActiveErgometerDeviceId);
 
         devices.TestBleCommand.Execute(null);
-        var test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded);
-        Assert.Contains("SIM FTMS Bike", test.StatusText);
+        var test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded && (t.StatusText ?? "").Contains("SIM FTMS Bike"));
         test.AbortCommand.Execute(null);
 
         devices.NewPulsmesserDeviceCommand.Execute(null);
         finder = await app.WaitForAsync<DeviceFinderViewModel>(f => f.Devices.Count == 1);
         finder.SelectedDevice = finder.Devices[0];
         finder.SelectCommand.Execute(null);
-        var strap = await WaitAsync(() => devices.SelectedPulsmesserDevice);
+        var strap = await WaitAsync(() => devices.PulsmesserDevices!.FirstOrDefault(r => r.IsActive));
         Assert.Equal(DeviceConnectionType.BleHrs, strap.Device.ConnectionType);
 
         devices.TestBlePulsmesserCommand.Execute(null);
-        test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded);
-        Assert.Contains("Puls 1", test.StatusText);
+        test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded && (t.StatusText ?? "").Contains("Puls 1"));
         test.AbortCommand.Execute(null);
 
         devices.OnViewActivated();
@@ -96,6 +94,8 @@ public class BleTests
         var training = await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => t.ErgoData is { Cadence: 90, Pulse: > 0 });
         Assert.InRange(training.ErgoData!.Pulse, 110, 130);
         Assert.False(training.ShowSimulator);
+        training.UseGearshifter = true;
+        await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => t.ErgoData is { Power: > 0 } d && d.Power == d.TargetPower);
         await app.Navigation.Close(training);
     }
 
