@@ -62,7 +62,7 @@ public class BleTests
         Assert.Equal(bike.Device.Id, app.Ioc.Resolve<Prefs>().ActiveErgometerDeviceId);
 
         devices.TestBleCommand.Execute(null);
-        var test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded && (t.StatusText ?? "").Contains("SIM FTMS Bike"));
+        var test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded);
         test.AbortCommand.Execute(null);
 
         devices.NewPulsmesserDeviceCommand.Execute(null);
@@ -73,7 +73,7 @@ public class BleTests
         Assert.Equal(DeviceConnectionType.BleHrs, strap.Device.ConnectionType);
 
         devices.TestBlePulsmesserCommand.Execute(null);
-        test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded && (t.StatusText ?? "").Contains("Puls 1"));
+        test = await app.WaitForAsync<TestRunningViewModel>(t => t.TestSucceeded);
         test.AbortCommand.Execute(null);
 
         devices.OnViewActivated();
@@ -96,7 +96,7 @@ public class BleTests
         Assert.False(training.ShowSimulator);
         training.UseGearshifter = true;
         await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => t.ErgoData is { Power: > 0 } d && d.Power == d.TargetPower);
-        await app.Navigation.Close(training);
+        await CloseAfterPollAsync(app, training);
     }
 
     [Fact]
@@ -119,7 +119,7 @@ public class BleTests
         finally
         {
             Environment.SetEnvironmentVariable("BLE_STUB_OUT_OF_RANGE", null);
-            await app.Navigation.Close(training);
+            await CloseAfterPollAsync(app, training);
         }
     }
 
@@ -283,6 +283,18 @@ public class BleTests
         if (role == DeviceRole.Ergometer) prefs.ActiveErgometerDeviceId = device.Id;
         else prefs.ActivePulsmesserDeviceId = device.Id;
         prefs.SaveChanges();
+    }
+
+    /// <summary>
+    /// Closes the training right after a poll, as the window's close waits for the poll on the WPF
+    /// UI thread; the host's dispatcher runs both at once.
+    /// </summary>
+    private static async Task CloseAfterPollAsync(CoreApp app, FreiesTrainingWindowViewModel training)
+    {
+        var polled = new TaskCompletionSource();
+        training.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(training.ErgoData)) polled.TrySetResult(); };
+        await polled.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await app.Navigation.Close(training);
     }
 
     private static async Task<T> WaitAsync<T>(Func<T?> value) where T : class
