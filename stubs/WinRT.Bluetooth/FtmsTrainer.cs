@@ -1,7 +1,9 @@
 // Simulated FTMS indoor bike behind the Windows Runtime Bluetooth stand-in (Fitness Machine Service
 // 0x1826): it serves its features and supported power range for reading, answers the control point
 // with an indication (response code 0x80, request opcode, result) and notifies Indoor Bike Data once
-// a second, where the power is the target power it was given while a session runs.
+// a second, where the power is the target power it was given while a session runs. Control belongs to
+// the client that asked for it last, as on trainers that serve several apps; the client it was
+// taken from gets Control Not Permitted until it asks again.
 using System.Buffers.Binary;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using static Windows.Devices.Bluetooth.SimulatedRadio;
@@ -39,7 +41,7 @@ internal sealed class FtmsTrainer() : SimulatedPeripheral(0x00_12_4B_A9_33_10, B
     private const byte InvalidParameter = 0x03;
     private const byte ControlNotPermitted = 0x05;
 
-    private bool controlled;
+    private BluetoothLEDevice? controller;
     private bool running;
     private short targetPower;
 
@@ -60,29 +62,29 @@ internal sealed class FtmsTrainer() : SimulatedPeripheral(0x00_12_4B_A9_33_10, B
     /// A control point write without indications switched on is refused, as the ATT error "Client
     /// Characteristic Configuration Descriptor Improperly Configured" does.
     /// </summary>
-    public override GattCommunicationStatus Write(Guid uuid, byte[] value)
+    public override GattCommunicationStatus Write(Guid uuid, byte[] value, BluetoothLEDevice client)
     {
-        if (value.Length == 0 || !IsSubscribed(ControlPoint))
+        if (value.Length == 0 || !IsSubscribed(ControlPoint, client))
         {
             return GattCommunicationStatus.ProtocolError;
         }
 
         lock (StateLock)
         {
-            Notify(ControlPoint, [ResponseCode, value[0], Execute(value)]);
+            Notify(ControlPoint, [ResponseCode, value[0], Execute(value, client)], client);
         }
 
         return GattCommunicationStatus.Success;
     }
 
-    private byte Execute(byte[] request)
+    private byte Execute(byte[] request, BluetoothLEDevice client)
     {
         switch (request[0])
         {
             case RequestControl:
-                controlled = true;
+                controller = client;
                 return Success;
-            case SetTargetPower or StartOrResume or StopOrPause when !controlled:
+            case SetTargetPower or StartOrResume or StopOrPause when controller != client:
                 return ControlNotPermitted;
             case SetTargetPower when request.Length != 3:
                 return InvalidParameter;
@@ -125,7 +127,7 @@ internal sealed class FtmsTrainer() : SimulatedPeripheral(0x00_12_4B_A9_33_10, B
     /// <summary>Control ends with the connection.</summary>
     protected override void Reset()
     {
-        controlled = false;
+        controller = null;
         running = false;
         targetPower = 0;
     }

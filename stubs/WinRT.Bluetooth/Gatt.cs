@@ -113,6 +113,8 @@ public sealed class GattCharacteristic
 
     public Guid Uuid { get; }
 
+    internal BluetoothLEDevice Device => device;
+
     public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs>? ValueChanged;
 
     private GattProperty Properties => device.Peripheral.Characteristics[Uuid];
@@ -133,7 +135,7 @@ public sealed class GattCharacteristic
         var bytes = new byte[value.Length];
         DataReader.FromBuffer(value).ReadBytes(bytes);
         return AsyncOperation<GattCommunicationStatus>.Completed(!device.Reachable ? GattCommunicationStatus.Unreachable
-            : Properties.HasFlag(GattProperty.Write) ? device.Peripheral.Write(Uuid, bytes)
+            : Properties.HasFlag(GattProperty.Write) ? device.Peripheral.Write(Uuid, bytes, device)
             : GattCommunicationStatus.ProtocolError);
     }
 

@@ -55,7 +55,8 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
     /// <summary>The value of a readable characteristic, or null.</summary>
     public virtual byte[]? Read(Guid uuid) => null;
 
-    public virtual GattCommunicationStatus Write(Guid uuid, byte[] value) => GattCommunicationStatus.ProtocolError;
+    /// <summary>A write of the client that the handle stands for.</summary>
+    public virtual GattCommunicationStatus Write(Guid uuid, byte[] value, BluetoothLEDevice client) => GattCommunicationStatus.ProtocolError;
 
     /// <summary>One round of the notifications this peripheral sends by itself.</summary>
     protected abstract void Report();
@@ -131,20 +132,20 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
         }
     }
 
-    protected bool IsSubscribed(Guid uuid)
+    protected bool IsSubscribed(Guid uuid, BluetoothLEDevice client)
     {
         lock (StateLock)
         {
-            return subscribers.Any(c => c.Uuid == uuid);
+            return subscribers.Any(c => c.Uuid == uuid && c.Device == client);
         }
     }
 
-    /// <summary>Sends a value to every client that subscribed to the characteristic.</summary>
-    protected void Notify(Guid uuid, byte[] value)
+    /// <summary>Sends a value to every client that subscribed to the characteristic, or to the one given.</summary>
+    protected void Notify(Guid uuid, byte[] value, BluetoothLEDevice? client = null)
     {
         lock (StateLock)
         {
-            var targets = subscribers.Where(c => c.Uuid == uuid).ToArray();
+            var targets = subscribers.Where(c => c.Uuid == uuid && (client is null || c.Device == client)).ToArray();
             if (targets.Length > 0)
             {
                 delivery = delivery.ContinueWith(_ => Array.ForEach(targets, c => c.Deliver(value)), TaskScheduler.Default);

@@ -44,7 +44,7 @@ internal sealed class TacxFecTrainer() : SimulatedPeripheral(0xE1_6A_33_0C_45_9B
     };
 
     /// <summary>A frame that is cut short or fails its checksum is dropped, as the trainer would.</summary>
-    public override GattCommunicationStatus Write(Guid uuid, byte[] value)
+    public override GattCommunicationStatus Write(Guid uuid, byte[] value, BluetoothLEDevice client)
     {
         if (value is [Sync, 9, BroadcastData or AcknowledgedData, _, _, _, _, _, _, _, _, _, var checksum] && Checksum(value.AsSpan(0, 12)) == checksum)
         {

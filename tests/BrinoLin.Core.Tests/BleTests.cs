@@ -124,6 +124,25 @@ public class BleTests
     }
 
     [Fact]
+    public async Task Bike_asks_again_for_the_control_another_app_took()
+    {
+        var scanner = new BleFtmsScanner(NullLogger<BleFtmsScanner>.Instance);
+        var ergometer = new BleFtmsErgometer(NullLogger<BleFtmsErgometer>.Instance);
+        var otherApp = new BleFtmsErgometer(NullLogger<BleFtmsErgometer>.Instance);
+        Assert.True(await ergometer.EstablishConnectionAsync(FtmsBike, scanner, CancellationToken.None));
+        try
+        {
+            Assert.True(await otherApp.EstablishConnectionAsync(FtmsBike, scanner, CancellationToken.None));
+            otherApp.CloseConnection();
+            await WaitAsync(() => ergometer.SendAndReceive(150) is { Power: 150, Frequency: 90 } d ? d : null);
+        }
+        finally
+        {
+            ergometer.CloseConnection();
+        }
+    }
+
+    [Fact]
     public async Task Train_on_the_tacx_trainer()
     {
         using var app = new CoreApp();
