@@ -6,7 +6,6 @@ using BrinoLin.Core.Model;
 using BrinoLin.Model;
 using BrinoLin.Model.Services;
 using BrinoLin.Selections;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Windows.Storage.Streams;
 
@@ -148,7 +147,7 @@ public class BleTests
         using var app = new CoreApp();
         var ergometer = app.Ioc.Resolve<BleFtmsErgometer>();
         await app.Navigation.Navigate<ConnectToErgometerViewModel, ErgometerConnectionRequest>(
-            new ErgometerConnectionRequest(ergometer) { BleAddress = TacxTrainer });
+            new ErgometerConnectionRequest(ergometer) { BleAddress = TacxTrainer }).WaitAsync(TimeSpan.FromSeconds(20));
         try
         {
             ergometer.SendAndReceive(220);
