@@ -9,8 +9,9 @@ using MvvmCross.ViewModels;
 // holds (CurrentPageViewModel). Input: a command's name or dotted path runs it
 // (CurrentPageViewModel.NewUserCommand), "Path=Value" sets a property (Path=List[N] takes an
 // entry of a list, also by a dotted path from the top view model; enums by name), runs a command
-// with the value or calls a method with it, another path prints its value or list, an empty line
-// shows the state again, "close" closes the open view model as its window would, "exit" ends.
+// with the value or calls a method with it (HandleHotkey=ZoomIn), another path prints its value or
+// list, an empty line shows the state again, "close" closes the open view model as its window
+// would, "exit" ends. An open training window shows its live figures.
 string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
 // The splash screen is built on its own task; with a remembered database that takes a while.
@@ -77,6 +78,9 @@ static void Show(object viewModel, string prefix = "")
         if (property.GetValue(viewModel) is IList entries)
             for (int i = 0; i < entries.Count; i++)
                 Console.WriteLine($"   {prefix}{property.Name}[{i}]: {Describe(entries[i])}");
+    if (viewModel is BrinoLin.Core.ViewModels.FreiesTrainingWindowViewModel { ErgoData: { } live })
+        Console.WriteLine($"   {prefix}Live: Zeit {live.Time:hh\\:mm\\:ss}, Leistung {live.PowerActual} W, Trittfrequenz {live.Cadence}/min, "
+            + $"Puls {live.Pulse}/min, {live.Speed:0.0} km/h, {live.Distance:0.000} km, {live.Calories} kcal, Ø {live.AveragePower:0} W");
     var commands = properties.Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)).Select(p => prefix + p.Name);
     Console.WriteLine("   Befehle: " + string.Join(", ", commands));
     if (type.GetProperty("CurrentPageViewModel")?.GetValue(viewModel) is { } page)
@@ -116,6 +120,8 @@ static void SetPath(object target, string path, string text)
     // UpdateSelection) takes it, or a list of that one entry.
     if (property?.GetValue(target) is ICommand command)
         command.Execute(value);
+    else if (method?.GetParameters()[0].ParameterType is { IsEnum: true } enumType)
+        method.Invoke(target, [Enum.Parse(enumType, text)]);
     else if (method != null)
     {
         var single = Array.CreateInstance(value.GetType(), 1);
