@@ -16,6 +16,7 @@ string settingsPath = args.Length > 0 ? args[0] : JsonSettings.DefaultPath;
 var navigation = CoreHost.Start(new JsonSettings(settingsPath), new ConsoleDialogs());
 // The splash screen is built on its own task; with a remembered database that takes a while.
 for (int wait = 0; wait < 40 && navigation.OpenViewModels.Count == 0; wait++) await Task.Delay(250);
+object? page = null;
 
 while (true)
 {
@@ -25,6 +26,14 @@ while (true)
     {
         Console.WriteLine("Kein View-Model offen.");
         return;
+    }
+    // As the WPF page's Loaded and Unloaded do, the Shell's page hears that it is shown or left
+    // (DevicesViewModel starts and stops its Bluetooth presence and port watch).
+    if (shown.GetType().GetProperty("CurrentPageViewModel") is { } pageProperty && pageProperty.GetValue(shown) is var current && current != page)
+    {
+        page?.GetType().GetMethod("OnViewDeactivated")?.Invoke(page, null);
+        current?.GetType().GetMethod("OnViewActivated")?.Invoke(current, null);
+        page = current;
     }
     Show(shown);
     Console.Write("> ");

@@ -1,7 +1,9 @@
 // The simulated radio behind this Windows Runtime Bluetooth stand-in: the peripherals in range, and
 // what every peripheral shares: its GATT table, its subscribed clients, and one report timer while
 // anyone listens. Notifications and indications reach the clients in order on one pool thread at a
-// time, as over one radio link.
+// time, as over one radio link. A peripheral whose name is a line of the file that the environment
+// variable BLE_STUB_OUT_OF_RANGE names is out of range: it neither advertises nor answers, and its
+// links drop, as when a trainer is switched off or carried away.
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 namespace Windows.Devices.Bluetooth;
@@ -34,6 +36,12 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
     private Timer? reporting;
     private int links;
 
+    /// <summary>Counts the dropped links; a handle linked before the last drop stays disconnected.</summary>
+    public int LinkGeneration { get; private set; }
+
+    public bool InRange => Environment.GetEnvironmentVariable("BLE_STUB_OUT_OF_RANGE") is not { Length: > 0 } file
+        || !File.Exists(file) || !File.ReadLines(file).Contains(name);
+
     public ulong Address => address;
 
     public BluetoothAddressType AddressType => addressType;
@@ -47,7 +55,8 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
     /// <summary>The value of a readable characteristic, or null.</summary>
     public virtual byte[]? Read(Guid uuid) => null;
 
-    public virtual GattCommunicationStatus Write(Guid uuid, byte[] value) => GattCommunicationStatus.ProtocolError;
+    /// <summary>A write of the client that the handle stands for.</summary>
+    public virtual GattCommunicationStatus Write(Guid uuid, byte[] value, BluetoothLEDevice client) => GattCommunicationStatus.ProtocolError;
 
     /// <summary>One round of the notifications this peripheral sends by itself.</summary>
     protected abstract void Report();
@@ -83,8 +92,32 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
                 subscribers.Add(characteristic);
             }
 
-            reporting ??= new Timer(_ => Report(), null, TimeSpan.Zero, reportInterval);
+            reporting ??= new Timer(_ => { if (!DroppedOutOfRange()) Report(); }, null, TimeSpan.Zero, reportInterval);
         }
+    }
+
+    /// <summary>Out of range, every link drops: no more notifications, and what the clients set is forgotten.</summary>
+    public bool DroppedOutOfRange()
+    {
+        if (InRange)
+        {
+            return false;
+        }
+
+        lock (StateLock)
+        {
+            if (links > 0 || subscribers.Count > 0)
+            {
+                subscribers.Clear();
+                reporting?.Dispose();
+                reporting = null;
+                links = 0;
+                LinkGeneration++;
+                Reset();
+            }
+        }
+
+        return true;
     }
 
     public void Unsubscribe(GattCharacteristic characteristic)
@@ -99,20 +132,20 @@ internal abstract class SimulatedPeripheral(ulong address, BluetoothAddressType 
         }
     }
 
-    protected bool IsSubscribed(Guid uuid)
+    protected bool IsSubscribed(Guid uuid, BluetoothLEDevice client)
     {
         lock (StateLock)
         {
-            return subscribers.Any(c => c.Uuid == uuid);
+            return subscribers.Any(c => c.Uuid == uuid && c.Device == client);
         }
     }
 
-    /// <summary>Sends a value to every client that subscribed to the characteristic.</summary>
-    protected void Notify(Guid uuid, byte[] value)
+    /// <summary>Sends a value to every client that subscribed to the characteristic, or to the one given.</summary>
+    protected void Notify(Guid uuid, byte[] value, BluetoothLEDevice? client = null)
     {
         lock (StateLock)
         {
-            var targets = subscribers.Where(c => c.Uuid == uuid).ToArray();
+            var targets = subscribers.Where(c => c.Uuid == uuid && (client is null || c.Device == client)).ToArray();
             if (targets.Length > 0)
             {
                 delivery = delivery.ContinueWith(_ => Array.ForEach(targets, c => c.Deliver(value)), TaskScheduler.Default);
