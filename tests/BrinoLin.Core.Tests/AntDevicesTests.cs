@@ -37,18 +37,18 @@ public sealed class AntDevicesTests : IDisposable
         var finder = await app.WaitForAsync<DeviceFinderViewModel>();
         finder.AntOptionSelected = true;
         // The finder opens on Bluetooth; a device it heard before the switch may still be listed.
-        await Until(() => finder.Devices.Count(d => d.Device is AntFecDeviceInfo) == 2);
+        await Shell.UntilAsync(() => finder.Devices.Count(d => d.Device is AntFecDeviceInfo) == 2);
         Assert.False(finder.Devices.Single(d => d.Text.Contains("2345")).IsSelectable);
         finder.SelectedDevice = finder.Devices.Single(d => d.Text.Contains("2346"));
         finder.SelectCommand.Execute(null);
-        await Until(() => devices.ErgometerDevices!.Count == 2);
+        await Shell.UntilAsync(() => devices.ErgometerDevices!.Count == 2);
 
         var second = devices.ErgometerDevices!.Single(r => r.Device.AntFecDeviceNumber == 2346);
         devices.SetActiveErgometerCommand.Execute(second);
-        await Until(() => app.Ioc.Resolve<Prefs>().ActiveErgometerDeviceId == second.Device.Id);
+        await Shell.UntilAsync(() => app.Ioc.Resolve<Prefs>().ActiveErgometerDeviceId == second.Device.Id);
         devices.SelectedErgometerDevice = devices.ErgometerDevices!.Single(r => r != second);
         devices.DeleteErgometerCommand.Execute(null);
-        await Until(() => devices.ErgometerDevices!.Count == 1);
+        await Shell.UntilAsync(() => devices.ErgometerDevices!.Count == 1);
         using var context = new EcContext(app.PathOf("ant.db"));
         Assert.Equal(2346, Assert.Single(context.Device).AntFecDeviceNumber);
 
@@ -56,7 +56,7 @@ public sealed class AntDevicesTests : IDisposable
         devices.NewPulsmesserDeviceCommand.Execute(null);
         finder = await app.WaitForAsync<DeviceFinderViewModel>();
         finder.AntOptionSelected = true;
-        await Until(() => finder.StatusText == Text("DeviceFinderViewModel", "ScanFinished", 4));
+        await Shell.UntilAsync(() => finder.StatusText == Text("DeviceFinderViewModel", "ScanFinished", 4));
         var launcher = Field<AntInterfaceLauncher>(finder, "launcher");
         Field<Action<HrmDeviceFoundMessage>>(launcher, "HrmDeviceFound")(new HrmDeviceFoundMessage(1002, 1));
         Assert.Equal(4, finder.Devices.Count(d => d.Device is AntHrmDeviceInfo));
@@ -100,7 +100,7 @@ public sealed class AntDevicesTests : IDisposable
         // With the gearshift the app sends target power (page 0x31), which the trainer follows.
         training.UseGearshifter = true;
         await TransmittedAsync(line => line.StartsWith("1 2345/17/5 31"));
-        await Until(() => training.ErgoData?.PowerActual is not 100);
+        await Shell.UntilAsync(() => training.ErgoData?.PowerActual is not 100);
         training.PrepareClose();
     }
 
@@ -128,7 +128,7 @@ public sealed class AntDevicesTests : IDisposable
 
         finder.AntOptionSelected = true;
 
-        await Until(() => finder.StatusText == Text("DeviceFinderViewModel", "AntStickError"));
+        await Shell.UntilAsync(() => finder.StatusText == Text("DeviceFinderViewModel", "AntStickError"));
     }
 
     [Fact]
@@ -143,16 +143,7 @@ public sealed class AntDevicesTests : IDisposable
 
     private async Task<DevicesViewModel> DevicesPageAsync()
     {
-        var splash = await app.WaitForAsync<SplashScreenViewModel>();
-        app.Dialogs.Files.Enqueue(app.PathOf("ant.db"));
-        splash.CreateNewDatabase.Execute(null);
-        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
-        setup.NewUser!.UserID = "anna";
-        setup.CreateUserCommand.Execute(null);
-        splash = await app.WaitForAsync<SplashScreenViewModel>(s => s.Users?.Count == 1 && !s.IsMigrating);
-        splash.CurrentUser = splash.Users[0];
-        splash.ConnectUser.Execute(null);
-        var shell = await app.WaitForAsync<ShellViewModel>();
+        var shell = await app.LoginAsync("ant.db", "anna");
         shell.ShowDevicesCommand.Execute(null);
         return (DevicesViewModel)(await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is DevicesViewModel)).CurrentPageViewModel;
     }
@@ -165,10 +156,10 @@ public sealed class AntDevicesTests : IDisposable
         newDevice.Execute(null);
         var finder = await app.WaitForAsync<DeviceFinderViewModel>();
         finder.AntOptionSelected = true;
-        await Until(() => finder.Devices.Any(d => d.Text.Contains(number.ToString())));
+        await Shell.UntilAsync(() => finder.Devices.Any(d => d.Text.Contains(number.ToString())));
         finder.SelectedDevice = finder.Devices.Single(d => d.Text.Contains(number.ToString()));
         finder.SelectCommand.Execute(null);
-        await Until(() => devices.ErgometerDevices.Count + devices.PulsmesserDevices.Count > before);
+        await Shell.UntilAsync(() => devices.ErgometerDevices.Count + devices.PulsmesserDevices.Count > before);
     }
 
     /// <summary>Starts a free training from the Shell; the connect dialog closes once the trainer answers.</summary>
@@ -178,19 +169,10 @@ public sealed class AntDevicesTests : IDisposable
         return await app.WaitForAsync(until);
     }
 
-    private Task TransmittedAsync(Func<string, bool> match) => Until(() => File.ReadAllLines(txLog).Any(match));
+    private Task TransmittedAsync(Func<string, bool> match) => Shell.UntilAsync(() => File.ReadAllLines(txLog).Any(match));
 
     private static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited++)
-        {
-            if (waited == 400) throw new TimeoutException();
-            await Task.Delay(50);
-        }
-    }
 
     private static string Text(string type, string name, params object[] args) =>
         new MvxLanguageBinder("", type).GetText(name, args);

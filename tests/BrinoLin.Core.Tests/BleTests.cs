@@ -48,7 +48,7 @@ public class BleTests
     public async Task Devices_page_finds_saves_tests_and_shows_presence()
     {
         using var app = new CoreApp();
-        var shell = await ShellAsync(app);
+        var shell = await app.LoginAsync("ble.db", "ben");
         await shell.ShowDevicesAsync();
         var devices = await WaitAsync(() => shell.CurrentPageViewModel as DevicesViewModel);
 
@@ -85,7 +85,7 @@ public class BleTests
     public async Task Free_training_connects_the_ftms_bike_and_the_heart_rate_strap()
     {
         using var app = new CoreApp();
-        var shell = await ShellAsync(app);
+        var shell = await app.LoginAsync("ble.db", "ben");
         await ActivateAsync(app, DeviceConnectionType.Ble, FtmsBike);
         await ActivateAsync(app, DeviceConnectionType.BleHrs, HeartRateStrap);
 
@@ -102,7 +102,7 @@ public class BleTests
     public async Task Free_training_reconnects_the_bike_after_a_lost_link()
     {
         using var app = new CoreApp();
-        var shell = await ShellAsync(app);
+        var shell = await app.LoginAsync("ble.db", "ben");
         await ActivateAsync(app, DeviceConnectionType.Ble, FtmsBike);
         shell.NewFreePracticeCommand.Execute(null);
         var training = await app.WaitForAsync<FreiesTrainingWindowViewModel>(t => t.ErgoData is { Cadence: 90 });
@@ -272,20 +272,6 @@ public class BleTests
         public DateTimeOffset Now { get; set; } = DateTimeOffset.UnixEpoch;
 
         public override DateTimeOffset GetUtcNow() => Now;
-    }
-
-    private static async Task<ShellViewModel> ShellAsync(CoreApp app)
-    {
-        var splash = await app.WaitForAsync<SplashScreenViewModel>();
-        app.Dialogs.Files.Enqueue(app.PathOf("ble.db"));
-        splash.CreateNewDatabase.Execute(null);
-        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
-        setup.NewUser!.UserID = "ben";
-        setup.CreateUserCommand.Execute(null);
-        await app.WaitForAsync<SplashScreenViewModel>(s => s.Users.Count == 1 && !s.IsMigrating);
-        splash.CurrentUser = splash.Users[0];
-        splash.ConnectUser.Execute(null);
-        return await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
     }
 
     /// <summary>Saves a device of the connected user and makes it the active one of its role.</summary>

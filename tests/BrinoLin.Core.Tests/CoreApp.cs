@@ -1,4 +1,5 @@
 using BrinoLin.Core.Services;
+using BrinoLin.Core.ViewModels;
 using BrinoLin.Host;
 using MvvmCross;
 using MvvmCross.IoC;
@@ -40,6 +41,22 @@ internal sealed class CoreApp : IDisposable
             await Task.Delay(50);
         }
         throw new TimeoutException($"{typeof(T).Name} was not shown; open: {string.Join(", ", Navigation.OpenViewModels.Select(v => v.GetType().Name))}");
+    }
+
+    /// <summary>Creates the database and the user through the splash screen and connects the user, as the splash screen does.</summary>
+    public async Task<ShellViewModel> LoginAsync(string database, string user, string? firstName = null)
+    {
+        var splash = await WaitForAsync<SplashScreenViewModel>();
+        Dialogs.Files.Enqueue(PathOf(database));
+        splash.CreateNewDatabase.Execute(null);
+        var setup = await WaitForAsync<InitialUserSetupViewModel>();
+        setup.NewUser!.UserID = user;
+        if (firstName != null) setup.NewUser.FirstName = firstName;
+        setup.CreateUserCommand.Execute(null);
+        await WaitForAsync<SplashScreenViewModel>(s => s.Users?.Count == 1 && !s.IsMigrating);
+        splash.CurrentUser = splash.Users[0];
+        splash.ConnectUser.Execute(null);
+        return await WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
     }
 
     public void Dispose()

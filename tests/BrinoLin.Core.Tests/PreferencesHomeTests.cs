@@ -16,7 +16,7 @@ public class PreferencesHomeTests
     public async Task Preferences_save_cancel_reset_units_log_level_and_ant_settings()
     {
         using var app = new CoreApp();
-        var shell = await Shell.ConnectAsync(app);
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
         var page = await Shell.ShowAsync<PreferencesViewModel>(shell, shell.PreferencesCommand);
         Opener.Install();
         // The path set here counts only without the AntInterface that the build places beside the program.
@@ -67,7 +67,7 @@ public class PreferencesHomeTests
     {
         using var server = new VersionServer("""{"version":"99.1"}""");
         using var app = new CoreApp(settings => settings.UpdateCheckUrl = server.Url);
-        var shell = await Shell.ConnectAsync(app);
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
         var home = (HomeViewModel)shell.CurrentPageViewModel;
         Opener.Install();
         await Shell.UntilAsync(() => home.IsNewVersionAvailable);

@@ -146,16 +146,7 @@ public class SerialErgometerTests
     private static async Task<DevicesViewModel> DevicesPageAsync(CoreApp app)
     {
         Environment.SetEnvironmentVariable("BRINOLIN_SERIAL_PORTS", StandInErgometer.Folder + "/ttyKettler");
-        var splash = await app.WaitForAsync<SplashScreenViewModel>();
-        app.Dialogs.Files.Enqueue(app.PathOf("serial.db"));
-        splash.CreateNewDatabase.Execute(null);
-        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
-        setup.NewUser!.UserID = "sepp";
-        setup.CreateUserCommand.Execute(null);
-        await app.WaitForAsync<SplashScreenViewModel>(s => s.Users.Count == 1 && !s.IsMigrating);
-        splash.CurrentUser = splash.Users[0];
-        splash.ConnectUser.Execute(null);
-        var shell = await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
+        var shell = await app.LoginAsync("serial.db", "sepp");
         shell.ShowDevicesCommand.Execute(null);
         return (DevicesViewModel)(await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is DevicesViewModel { Ports: not null })).CurrentPageViewModel;
     }

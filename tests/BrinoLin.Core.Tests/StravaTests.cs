@@ -191,16 +191,7 @@ public class StravaTests
     /// <summary>A new user on a new database, with Strava's address at baseUrl.</summary>
     private static async Task<ShellViewModel> LoginAsync(CoreApp app, string baseUrl)
     {
-        var splash = await app.WaitForAsync<SplashScreenViewModel>();
-        app.Dialogs.Files.Enqueue(app.PathOf("strava.db"));
-        splash.CreateNewDatabase.Execute(null);
-        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
-        setup.NewUser!.UserID = "erik";
-        setup.CreateUserCommand.Execute(null);
-        await app.WaitForAsync<SplashScreenViewModel>(s => s.Users.Count == 1 && !s.IsMigrating);
-        splash.CurrentUser = splash.Users[0];
-        splash.ConnectUser.Execute(null);
-        var shell = await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
+        var shell = await app.LoginAsync("strava.db", "erik");
         SetBaseUrl(app, baseUrl);
         return shell;
     }

@@ -16,7 +16,7 @@ public class TrainingListTests
     public async Task List_filters_groups_keeps_columns_deletes_and_creates_a_power_profile()
     {
         using var app = new CoreApp();
-        var shell = await TrainingTests.LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var today = await AddTrainingAsync(app, System.DateTime.Now, null);
         await AddTrainingAsync(app, System.DateTime.Now.AddDays(-1), ProfileType.PowbrinoLinled);
         await AddTrainingAsync(app, System.DateTime.Now.AddYears(-2), null);
@@ -59,7 +59,7 @@ public class TrainingListTests
     public async Task Detail_moves_between_trainings_saves_its_note_and_scales_by_time()
     {
         using var app = new CoreApp();
-        var shell = await TrainingTests.LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var older = await AddTrainingAsync(app, System.DateTime.Now.AddDays(-1), null);
         var newer = await AddTrainingAsync(app, System.DateTime.Now, null);
         await using (var setup = new EcContext(app.Settings.LoginDatabase!))
@@ -93,7 +93,7 @@ public class TrainingListTests
     public async Task Exports_of_a_two_point_training_read_back()
     {
         using var app = new CoreApp();
-        var shell = await TrainingTests.LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         await AddTrainingAsync(app, new System.DateTime(2026, 3, 1, 10, 0, 0), null);
         var list = await ShowListAsync(app, shell);
         list.UpdateSelection(list.Trainings);

@@ -15,7 +15,7 @@ public class TrainingTests
     public async Task Free_training_on_the_simulator_records_follows_hotkeys_and_saves()
     {
         using var app = new CoreApp();
-        var shell = await LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var saved = 0;
         app.Ioc.Resolve<BrinoLinApplication>().TrainingSaved += (_, _) => saved++;
 
@@ -49,7 +49,7 @@ public class TrainingTests
     public async Task Power_profile_drives_the_simulator_power_and_a_pulse_profile_records_its_target_pulse()
     {
         using var app = new CoreApp();
-        var shell = await LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var powerId = await AddProfileAsync(app, ProfileType.PowbrinoLinled, (0, 150), (0.04m, 220), (1, 220));
         var pulseId = await AddProfileAsync(app, ProfileType.PulseControlled, (0, 75), (1, 75));
         var user = app.Ioc.Resolve<BrinoLinApplication>().ConnectedUser!;
@@ -75,7 +75,7 @@ public class TrainingTests
     public async Task Route_profile_starts_at_the_chosen_distance_and_its_gradient_drives_the_gear_power()
     {
         using var app = new CoreApp();
-        var shell = await LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var profileId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (500, 100), (1500, 150), (2000, 150));
         var profiles = await ShowProfileAsync(app, shell, profileId);
 
@@ -100,7 +100,7 @@ public class TrainingTests
     public async Task Continue_a_training_from_the_list_and_a_route_from_the_detail()
     {
         using var app = new CoreApp();
-        var shell = await LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var free = await TrainingListTests.AddTrainingAsync(app, DateTime.Now.AddHours(-1), null);
         var routeId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (2000, 100));
         var route = await TrainingListTests.AddTrainingAsync(app, DateTime.Now.AddHours(-2), ProfileType.Topographic, routeId, 600);
@@ -131,7 +131,7 @@ public class TrainingTests
     public async Task Recovery_pulse_window_opens_when_pedalling_stops_and_closes_when_it_resumes()
     {
         using var app = new CoreApp();
-        var shell = await LoginAsync(app);
+        var shell = await app.LoginAsync("training.db", "erik");
         var prefs = app.Ioc.Resolve<Prefs>();
         prefs.RecoveryPulseMeasurement = true;
         prefs.SaveChanges();
@@ -154,7 +154,7 @@ public class TrainingTests
     public async Task Back_fills_add_the_training_load_and_the_route_coordinates_at_login()
     {
         using var app = new CoreApp();
-        await LoginAsync(app);
+        await app.LoginAsync("training.db", "erik");
         var routeId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (2000, 100));
         await using (var context = new EcContext(app.Settings.LoginDatabase!))
         {
@@ -177,21 +177,6 @@ public class TrainingTests
         // 2 s at pulse 110 of 150 (zone 3) give 2/60 × 3 = 0.1.
         Assert.Equal(0.1m, training.TrainingLoad);
         Assert.Equal([(50.0099m, 8.0198m), (50.01m, 8.02m)], training.TrainingPoints.OrderBy(p => p.Time).Select(p => (p.Latitude!.Value, p.Longitude!.Value)));
-    }
-
-    /// <summary>Creates a database and a user through the splash screen and logs the user in.</summary>
-    internal static async Task<ShellViewModel> LoginAsync(CoreApp app)
-    {
-        var splash = await app.WaitForAsync<SplashScreenViewModel>();
-        app.Dialogs.Files.Enqueue(app.PathOf("training.db"));
-        splash.CreateNewDatabase.Execute(null);
-        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
-        setup.NewUser!.UserID = "erik";
-        setup.CreateUserCommand.Execute(null);
-        await app.WaitForAsync<SplashScreenViewModel>(s => s.Users?.Count == 1 && !s.IsMigrating);
-        splash.CurrentUser = splash.Users[0];
-        splash.ConnectUser.Execute(null);
-        return await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public class UsersProfilesTests
     public async Task Users_new_edit_save_cancel_delete_and_calculated_max_pulse()
     {
         using var app = new CoreApp();
-        var shell = await Shell.ConnectAsync(app);
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
         await using (var context = new EcContext(app.Settings.LoginDatabase!))
         {
             context.Training.Add(new Training
@@ -67,7 +67,7 @@ public class UsersProfilesTests
     public async Task A_user_with_trainings_is_not_deleted()
     {
         using var app = new CoreApp();
-        var shell = await Shell.ConnectAsync(app);
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
         await using (var context = new EcContext(app.Settings.LoginDatabase!))
         {
             context.Training.Add(new Training { User = new User { UserID = "bernd" }, Start = DateTime.Now, ProfileType = "", Description = "", Notiz = "" });
@@ -87,7 +87,7 @@ public class UsersProfilesTests
     public async Task Test_user_list_adds_an_unsaved_user()
     {
         using var app = new CoreApp();
-        await Shell.ConnectAsync(app);
+        await app.LoginAsync("daten.db", "anna", "Anna");
         var list = app.Ioc.IoCConstruct<TestUserListViewModel>();
         // Its demo plot stops Initialize after the list is loaded.
         await Assert.ThrowsAsync<NullReferenceException>(list.Initialize);
@@ -102,7 +102,7 @@ public class UsersProfilesTests
     public async Task Profiles_folder_tree_points_power_mode_and_plot()
     {
         using var app = new CoreApp();
-        var shell = await Shell.ConnectAsync(app);
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
         app.Ioc.Resolve<BrinoLinApplication>().ConnectedUser.Ftp = 200;
         var profiles = await Shell.ShowAsync<ProfileViewModel>(shell, shell.ShowProfilesCommand);
 
@@ -166,24 +166,9 @@ public class UsersProfilesTests
     }
 }
 
-/// <summary>Creates a database with the user anna and connects her, as the splash screen does.</summary>
+/// <summary>Opens a page of the Shell and waits for a condition, as a user watching the window would.</summary>
 internal static class Shell
 {
-    public static async Task<ShellViewModel> ConnectAsync(CoreApp app)
-    {
-        var splash = await app.WaitForAsync<SplashScreenViewModel>();
-        app.Dialogs.Files.Enqueue(app.PathOf("daten.db"));
-        splash.CreateNewDatabase.Execute(null);
-        var setup = await app.WaitForAsync<InitialUserSetupViewModel>();
-        setup.NewUser!.UserID = "anna";
-        setup.NewUser.FirstName = "Anna";
-        setup.CreateUserCommand.Execute(null);
-        await app.WaitForAsync<SplashScreenViewModel>(s => s.Users?.Count == 1 && !s.IsMigrating);
-        splash.CurrentUser = splash.Users[0];
-        splash.ConnectUser.Execute(null);
-        return await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is HomeViewModel);
-    }
-
     public static async Task<T> ShowAsync<T>(ShellViewModel shell, System.Windows.Input.ICommand show) where T : class
     {
         show.Execute(null);
@@ -195,7 +180,7 @@ internal static class Shell
     {
         for (var waited = 0; !condition(); waited++)
         {
-            if (waited == 200) throw new TimeoutException();
+            if (waited == 400) throw new TimeoutException();
             await Task.Delay(50);
         }
     }

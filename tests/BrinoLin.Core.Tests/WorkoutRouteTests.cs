@@ -31,7 +31,7 @@ public class WorkoutRouteTests
     public async Task Workouts_and_routes_imported_and_exported_on_the_profile_page()
     {
         using var app = new CoreApp();
-        var shell = await Shell.ConnectAsync(app);
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
         var profiles = await Shell.ShowAsync<ProfileViewModel>(shell, shell.ShowProfilesCommand);
         File.WriteAllText(app.PathOf("kurz.zwo"), Zwo);
         File.WriteAllText(app.PathOf("runde.gpx"), Gpx);
