@@ -66,28 +66,11 @@ public abstract class MvxWpfSetup
 }
 
 /// <summary>Runs the presenter and the main-thread work on the UI thread's dispatcher.</summary>
-public class MvxWpfViewDispatcher(Dispatcher dispatcher, IMvxWpfViewPresenter presenter) : IMvxViewDispatcher, IMvxMainThreadAsyncDispatcher
+public class MvxWpfViewDispatcher(Dispatcher dispatcher, IMvxWpfViewPresenter presenter) : MvxMainThreadAsyncDispatcher, IMvxViewDispatcher
 {
     public Task<bool> ShowViewModel(MvxViewModelRequest request) => dispatcher.InvokeAsync(() => presenter.Show(request)).Task.Unwrap();
 
     public Task<bool> ChangePresentation(MvxPresentationHint hint) => dispatcher.InvokeAsync(() => presenter.ChangePresentation(hint)).Task.Unwrap();
 
-    public Task ExecuteOnMainThreadAsync(Action action, bool maskExceptions = true)
-        => ExecuteOnMainThreadAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        }, maskExceptions);
-
-    public async Task ExecuteOnMainThreadAsync(Func<Task> action, bool maskExceptions = true)
-    {
-        try
-        {
-            await dispatcher.InvokeAsync(action).Task.Unwrap();
-        }
-        catch (Exception e) when (maskExceptions)
-        {
-            Mvx.IoCProvider!.Resolve<ILoggerFactory>().CreateLogger("MvvmCross").LogError(e, "Work on the main thread failed");
-        }
-    }
+    protected override Task RunAsync(Func<Task> action) => dispatcher.InvokeAsync(action).Task.Unwrap();
 }

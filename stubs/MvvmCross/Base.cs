@@ -27,11 +27,14 @@ public class MvxMainThreadAsyncDispatcher : IMvxMainThreadAsyncDispatcher
     {
         try
         {
-            await action();
+            await RunAsync(action);
         }
         catch (Exception e) when (maskExceptions)
         {
             MvxLogHost.Default?.LogError(e, "Work on the main thread failed");
         }
     }
+
+    /// <summary>Runs the work on the main thread; here, where there is none, on the calling thread.</summary>
+    protected virtual Task RunAsync(Func<Task> action) => action();
 }
