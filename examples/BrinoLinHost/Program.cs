@@ -49,14 +49,14 @@ while (true)
     {
         if (input.Split('=', 2) is [var path, var value])
             SetPath(shown, path.Trim(), value.Trim());
-        else if (input.Length > 0 && GetPath(shown, input) is ICommand command)
+        else if (input.Length > 0 && GetPath(shown, input) is { } found)
         {
-            if (command.CanExecute(null)) command.Execute(null);
+            if (found is not ICommand command)
+                foreach (var entry in found as IList ?? new[] { found })
+                    Console.WriteLine("   " + Describe(entry));
+            else if (command.CanExecute(null)) command.Execute(null);
             else Console.WriteLine(input + " ist gerade nicht möglich.");
         }
-        else if (input.Length > 0 && GetPath(shown, input) is { } shownValue)
-            foreach (var entry in shownValue as IList ?? new[] { shownValue })
-                Console.WriteLine("   " + Describe(entry));
     }
     catch (Exception ex)
     {
@@ -110,18 +110,19 @@ static void SetPath(object target, string path, string text)
     var property = target.GetType().GetProperty(names[^1]);
     var method = property is null ? target.GetType().GetMethod(names[^1]) : null;
     if (property is null && method is null) throw new ArgumentException("Unbekannt: " + path);
+    // The type the text is read as: a property's, a method's enum parameter; a command takes the text.
+    var type = property is null ? method!.GetParameters()[0].ParameterType
+        : typeof(ICommand).IsAssignableFrom(property.PropertyType) ? typeof(string) : property.PropertyType;
+    type = Nullable.GetUnderlyingType(type) ?? type;
     object? value = text;
     if (text.EndsWith(']') && (GetPath(target, text) ?? GetPath(root, text)) is { } entry)
         value = entry;
-    else if (property != null && property.PropertyType != typeof(string) && !typeof(ICommand).IsAssignableFrom(property.PropertyType)
-        && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) is var type)
+    else if (type != typeof(string) && (property != null || type.IsEnum))
         value = type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
     // A command runs with the value as its parameter; a method that a view calls (a list's
-    // UpdateSelection) takes it, or a list of that one entry.
+    // UpdateSelection, HandleHotkey) takes it, or a list of that one entry.
     if (property?.GetValue(target) is ICommand command)
         command.Execute(value);
-    else if (method?.GetParameters()[0].ParameterType is { IsEnum: true } enumType)
-        method.Invoke(target, [Enum.Parse(enumType, text)]);
     else if (method != null)
     {
         var single = Array.CreateInstance(value.GetType(), 1);
