@@ -143,6 +143,35 @@ public class UsersProfilesTests
     }
 
     [Fact]
+    public async Task Profile_editor_deleted_stored_point_is_listed_once_after_cancel_and_gone_after_power_mode_switch()
+    {
+        using var app = new CoreApp();
+        var shell = await app.LoginAsync("daten.db", "anna", "Anna");
+        app.Ioc.Resolve<BrinoLinApplication>().ConnectedUser.Ftp = 200;
+        var profiles = await Shell.ShowAsync<ProfileViewModel>(shell, shell.ShowProfilesCommand);
+        profiles.NewPowerProfileCommand.Execute(null);
+        foreach (var height in new[] { 140m, 180m, 220m })
+        {
+            profiles.AddPointCommand.Execute(null);
+            profiles.SelectedPoint.Height = height;
+        }
+        profiles.SavePointsCommand.Execute(null);
+        await Shell.UntilAsync(() => !profiles.IsDirty);
+
+        profiles.SelectedPoint = profiles.Points[1];
+        profiles.DeletePointCommand.Execute(null);
+        profiles.CancelPointsCommand.Execute(null);
+        Assert.Equal([140m, 180m, 220m], profiles.Points.Select(p => p.ProfilePoint.Height));
+
+        profiles.SelectedPoint = profiles.Points[1];
+        profiles.DeletePointCommand.Execute(null);
+        profiles.SetPowerModeCommand.Execute("relative");
+        await Shell.UntilAsync(() => profiles.IsPowerRelative);
+        await using var context = new EcContext(app.Settings.LoginDatabase!);
+        Assert.Equal([70m, 110m], (await context.ProfilePoint.ToListAsync()).OrderBy(p => p.Position).Select(p => p.Height));
+    }
+
+    [Fact]
     public void Given_power_of_relative_and_absolute_profiles()
     {
         var points = new List<ProfilePoint> { new() { Position = 0, Height = 50 }, new() { Position = 10, Height = 102 } };

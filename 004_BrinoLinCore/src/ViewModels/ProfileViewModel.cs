@@ -516,11 +516,9 @@ public class ProfileViewModel : MvxViewModel, IShellChildViewModel
     {
         var profile = SelectedNode!.Profile!;
 
-        // Neu angelegte Punkte verwerfen, gelöschte wieder einfügen
+        // Neu angelegte Punkte verwerfen
         foreach (var point in pendingNewPoints)
             profile.ProfilePoints.Remove(point);
-        foreach (var point in pendingDeletedPoints)
-            profile.ProfilePoints.Add(point);
 
         // Geänderte Punkte auf den Ausgangszustand zurücksetzen
         foreach (var (point, original) in originalValues)
@@ -566,6 +564,9 @@ public class ProfileViewModel : MvxViewModel, IShellChildViewModel
             RaisePowerModeChanged();
             return;
         }
+
+        foreach (var point in pendingDeletedPoints)
+            profile.ProfilePoints.Remove(point);
 
         foreach (var point in profile.ProfilePoints)
         {
