@@ -18,7 +18,7 @@ namespace BrinoLin.Model
     [ForeignKey(nameof(User_id))]
     public virtual User User { get; set; }
 
-    public static implicit operator string(Preferences value) => value.Value;
+    public static implicit operator string(Preferences value) => value?.Value;
 
     public static implicit operator Preferences(string value)
     {
