@@ -63,6 +63,18 @@ public class TrainingRulesTests
     }
 
     [Fact]
+    public void Profile_from_a_training_ends_at_its_rounded_length_and_a_drawn_pulse_target_takes_the_calculated_maximum()
+    {
+        // 100 s at 200 W round to 2 minutes, where the last step ends.
+        var training = new Training { Duration = 100, TrainingPoints = new[] { 0m, 50m, 100m }.Select(t => new TrainingPoint { Time = t, ActualPower = 200 }).ToList() };
+        Assert.Equal([(0m, 200m), (2m, 200m)], BrinoLin.Model.Profile.CreateNewPowerProfile(training).ProfilePoints.Select(p => (p.Position, p.Height)));
+
+        // 40 years and 80 kg give a calculated maximum of 185.
+        var user = new User { Sex = Sex.Male, DateOfBirth = DateTime.Today.AddYears(-40).AddDays(-1), Weight = 80 };
+        Assert.Equal(0.75 * 185, Profile(ProfileType.PulseControlled, (0, 75), (5, 75)).GetDrawingPoints(user)[0].Y, 6);
+    }
+
+    [Fact]
     public void Pulse_control_lowers_the_power_when_the_pulse_is_above_its_target()
     {
         var control = new PulseProfileControl(200) { AdjustInterval = 0 };

@@ -322,10 +322,9 @@ namespace BrinoLin.Model
                 {
                     // Konvertiere prozentualen Puls zu absoluten Wert
                     double percent = height / 100.0;
-                    double? maxPulse = user.MaxPulse;
-                    // Throws if the user has no MaxPulse, since MaxPulseCalculated is not used
-                    // here.
-                    height = (percent * maxPulse).Value;
+                    double? maxPulse = user.MaxPulse ?? user.MaxPulseCalculated;
+                    // Uses MaxPulse, else MaxPulseCalculated, else 0, as in GivenPulseAt.
+                    height = percent * (maxPulse ?? 0);
                 }
                 if(ProfileType == ProfileType.PowbrinoLinled && IsRelative &&  user?.Ftp is > 0 )
                 {
@@ -373,7 +372,7 @@ namespace BrinoLin.Model
             }
             int i = 0;
             int lastValueRounded = 0;
-            for (; i <= duration; i++)
+            for (; i <= Convert.ToInt32(duration); i++)
             {
                 // Closes the profile at the rounded duration with the last value so the final step
                 // has an end point.
