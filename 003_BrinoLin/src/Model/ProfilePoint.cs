@@ -28,7 +28,7 @@ namespace BrinoLin.Model
             var srad1 = Math.Sin(latitudeRadians1) * Math.Sin(latitudeRadians2);
             var srad2 = Math.Cos(latitudeRadians1) * Math.Cos(latitudeRadians2) *
                         Math.Cos(longitudeRadians2 - longitudeRadians1);
-            return (decimal)Math.Abs(Math.Acos(srad1 + srad2) * earthRadius * 1000);
+            return (decimal)Math.Abs(Math.Acos(Math.Min(1.0, srad1 + srad2)) * earthRadius * 1000);
         }
 
         [Column(TypeName = "NUMERIC")]
