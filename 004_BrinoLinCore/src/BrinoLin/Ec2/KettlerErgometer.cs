@@ -136,6 +136,7 @@ namespace BrinoLin.Ec2
         {
             try
             {
+                ConnectionEstablished = false;
                 LogSerialDebug($"***** closing serial port {SerialPort.PortName} *****");
                 SerialPort.Close();
                 LogSerialDebug($"***** serial port successfully closed *****");
@@ -164,6 +165,7 @@ namespace BrinoLin.Ec2
             // 1. COM-Port mit übergebenen Eigenschaften (vor allem baudRate) öffnen
             try
             {
+                ConnectionEstablished = false;
                 // A port that is already open is closed first, because Open builds a fresh port
                 // object with the new name and baud rate.
                 if (SerialPort.IsOpen)
@@ -191,7 +193,9 @@ namespace BrinoLin.Ec2
                     if (cm == "ACK" || cm == "RUN")
                     {
                         // Test, welchen Empfangsbefehl verwendet werden soll
-                        if (Receive() == null)
+                        ErgometerData firstReceive;
+                        try { firstReceive = Receive(); } catch (ReceiveDataException) { firstReceive = null; }
+                        if (firstReceive == null)
                         {
                             // The default DB gave no parsable reading, so the other command is
                             // tried once. ReceiveCommand keeps whichever one worked.
