@@ -266,6 +266,7 @@ namespace BrinoLin.Core.Services
 
             // The process start and pipe handshake block for up to about 10 s, so they run off the
             // caller's thread. The method returns before the connection exists.
+            running = true;
             var thread = new Thread(() => StartAndConnect(arguments)) { IsBackground = true };
             thread.Start();
         }
@@ -306,7 +307,6 @@ namespace BrinoLin.Core.Services
         {
             try
             {
-                running = true;
                 string arguments = (string)state!;
 
                 // Leftover helper processes from this exe path are cleared before starting, so
@@ -320,6 +320,11 @@ namespace BrinoLin.Core.Services
                 };
 
                 process = Process.Start(startInfo);
+                if (!running)
+                {
+                    Stop();
+                    return;
+                }
 
                 // The job object ties the child's lifetime to this process. If assignment fails,
                 // the launch still continues.
