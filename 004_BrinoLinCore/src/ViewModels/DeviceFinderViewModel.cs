@@ -355,7 +355,12 @@ public class DeviceFinderViewModel : MvxViewModel<DeviceFinderRequest>
                     // The record copy keeps the address, so UpsertDevice replaces the unnamed
                     // entry instead of adding a second one.
                     BleDeviceInfo named = device with { Name = resolvedName };
-                    await MainThreadDispatcher.ExecuteOnMainThreadAsync(() => UpsertDevice(named));
+                    await MainThreadDispatcher.ExecuteOnMainThreadAsync(() =>
+                    {
+                        // Nur in die BLE-Liste übernehmen, solange BLE noch gewählt ist
+                        if (selectedProtocol == DeviceFinderProtocol.Ble)
+                            UpsertDevice(named);
+                    });
                 }
             }
             catch (Exception ex)
