@@ -104,11 +104,14 @@ public class TrainingTests
         var free = await TrainingListTests.AddTrainingAsync(app, DateTime.Now.AddHours(-1), null);
         var routeId = await AddProfileAsync(app, ProfileType.Topographic, (0, 100), (2000, 100));
         var route = await TrainingListTests.AddTrainingAsync(app, DateTime.Now.AddHours(-2), ProfileType.Topographic, routeId, 600);
+        await using (var setup = new EcContext(app.Settings.LoginDatabase!))
+            await setup.Training.Where(t => t.Id == free).ExecuteUpdateAsync(t => t.SetProperty(x => x.Calories, 100));
         shell.ShowTrainingSessionsCommand.Execute(null);
         var list = (TrainingSessionsViewModel)(await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is TrainingSessionsViewModel)).CurrentPageViewModel;
         list.UpdateSelection([list.Trainings.Single(t => t.Id == free)]);
 
-        await RideAsync(app, () => list.ContinueTrainingCommand.Execute(null), 4);
+        var ride = await RideAsync(app, () => list.ContinueTrainingCommand.Execute(null), 4);
+        Assert.True(ride.ErgoData!.Calories >= 100, "the shown calories go on from the stored ones");
         list.UpdateSelection([list.Trainings.Single(t => t.Id == route)]);
         list.ShowDetailCommand.Execute(null);
         var detail = (TrainingDetailViewModel)(await app.WaitForAsync<ShellViewModel>(s => s.CurrentPageViewModel is TrainingDetailViewModel { Training: not null })).CurrentPageViewModel;

@@ -451,6 +451,7 @@ namespace BrinoLin.Core.ViewModels
 				runningTime = durationOffset;
 				displayTime = durationOffset;
 				lastPointSeconds = lastTrainingPoint?.Time ?? 0;
+				caloriesAccumulator = Training.Calories;
 			}
 			else
 			{
