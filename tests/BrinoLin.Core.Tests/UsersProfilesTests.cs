@@ -89,8 +89,7 @@ public class UsersProfilesTests
         using var app = new CoreApp();
         await app.LoginAsync("daten.db", "anna", "Anna");
         var list = app.Ioc.IoCConstruct<TestUserListViewModel>();
-        // Its demo plot stops Initialize after the list is loaded.
-        await Assert.ThrowsAsync<NullReferenceException>(list.Initialize);
+        await list.Initialize();
 
         list.AddUser.Execute(null);
 

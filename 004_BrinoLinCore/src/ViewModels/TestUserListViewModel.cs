@@ -45,9 +45,10 @@ namespace BrinoLin.Core.ViewModels
             // Interval in milliseconds: one point per millisecond at first.
             Timer.Interval = 1;
             Timer.Elapsed += Timer_Elapsed;
+            Timer.Start();
 
             Training training = null;
-            foreach (var t in training.TrainingPoints)
+            foreach (var t in training?.TrainingPoints ?? [])
             {
                 s1.Points.Add(new DataPoint(Axis.ToDouble(TimeSpan.FromSeconds((double)t.Time)), (double)t.ActualPulse));
             }
