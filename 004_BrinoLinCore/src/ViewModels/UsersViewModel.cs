@@ -322,11 +322,11 @@ public class UsersViewModel : MvxViewModel, IShellChildViewModel, IUnsavedChange
             // keep it. ExecuteUpdateAsync bypasses the change tracker, so tracked Training
             // instances are not updated.
             await Context.Training
-                .Where(t => t.User_id == SelectedUser.Id
+                .Where(t => t.User_id == previousId.Id
                          && t.MaxPulseAtRecording == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(
                     t => t.MaxPulseAtRecording,
-                    SelectedUser.MaxPulse));
+                    previousId.MaxPulse));
 
             // The backfill runs off the UI thread and is awaited, so the save command stays busy
             // until the training load is recalculated.
@@ -336,21 +336,21 @@ public class UsersViewModel : MvxViewModel, IShellChildViewModel, IUnsavedChange
         if (restingPulseChanged)
         {
             await Context.Training
-                .Where(t => t.User_id == SelectedUser.Id
+                .Where(t => t.User_id == previousId.Id
                          && t.RestingPulseAtRecording == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(
                     t => t.RestingPulseAtRecording,
-                    SelectedUser.RestingPulse));
+                    previousId.RestingPulse));
         }
 
         if (ftpChanged)
         {
             await Context.Training
-                .Where(t => t.User_id == SelectedUser.Id
+                .Where(t => t.User_id == previousId.Id
                          && t.FtpAtRecording == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(
                     t => t.FtpAtRecording,
-                    SelectedUser.Ftp));
+                    previousId.Ftp));
         }
 
         var id = previousId.Id;
