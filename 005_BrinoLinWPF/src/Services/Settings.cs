@@ -24,8 +24,7 @@ public class Settings : ISettings
         get => RegKey?.GetValue("LoginDatabase") as string;
         set
         {
-            RegKey?.SetValue("LoginDatabase", value!);
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("LoginDatabase"));
+            SetProperty(value);
         }
     }
 
@@ -43,7 +42,7 @@ public class Settings : ISettings
         set => SetProperty(value.ToString());
     }
 
-    public DateTime TestDateTimeValue { get => GetProperty<DateTime>(); set => SetProperty(value); }
+    public DateTime TestDateTimeValue { get => DateTime.TryParse(RegKey?.GetValue("TestDateTimeValue") as string, out var d) ? d : default; set => SetProperty(value); }
 
     /// <summary>
     /// Convert.ChangeType of a null string gives null for reference types. For value types such as
@@ -54,7 +53,10 @@ public class Settings : ISettings
 
     void SetProperty<T>(T value, [CallerMemberName] string? propertyName = null)
     {
-        RegKey?.SetValue(propertyName!, value!);
+        if (value == null)
+            RegKey?.DeleteValue(propertyName!, false);
+        else
+            RegKey?.SetValue(propertyName!, value);
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
