@@ -260,8 +260,8 @@ public partial class TrainingSessionsView : MvxWpfView
         viewModel.UpdateSelection(grid.SelectedItems.OfType<Training>());
 
         // Spaltenreihenfolge aus der Persistenz wiederherstellen.
-        var index = 1;
-        // DisplayIndex starts at 1, and keys not found among the current columns are skipped
+        var index = 0;
+        // DisplayIndex starts at 0, and keys not found among the current columns are skipped
         // without taking an index.
         foreach (var key in viewModel.SavedColumnOrder)
         {
