@@ -72,6 +72,10 @@ public class ServiceTests
         var race = plan.Weeks[^1].Sessions[^1];
         Assert.Equal((DayOfWeek.Sunday, SessionType.RacePace, 10.0, "5:00 min/km"), (race.Day, race.Type, race.Kilometers, race.Pace));
         Assert.Equal([4.5, 4.5, 3.0, 10.0], plan.Weeks[^1].Sessions.Select(x => x.Kilometers));
+
+        // A race on a Monday opens a week of its own.
+        var monday = new TrainingPlanGenerator().Generate(Athlete(), goal with { RaceDate = new DateOnly(2024, 4, 15) }, null, Today);
+        Assert.Equal((16, new DateOnly(2024, 4, 15)), (monday.Weeks.Count, monday.Weeks[^1].StartDate));
     }
 
     [Theory]

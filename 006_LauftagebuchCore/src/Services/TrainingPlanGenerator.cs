@@ -37,9 +37,9 @@ public sealed class TrainingPlanGenerator
         // The plan starts on the Monday on or before tomorrow. With DayOfWeek, Sunday is 0, so its
         // offset is (0+6)%7 = 6 and it maps back to the previous Monday.
         var firstTrainingWeek = StartOfWeek(today.AddDays(1));
-        // This is the ceiling of the days from the first Monday to the race, divided by 7, with at
-        // least one week. Example: a race 20 days after the first Monday gives (20+6)/7 = 3 weeks.
-        var weekCount = Math.Max(1, (goal.RaceDate.DayNumber - firstTrainingWeek.DayNumber + 6) / 7);
+        // This is the number of weeks from the first Monday up to and including the race week, with
+        // at least one week. Example: a race 20 days after the first Monday gives 20/7+1 = 3 weeks.
+        var weekCount = Math.Max(1, (goal.RaceDate.DayNumber - firstTrainingWeek.DayNumber) / 7 + 1);
         var weeks = new List<TrainingWeek>();
 
         var startKm = athlete.CurrentWeeklyKilometers > 0
