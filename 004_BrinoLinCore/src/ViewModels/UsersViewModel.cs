@@ -307,7 +307,7 @@ public class UsersViewModel : MvxViewModel, IShellChildViewModel, IUnsavedChange
     {
         // The selected user is kept here because the final reselect and the connected-user check
         // must use the same instance.
-        var previousId = SelectedUser;
+        var savedUser = SelectedUser;
         // Flags must be read before SaveChangesAsync, which resets original values to the current
         // ones and would make them all false.
         var maxPulseChanged = IsNewlySet(x => x.MaxPulse);
@@ -322,11 +322,11 @@ public class UsersViewModel : MvxViewModel, IShellChildViewModel, IUnsavedChange
             // keep it. ExecuteUpdateAsync bypasses the change tracker, so tracked Training
             // instances are not updated.
             await Context.Training
-                .Where(t => t.User_id == previousId.Id
+                .Where(t => t.User_id == savedUser.Id
                          && t.MaxPulseAtRecording == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(
                     t => t.MaxPulseAtRecording,
-                    previousId.MaxPulse));
+                    savedUser.MaxPulse));
 
             // The backfill runs off the UI thread and is awaited, so the save command stays busy
             // until the training load is recalculated.
@@ -336,36 +336,36 @@ public class UsersViewModel : MvxViewModel, IShellChildViewModel, IUnsavedChange
         if (restingPulseChanged)
         {
             await Context.Training
-                .Where(t => t.User_id == previousId.Id
+                .Where(t => t.User_id == savedUser.Id
                          && t.RestingPulseAtRecording == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(
                     t => t.RestingPulseAtRecording,
-                    previousId.RestingPulse));
+                    savedUser.RestingPulse));
         }
 
         if (ftpChanged)
         {
             await Context.Training
-                .Where(t => t.User_id == previousId.Id
+                .Where(t => t.User_id == savedUser.Id
                          && t.FtpAtRecording == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(
                     t => t.FtpAtRecording,
-                    previousId.Ftp));
+                    savedUser.Ftp));
         }
 
-        var id = previousId.Id;
+        var id = savedUser.Id;
         if (id == ((Entity)Application.ConnectedUser)?.Id)
         {
             // The connected user receives a detached copy of the saved values rather than the
             // tracked instance being edited.
-            Application.ConnectedUser = (User)Context.Entry(previousId).CurrentValues.ToObject();
+            Application.ConnectedUser = (User)Context.Entry(savedUser).CurrentValues.ToObject();
         }
 
         RefreshComputedFields();
-        RefreshUserInList(previousId);
+        RefreshUserInList(savedUser);
 
         SelectedUser = null;
-        SelectedUser = previousId;
+        SelectedUser = savedUser;
     }
 
     /// <summary>
