@@ -353,8 +353,7 @@ public class UsersViewModel : MvxViewModel, IShellChildViewModel, IUnsavedChange
                     savedUser.Ftp));
         }
 
-        var id = savedUser.Id;
-        if (id == ((Entity)Application.ConnectedUser)?.Id)
+        if (savedUser.Id == Application.ConnectedUser?.Id)
         {
             // The connected user receives a detached copy of the saved values rather than the
             // tracked instance being edited.
