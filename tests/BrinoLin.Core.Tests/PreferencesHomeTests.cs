@@ -9,7 +9,7 @@ using MvvmCross.Localization;
 
 namespace BrinoLin.Core.Tests;
 
-/// <summary>Issue 11: the preferences and home pages, the update check against a loopback server.</summary>
+/// <summary>The preferences and home pages, the update check against a loopback server.</summary>
 public class PreferencesHomeTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BrinoLin.Core.Tests;
 
-/// <summary>Issue 11: users and training profiles through the Shell's pages.</summary>
+/// <summary>Users and training profiles through the Shell's pages.</summary>
 public class UsersProfilesTests
 {
     [Fact]

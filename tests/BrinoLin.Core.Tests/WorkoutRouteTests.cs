@@ -5,7 +5,7 @@ using BrinoLin.Selections;
 
 namespace BrinoLin.Core.Tests;
 
-/// <summary>Issue 11: workout and route import and export, through the profile page and the importers.</summary>
+/// <summary>Workout and route import and export, through the profile page and the importers.</summary>
 public class WorkoutRouteTests
 {
     private const string Zwo = """

@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace Lauftagebuch.Tests;
 
-/// <summary>Issue 11: the import example reports a refused file with the library's message.</summary>
+/// <summary>The import example reports a refused file with the library's message.</summary>
 public class ImportExampleTests
 {
     [Theory]
