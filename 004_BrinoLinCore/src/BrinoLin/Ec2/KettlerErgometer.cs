@@ -229,8 +229,7 @@ namespace BrinoLin.Ec2
             catch (Exception e)
             {
                 // Every failure closes the port, including the exception thrown just above when no
-                // ACK or RUN came back, and leaves the ergometer unconnected.
-                ConnectionEstablished = false;
+                // ACK or RUN came back, and Close leaves the ergometer unconnected.
                 Close();
                 throw new Exception("Exception occured when establishing connection", e);
             }
