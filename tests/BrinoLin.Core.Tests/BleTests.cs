@@ -248,8 +248,8 @@ public class BleTests
         byte[] unknown = TacxFecProtocol.BuildFrame(TacxFecProtocol.BroadcastData, [25, 7, 0xFF, 0, 0, 0xFF, 0x0F, 0x30]);
         byte[] status = TacxFecProtocol.BuildFrame(TacxFecProtocol.BroadcastData, [71, 49, 3, 2, 0xFF, 0xFF, 0xE8, 0x03]);
         Assert.Equal(new TacxGeneralFeData(25, 36, null, 3), TacxFecProtocol.ParseFrame(general));
-        Assert.Equal(new TacxTrainerData(300, 90, 0, 0), TacxFecProtocol.ParseFrame(trainer));
-        Assert.Equal(new TacxTrainerData(null, null, 0, 0), TacxFecProtocol.ParseFrame(unknown));
+        Assert.Equal(new TacxTrainerData(300, 90, 0, 3), TacxFecProtocol.ParseFrame(trainer));
+        Assert.Equal(new TacxTrainerData(null, null, 0, 3), TacxFecProtocol.ParseFrame(unknown));
         Assert.Equal(new TacxCommandStatus(49, 2, 3), TacxFecProtocol.ParseFrame(status));
         Assert.Null(TacxFecProtocol.ParseFrame([.. general[..12], (byte)(general[12] ^ 1)]));
         Assert.Null(TacxFecProtocol.ParseFrame(TacxFecProtocol.BuildFrame(TacxFecProtocol.BroadcastData, [80, 0, 0, 0, 0, 0, 0, 0])));

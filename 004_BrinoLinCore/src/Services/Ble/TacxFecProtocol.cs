@@ -153,7 +153,8 @@ namespace BrinoLin.Core.Services.Ble
                     // FE-C Sekt. 9.8: Kadenz 255 ist „nicht verfügbar" (kein Sensor) — wie HeartRate.
                     var cadenceRpm = data[2] == 0xFF ? (int?)null : data[2];
 
-                    var state = data[7] & 0x0F;
+                    // Bit 4 bis 6 des letzten Byte: der FE-Zustand, wie auf Seite 16.
+                    var state = data[7] >> 4 & 0x07;
 
                     // The upper nibble of byte 6 is passed on as it stands, without decoding.
                     return new TacxTrainerData(power, cadenceRpm, data[6] >> 4 & 0x0F, state);
@@ -233,8 +234,8 @@ namespace BrinoLin.Core.Services.Ble
 
     /// <summary>
     /// Specific Trainer Data (Seite 25): Leistung aus dem 12-Bit-Feld (Byte 5 und unterer Nibble von Byte 6,
-    /// 0xFFF entspricht nicht verfügbar), Kadenz (Byte 2), oberer Nibble von Byte 6 und unterer Nibble
-    /// des letzten Bytes.
+    /// 0xFFF entspricht nicht verfügbar), Kadenz (Byte 2), oberer Nibble von Byte 6 und FE-Zustand
+    /// (Bit 4 bis 6 des letzten Bytes).
     /// </summary>
     internal sealed record TacxTrainerData(int? PowerWatts, int? CadenceRpm, int HrSource, int FeState)
         : TacxFecPage;
